@@ -441,4 +441,8 @@ public static class DefaultPrompts
             ContextMode.LastN,
             includeProfile: false),
     ];
+
+    /// <summary>The template of that name, else the built-in one.</summary>
+    public static PromptTemplate Named(IReadOnlyList<PromptTemplate> templates, string name) =>
+        templates.FirstOrDefault(t => t.Name == name) ?? All.First(t => t.Name == name);
 }

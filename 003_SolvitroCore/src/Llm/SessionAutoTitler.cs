@@ -74,7 +74,7 @@ public sealed class SessionAutoTitler
         try
         {
             var context = ContextBuilder.Build(segments, speakers,
-                ContextMode.WholeTranscript, 0, 0, includeProfile: false);
+                ContextMode.WholeTranscript, 0, 0, withTimestamps: false);
             // This keeps only the first 6000 characters, meaning the opening of the conversation.
             // A 20,000-character transcript is sent as its first 6000.
             var transcript = context.Transcript.Length > TitleTranscriptChars

@@ -43,9 +43,8 @@ public sealed class ApiKeyResolver
     };
 
     /// <summary>A key that lets the current agent start — a key for the selected provider, no
-    /// key at all for the local providers (Ollama/LM Studio key optionally), or a baked-in
-    /// default (StreamsClient).</summary>
+    /// key at all for the local providers (Ollama/LM Studio key optionally).</summary>
     public bool HasKey(AppSettings settings) =>
-        settings.LlmProvider is LlmProvider.Ollama or LlmProvider.LmStudio or LlmProvider.Streams ||
+        settings.LlmProvider is LlmProvider.Ollama or LlmProvider.LmStudio ||
         !string.IsNullOrWhiteSpace(Resolve(settings));
 }

@@ -215,7 +215,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
                         // segment inherits its speaker; FindById may return null, and then normal
                         // assignment runs.
                         if (committed.DurationSeconds < _settings.MinLearnSeconds
-                            && best.Similarity < _settings.SimilarityThreshold
+                            && best.score < _settings.SimilarityThreshold
                             && _store.Segments.Count > 0)
                         {
                             var lastSeg = _store.Segments[^1];
@@ -240,9 +240,9 @@ public sealed class TranscriptionOrchestrator : IDisposable
 
                         // Surface the match to the UI after the commit is safely done.
                         Assigned?.Invoke(this, new SpeakerAssignmentInfo(
-                            Duration: utterance.DurationSeconds,
-                            Similarity: best.Similarity,
-                            IsNew: isNew,
+                            DurationSeconds: utterance.DurationSeconds,
+                            BestSimilarity: best.score,
+                            CreatedNew: isNew,
                             SpeakerName: speaker.IsMe ? "Me" : speaker.Name,
                             SpeakerCount: _registry.Speakers.Count));
                     }
