@@ -12,20 +12,10 @@ using Solvitro.ViewModels;
 
 namespace Solvitro.Avalonia.Views;
 
-public class LiveTicker : UserControl
+public partial class LiveTicker : UserControl
 {
     public LiveTicker()
     {
         InitializeComponent();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

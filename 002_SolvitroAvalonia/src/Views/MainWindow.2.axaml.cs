@@ -299,7 +299,7 @@ public partial class MainWindow : Window
 
         _pendingUpdate = update;
         vm.Notify($"Solvitro {update.Version} is ready — it installs the next time you close the app.",
-            ToastKind.Success, "Restart now", RestartToUpdate, autoClear: true);
+            ToastKind.Success, "Restart now", RestartToUpdate, sticky: false);
     }
 
     /// <summary>
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
         if (vm.IsRunning)
         {
             vm.Notify("Stop the recording first — the update installs when you close Solvitro.",
-                ToastKind.Warning, "Restart now", RestartToUpdate, autoClear: true);
+                ToastKind.Warning, "Restart now", RestartToUpdate, sticky: false);
             return;
         }
 

@@ -22,20 +22,10 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 
 namespace Solvitro.Avalonia.Views;
 
-public class SetupChecklist : UserControl
+public partial class SetupChecklist : UserControl
 {
 	public SetupChecklist()
 	{
 		InitializeComponent(true);
-	}
-
-	[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-	[ExcludeFromCodeCoverage]
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-		{
-			AvaloniaXamlLoader.Load(this);
-		}
 	}
 }
