@@ -49,7 +49,7 @@ public partial class SessionConfigWindow : Window
         string? templateName,
         string context,
         bool creating = false,
-        AppMode initialMode = AppMode.Live)
+        AppMode initialMode = AppMode.Interview)
     {
         Templates = templates.ToList();
         SessionName = name;
