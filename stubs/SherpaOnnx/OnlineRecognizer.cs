@@ -53,6 +53,7 @@ public class OnlineStream : IDisposable
     internal bool Finished;
     // Recognizer state for the current utterance.
     internal string Text = "";
+    internal bool Closed;
     internal int UtteranceSamples;
     internal int TrailingSilenceSamples;
     internal double NoiseFloor = 0.01;
@@ -120,20 +121,32 @@ public class OnlineRecognizer : IDisposable
 
     public OnlineRecognizerResult GetResult(OnlineStream stream) => new() { Text = stream.Text };
 
+    /// <summary>
+    /// True once the utterance meets an endpoint rule. The utterance is then closed, and GetResult gives pocketsphinx's
+    /// final hypothesis from its full passes over it instead of the running one.
+    /// </summary>
     public bool IsEndpoint(OnlineStream stream)
     {
         if (_config.EnableEndpoint == 0) return false;
+        if (stream.Closed) return true;
         double rate = Audio16k.Rate;
         double trailing = stream.TrailingSilenceSamples / rate;
-        if (stream.Text.Length > 0 && trailing >= _config.Rule2MinTrailingSilence) return true;
-        if (stream.Text.Length == 0 && trailing >= _config.Rule1MinTrailingSilence) return true;
-        return stream.UtteranceSamples / rate >= _config.Rule3MinUtteranceLength;
+        bool endpoint = (stream.Text.Length > 0 && trailing >= _config.Rule2MinTrailingSilence)
+            || (stream.Text.Length == 0 && trailing >= _config.Rule1MinTrailingSilence)
+            || stream.UtteranceSamples / rate >= _config.Rule3MinUtteranceLength;
+        if (endpoint && stream.Text.Length > 0)
+        {
+            stream.Text = _decoder.End(stream).Trim();
+            stream.Closed = true;
+        }
+        return endpoint;
     }
 
     /// <summary>Ends the current utterance; the next decoded audio starts a new one.</summary>
     public void Reset(OnlineStream stream)
     {
         _decoder.End(stream);
+        stream.Closed = false;
         stream.Text = "";
         stream.UtteranceSamples = 0;
         stream.TrailingSilenceSamples = 0;
