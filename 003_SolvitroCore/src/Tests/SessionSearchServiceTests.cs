@@ -6,6 +6,7 @@ namespace Solvitro.Core.Tests;
 /// Each test instance points XDG_CONFIG_HOME at a fresh temporary directory, so the session store
 /// reads and writes there and never touches the real library.
 /// </summary>
+[FixtureLifeCycle(LifeCycle.InstancePerTestCase)]
 public class SessionSearchServiceTests : IDisposable
 {
     private readonly string _tempDir;
@@ -22,6 +23,8 @@ public class SessionSearchServiceTests : IDisposable
         // This must be set before anything resolves the sessions directory, because the store
         // derives its paths from the variable.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _tempDir);
+        // .NET ignores a config folder that does not exist.
+        Directory.CreateDirectory(_tempDir);
     }
 
     [Test]
@@ -29,22 +32,21 @@ public class SessionSearchServiceTests : IDisposable
     {
         // Save a session with embedding data
         var session = new PersistedSession(
-            Version: 1, Id: "search_embed", Title: "Test",
+            Id: "search_embed", Name: "Test",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: "en",
-            IsFinal: false, AudioFile: null, Notes: null,
+            Gist: null, Notes: null,
             Speakers: [
                 new PersistedSpeaker("me", "Me", true, "#FF0000", 10, [0.1f, 0.2f, 0.3f], 5),
             ],
             Segments: [
-                new PersistedSegment("s1", "me", "Hello world",
+                new PersistedSegment("me", "Hello world",
                     DateTimeOffset.UtcNow, DateTimeOffset.UtcNow,
                     Embedding: [0.5f, 0.6f, 0.7f]),
             ],
             UserNotes: null, AiNotes: null, NoteExpansions: null);
 
         // The file stem passed here, not the record's Id, names the file on disk.
-        SessionStore.Save(session, "search_embed");
+        SessionStore.Save(Path.Combine(SessionLibrary.SessionsDir, "search_embed" + ".json"), session);
 
         var service = new SessionSearchService();
         // This is a cold cache, so the hit comes from a freshly loaded and stripped copy of the
@@ -53,7 +55,7 @@ public class SessionSearchServiceTests : IDisposable
 
         Assert.That(hits.Count, Is.GreaterThan(0));
         // The hit is computed from the stripped session — raw JSON still has embeddings
-        var raw = SessionStore.Load("search_embed");
+        var raw = SessionLibrary.Load("search_embed");
         Assert.That(raw.Speakers![0].Centroid, Is.Not.Null);
         Assert.That(raw.Segments![0].Embedding, Is.Not.Null);
     }
@@ -64,21 +66,20 @@ public class SessionSearchServiceTests : IDisposable
         // The Id and the file stem differ on purpose, so the test can show which one the hit
         // reports.
         var session = new PersistedSession(
-            Version: 1, Id: "different_id", Title: "Session",
+            Id: "different_id", Name: "Session",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: "en",
-            IsFinal: false, AudioFile: null, Notes: null,
+            Gist: null, Notes: "needle in a haystack",
             Speakers: null, Segments: [],
-            UserNotes: "needle in a haystack", AiNotes: null, NoteExpansions: null);
+            UserNotes: null, AiNotes: null, NoteExpansions: null);
 
-        SessionStore.Save(session, "canonical_stem");
+        SessionStore.Save(Path.Combine(SessionLibrary.SessionsDir, "canonical_stem" + ".json"), session);
 
         var service = new SessionSearchService();
         var hits = service.Search("needle", CancellationToken.None);
 
         // The hit carries the file stem ("canonical_stem"), because the search service overwrites
         // Id with the file name before matching.
-        var hit = hits.First(h => h.SessionStem == "canonical_stem");
+        var hit = hits.First(h => h.SessionId == "canonical_stem");
         Assert.That(hit, Is.Not.Null);
     }
 
@@ -86,14 +87,13 @@ public class SessionSearchServiceTests : IDisposable
     public void Search_ColdCacheComputesAndWarmCacheDoesNot()
     {
         var session = new PersistedSession(
-            Version: 1, Id: "cache_test", Title: "Session",
+            Id: "cache_test", Name: "Session",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: "en",
-            IsFinal: false, AudioFile: null, Notes: null,
+            Gist: null, Notes: "the quick brown fox",
             Speakers: null, Segments: [],
-            UserNotes: "the quick brown fox", AiNotes: null, NoteExpansions: null);
+            UserNotes: null, AiNotes: null, NoteExpansions: null);
 
-        SessionStore.Save(session, "cache_test");
+        SessionStore.Save(Path.Combine(SessionLibrary.SessionsDir, "cache_test" + ".json"), session);
 
         // One service instance serves both searches, so the second one can reuse the cache entry
         // filled by the first.
@@ -108,21 +108,20 @@ public class SessionSearchServiceTests : IDisposable
         // The file was not modified in between, so the cached stamp still equals the file's mtime
         // and the second search reads from the cache.
         Assert.That(hits2.Count, Is.EqualTo(hits1.Count));
-        Assert.That(hits2[0].SessionStem, Is.EqualTo(hits1[0].SessionStem));
+        Assert.That(hits2[0].SessionId, Is.EqualTo(hits1[0].SessionId));
     }
 
     [Test]
     public void Search_InvalidatesCacheOnFileTouch()
     {
         var session = new PersistedSession(
-            Version: 1, Id: "touch_test", Title: "Session",
+            Id: "touch_test", Name: "Session",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: "en",
-            IsFinal: false, AudioFile: null, Notes: null,
+            Gist: null, Notes: "original content",
             Speakers: null, Segments: [],
-            UserNotes: "original content", AiNotes: null, NoteExpansions: null);
+            UserNotes: null, AiNotes: null, NoteExpansions: null);
 
-        SessionStore.Save(session, "touch_test");
+        SessionStore.Save(Path.Combine(SessionLibrary.SessionsDir, "touch_test" + ".json"), session);
 
         // The cache entry recorded by the first search carries the file's mtime at that moment.
         var service = new SessionSearchService();
@@ -132,7 +131,7 @@ public class SessionSearchServiceTests : IDisposable
         Assert.That(hits1.Count, Is.GreaterThan(0));
 
         // Touch the file (update mtime without changing content)
-        var filePath = SessionStore.GetPath("touch_test");
+        var filePath = Path.Combine(SessionLibrary.SessionsDir, "touch_test.json");
         var now = DateTime.UtcNow;
         // Any change in the write time makes the stamp stop matching, whether the new time is
         // later or earlier, and the service then reloads the file.
@@ -147,14 +146,13 @@ public class SessionSearchServiceTests : IDisposable
     public void Search_EmptyQuery_ReturnsEmptyList()
     {
         var session = new PersistedSession(
-            Version: 1, Id: "empty_query", Title: "Session",
+            Id: "empty_query", Name: "Session",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: "en",
-            IsFinal: false, AudioFile: null, Notes: null,
+            Gist: null, Notes: "some content",
             Speakers: null, Segments: [],
-            UserNotes: "some content", AiNotes: null, NoteExpansions: null);
+            UserNotes: null, AiNotes: null, NoteExpansions: null);
 
-        SessionStore.Save(session, "empty_query");
+        SessionStore.Save(Path.Combine(SessionLibrary.SessionsDir, "empty_query" + ".json"), session);
 
         var service = new SessionSearchService();
         // An empty query must produce no hits, even though a session exists on disk.
@@ -167,14 +165,13 @@ public class SessionSearchServiceTests : IDisposable
     {
         // Create one valid session and one empty/malformed one
         var session = new PersistedSession(
-            Version: 1, Id: "valid_session", Title: "Valid",
+            Id: "valid_session", Name: "Valid",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: "en",
-            IsFinal: false, AudioFile: null, Notes: null,
+            Gist: null, Notes: "valid content",
             Speakers: null, Segments: [],
-            UserNotes: "valid content", AiNotes: null, NoteExpansions: null);
+            UserNotes: null, AiNotes: null, NoteExpansions: null);
 
-        SessionStore.Save(session, "valid_session");
+        SessionStore.Save(Path.Combine(SessionLibrary.SessionsDir, "valid_session" + ".json"), session);
 
         // Write a malformed JSON file
         var sessionsDir = SessionLibrary.SessionsDir;
@@ -186,7 +183,7 @@ public class SessionSearchServiceTests : IDisposable
         var hits = service.Search("valid", CancellationToken.None);
 
         Assert.That(hits.Count, Is.GreaterThan(0));
-        Assert.That(hits[0].SessionStem, Is.EqualTo("valid_session"));
+        Assert.That(hits[0].SessionId, Is.EqualTo("valid_session"));
     }
 
     public void Dispose()

@@ -40,8 +40,8 @@ public class SessionSummaryTests
         var segments = new List<PersistedSegment>
         {
             // via runs 0–10s, dani runs 5–12s: overlap counted once → span 0–12.
-            new("a", "via", "x", t0, t0.AddSeconds(10)),
-            new("b", "dani", "x", t0.AddSeconds(5), t0.AddSeconds(12)),
+            new("via", "x", t0, t0.AddSeconds(10), null),
+            new("dani", "x", t0.AddSeconds(5), t0.AddSeconds(12), null),
         };
         // The overlap only counts once because the intervals are merged after sorting by start
         // time.
@@ -54,9 +54,9 @@ public class SessionSummaryTests
         var t0 = new DateTimeOffset(2026, 8, 7, 18, 0, 0, TimeSpan.Zero);
         var segments = new List<PersistedSegment>
         {
-            new("a", null, "x", t0, t0.AddSeconds(60)),
+            new(null, "x", t0, t0.AddSeconds(60), null),
             // two hours of silence on disk, none of it a conversation:
-            new("b", null, "x", t0.AddHours(2), t0.AddHours(2).AddSeconds(30)),
+            new(null, "x", t0.AddHours(2), t0.AddHours(2).AddSeconds(30), null),
         };
         // Expected: 60 s + 30 s = 90 s, not the 2 h 0 m 30 s wall span.
         Assert.That(SessionSummary.RecordedTime(segments),
@@ -74,16 +74,15 @@ public class SessionSummaryTests
     {
         var t0 = new DateTimeOffset(2025, 1, 1, 10, 0, 0, TimeSpan.Zero);
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t", CreatedAt: t0, UpdatedAt: t0,
-            Gist: null, SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: null,
+            Id: "s", Name: "t", CreatedAt: t0, UpdatedAt: t0,
+            Gist: null, Notes: null,
             Speakers: [
                 new("me-id", "Me", true, "#000", 25, null, 0),
                 new("other-id", "Other", false, "#111", 75, null, 0),
             ],
             Segments: [
-                new("a", "me-id", "hello", t0, t0.AddSeconds(25)),
-                new("b", "other-id", "hi", t0.AddSeconds(25), t0.AddSeconds(100)),
+                new("me-id", "hello", t0, t0.AddSeconds(25), null),
+                new("other-id", "hi", t0.AddSeconds(25), t0.AddSeconds(100), null),
             ]);
 
         var stats = SessionSummary.Compute(session);
@@ -99,11 +98,10 @@ public class SessionSummaryTests
     {
         var t0 = DateTimeOffset.UtcNow;
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t", CreatedAt: t0, UpdatedAt: t0,
-            Gist: null, SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: null,
+            Id: "s", Name: "t", CreatedAt: t0, UpdatedAt: t0,
+            Gist: null, Notes: null,
             Speakers: [new("a", "Alice", false, "#1", 0, null, 0)],
-            Segments: [new("s1", "a", "hello", t0, t0.AddSeconds(10))]);
+            Segments: [new("a", "hello", t0, t0.AddSeconds(10), null)]);
 
         // No speaker has IsMe set, so there is no "me" to measure and the share is null rather
         // than 0.
@@ -115,9 +113,8 @@ public class SessionSummaryTests
     {
         var now = DateTimeOffset.UtcNow;
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t", CreatedAt: now, UpdatedAt: now,
-            Gist: null, SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: null, Speakers: null, Segments: null);
+            Id: "s", Name: "t", CreatedAt: now, UpdatedAt: now,
+            Gist: null, Notes: null, Speakers: null, Segments: null);
 
         var stats = SessionSummary.Compute(session);
 
@@ -133,11 +130,10 @@ public class SessionSummaryTests
     {
         var t0 = new DateTimeOffset(2025, 1, 1, 10, 0, 0, TimeSpan.Zero);
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t", CreatedAt: t0, UpdatedAt: t0,
-            Gist: null, SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: null,
+            Id: "s", Name: "t", CreatedAt: t0, UpdatedAt: t0,
+            Gist: null, Notes: null,
             Speakers: [new("me-id", "Me", true, "#000", 1, null, 0)],
-            Segments: [new("a", "me-id", "reversed", t0.AddSeconds(30), t0)]);
+            Segments: [new("me-id", "reversed", t0.AddSeconds(30), t0, null)]);
 
         var stats = SessionSummary.Compute(session);
 
@@ -152,10 +148,9 @@ public class SessionSummaryTests
     public void Snippet_PrefersFirstUsefulNotesLine()
     {
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t",
+            Id: "s", Name: "t",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: "the gist", SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: null, Speakers: null, Segments: null,
+            Gist: "the gist", Notes: null, Speakers: null, Segments: null,
             UserNotes: null, AiNotes: "## Decisions\n\n- We agreed on the roadmap.\n- We chose Rust.");
 
         // AiNotes takes precedence over Gist. Its heading is skipped and the first bullet is used.
@@ -169,10 +164,9 @@ public class SessionSummaryTests
         // Legacy `Notes` holds raw transcript captioning and must not be
         // surfaced as "the AI-generated summary."
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t",
+            Id: "s", Name: "t",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: "[00:00] Hello world",
+            Gist: null, Notes: "[00:00] Hello world",
             Speakers: null, Segments: null, UserNotes: "my notes", AiNotes: null);
 
         // With no fallback transcript either (Segments null), Snippet should be empty.
@@ -184,10 +178,9 @@ public class SessionSummaryTests
     {
         // Pre-split sessions only have Notes set — no UserNotes / AiNotes.
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t",
+            Id: "s", Name: "t",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
-            Gist: null, SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: "merged legacy notes",
+            Gist: null, Notes: "merged legacy notes",
             Speakers: null, Segments: null);
 
         // With both UserNotes and AiNotes null, the session counts as pre-split and its legacy
@@ -199,11 +192,11 @@ public class SessionSummaryTests
     public void Snippet_FallsBackToGistWhenNoNotes()
     {
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t",
+            Id: "s", Name: "t",
             CreatedAt: DateTimeOffset.UtcNow, UpdatedAt: DateTimeOffset.UtcNow,
             Gist: "pure Windows AVR: three zones, LUFS-normalised",
-            SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: null, Speakers: null, Segments: null);
+            
+            Notes: null, Speakers: null, Segments: null);
 
         Assert.That(SessionSummary.Snippet(session), Does.StartWith("pure Windows AVR"));
     }
@@ -215,15 +208,15 @@ public class SessionSummaryTests
         // reads the gist rather than the transcript's first words.
         var t0 = new DateTimeOffset(2026, 7, 26, 18, 50, 0, TimeSpan.Zero);
         var session = new PersistedSession(
-            Version: 1, Id: "s", Title: "t",
+            Id: "s", Name: "t",
             CreatedAt: t0, UpdatedAt: t0,
             Gist: "Summary of technical approaches for Look, pure Windows AVR: three headphone zones, LUFS-normalised",
-            SessionType: SessionType.Generic, Language: null,
-            IsFinal: false, AudioFile: null, Notes: null,
+            
+            Notes: null,
             Speakers: null,
             Segments: [
-                new("a", null, "Look, pure Windows AVR: three headphone zones, LUFS-normalised", t0, t0.AddSeconds(6)),
-                new("b", null, "Like I tested the bit depth work and the destructive mic stuff", t0.AddSeconds(6), t0.AddSeconds(10)),
+                new(null, "Look, pure Windows AVR: three headphone zones, LUFS-normalised", t0, t0.AddSeconds(6), null),
+                new(null, "Like I tested the bit depth work and the destructive mic stuff", t0.AddSeconds(6), t0.AddSeconds(10), null),
             ]);
 
         // Without notes, the gist is used before the transcript, even when the transcript is
