@@ -100,7 +100,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         "Direct",
         "You are a concise, helpful assistant supporting the user during a live conversation. Answer the user's message directly and briefly. Use the recent conversation as context only if relevant.",
         "Recent conversation (context — may be empty or irrelevant):\n{transcript}\n\nMy message:\n{question}",
-        ContextMode.LastTurns,
+        ContextMode.LastN,
         false);
 
     private static readonly PromptTemplate MeetingAskTemplate = new PromptTemplate(
@@ -497,7 +497,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         var template = SelectedTemplate;
         if (template is null) { return; }
         var ctx = ContextBuilder.Build(_store.Segments, _registry.Speakers, template.DefaultContext,
-            _settings.DefaultContextCount, 0, withCitations: template.Cites);
+            _settings.DefaultContextCount, 0, withTimestamps: template.Cites);
         await RunAsync(template, ctx);
     }
 
@@ -516,7 +516,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         var template = live ? DirectTemplate : MeetingAskTemplate;
         // Idle asks cap the transcript they send; a live aside uses the template's own window.
         var ctx = ContextBuilder.Build(_store.Segments, _registry.Speakers, template.DefaultContext,
-            _settings.DefaultContextCount, live ? 0 : IdleAskContextChars, withCitations: template.Cites);
+            _settings.DefaultContextCount, live ? 0 : IdleAskContextChars, withTimestamps: template.Cites);
         return RunAsync(template, ctx with { Question = prompt });
     }
 
@@ -583,7 +583,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         var template = SelectedTemplate;
         if (template is null) { return Task.CompletedTask; }
         var ctx = ContextBuilder.Build(_store.Segments, _registry.Speakers,
-            ContextMode.LastQuestion, _settings.DefaultContextCount, 0);
+            ContextMode.LastQuestionFromOthers, _settings.DefaultContextCount, 0);
         // Only the manual path passes userInitiated, so Auto never moves the pager.
         return RunAsync(template, ctx, StoryMatchDirective(), ctx.QuestionSegmentId,
             markAutoAnswered, !markAutoAnswered);
@@ -634,7 +634,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         var template = ResolveTemplate(templateName);
         if (template is null) { return Task.CompletedTask; }
         var ctx = ContextBuilder.Build(_store.Segments, _registry.Speakers, ContextMode.WholeTranscript,
-            _settings.DefaultContextCount, maxCaptureChars: IdleAskContextChars, withCitations: template.Cites);
+            _settings.DefaultContextCount, maxChars: IdleAskContextChars, withTimestamps: template.Cites);
         return RunAsync(template, ctx, title: template.Name);
     }
 
@@ -675,7 +675,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         var template = SelectedTemplate ?? Templates.FirstOrDefault();
         if (template is null) { return Task.CompletedTask; }
         var ctx = ContextBuilder.Build(_store.Segments, _registry.Speakers, template.DefaultContext,
-            _settings.DefaultContextCount, 0, withCitations: template.Cites) with { Question = segment.Text };
+            _settings.DefaultContextCount, 0, withTimestamps: template.Cites) with { Question = segment.Text };
         return RunAsync(template, ctx);
     }
 
@@ -693,7 +693,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         // The same line is never cleaned twice at once.
         if (!_cleaningSegments.Add(segment)) { return; }
         var ctx = ContextBuilder.Build(_store.Segments, _registry.Speakers, template.DefaultContext,
-            _settings.DefaultContextCount, 0, withCitations: false) with { Question = segment.Text };
+            _settings.DefaultContextCount, 0, withTimestamps: false) with { Question = segment.Text };
         StatusReporter?.Invoke("Cleaning up transcription…");
         var token = _sessionCts.Token;
         string cleaned;
@@ -772,7 +772,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
         var template = ResolveTemplate(templateName);
         if (template is null) { return Task.CompletedTask; }
         var ctx = ContextBuilder.Build(_store.Segments, _registry.Speakers, template.DefaultContext,
-            _settings.DefaultContextCount, maxCaptureChars: 0, withCitations: template.Cites);
+            _settings.DefaultContextCount, maxChars: 0, withTimestamps: template.Cites);
         if (questionOverride is not null) { ctx = ctx with { Question = questionOverride }; }
         return RunAsync(template, ctx);
     }

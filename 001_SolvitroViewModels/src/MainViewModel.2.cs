@@ -39,10 +39,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         _tourRestoreDeviceAudio = UseDeviceAudio;
         if (IsCompact) IsCompact = false;
         IsHomeVisible = false;
-        CreateNewSession(activate: true);
-        CurrentMode = AppMode.Meeting;
+        CreateNewSession(persistCurrent: true);
+        CurrentMode = AppMode.Interview;
         UseDeviceAudio = false;
-        Llm.SelectTemplate(ModeProfile.For(AppMode.Meeting).DefaultPromptTone);
+        Llm.SelectTemplate(ModeProfile.For(AppMode.Interview).DefaultPromptTone);
         // This is read only after CreateNewSession, so it holds the new session's id.
         _practiceSessionId = _sessionId;
         if (Sessions.Items.FirstOrDefault(s => s.Id == _sessionId) is { } practice)
@@ -241,6 +241,51 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         Sessions.SearchQuery = query;
     }
 
+    /// <summary>
+    /// The palette's source: the commands that apply now, the themes, the sessions to open, and
+    /// for a typed query the fallback that searches the library for it. The palette ranks them.
+    /// </summary>
+    private IEnumerable<PaletteEntry> PaletteEntries(string query)
+    {
+        yield return new(IsRunning ? "Stop recording" : "Start recording", "Capture", ToggleCapture, Keywords: "record listen capture");
+        if (CanTogglePause())
+            yield return new(IsPaused ? "Resume recording" : "Pause recording", "Capture", TogglePause, Shortcut: "Ctrl+Shift+Space", Keywords: "off the record");
+        if (IsRunning)
+            yield return new("Float as a small pill", "Capture", () => FloatPillRequested?.Invoke(), "Minimizes the window while recording", "Ctrl+Shift+P", "minimize");
+        yield return new(Profile.PrimaryAction switch
+        {
+            ModePrimaryAction.UpdateNotes => Profile.NotesActionLabel,
+            ModePrimaryAction.ExplainLastTerm => "Explain the latest term",
+            _ => "Answer the last question",
+        }, "Assistant", PrimaryAction, Shortcut: "Ctrl+Enter");
+        yield return new("New session", "Session", () => _ = PromptAndCreateSessionAsync(), Keywords: "create start");
+        yield return new("Session settings", "Session", () => _ = ConfigureActiveSession(), Keywords: "rename prompt context configure");
+        yield return new("Export transcript", "Session", () => _ = ExportTranscript(), Keywords: "save markdown subtitles srt vtt");
+        foreach (var mode in Modes.Where(m => m.Mode != CurrentMode))
+            yield return new("Switch to " + mode.DisplayName + " mode", "Mode", () => SwitchMode(mode.Mode), mode.Tagline);
+        yield return new("Home", "View", GoHome, Shortcut: "Ctrl+H");
+        yield return new("Compact mode", "View", ToggleCompact, Shortcut: "Ctrl+Shift+F");
+        yield return new(SessionsCollapsed ? "Show sessions" : "Hide sessions", "View", ToggleSessions);
+        yield return new(TranscriptCollapsed ? "Show transcript" : "Hide transcript", "View", ToggleTranscript);
+        yield return new("Larger text", "View", () => { if (CanEnlargeText()) LargerText(); }, Shortcut: "Ctrl+=", Keywords: "zoom size bigger");
+        yield return new("Smaller text", "View", () => { if (CanShrinkText()) SmallerText(); }, Shortcut: "Ctrl+−", Keywords: "zoom size");
+        yield return new("Reset text size", "View", ResetTextSize, Shortcut: "Ctrl+0", Keywords: "zoom size");
+        foreach (var mode in Enum.GetValues<ThemeMode>())
+            yield return new("Theme: " + ThemeLabel(mode), "Theme", () => SetTheme(mode), mode == ThemeMode ? "Current" : null, Keywords: "appearance colour color");
+        yield return new(IsEnrolling ? "Cancel voice training" : "Train my voice", "Speakers", EnrollMe, Keywords: "enroll me voiceprint");
+        if (HasVoiceProfile)
+            yield return new("Forget my voice", "Speakers", ClearVoiceProfile, Keywords: "voiceprint clear");
+        if (ModelsMissing)
+            yield return new("Download speech models", "Setup", () => { if (CanDownloadModels()) _ = DownloadModels(); });
+        yield return new("Settings", "App", () => _ = OpenSettings(), Keywords: "preferences options");
+        yield return new("Assistant settings", "App", () => _ = OpenAssistantSettings(), Keywords: "api key provider model llm");
+        yield return new("Keyboard shortcuts", "App", ToggleShortcuts, Shortcut: "Ctrl+/");
+        foreach (var item in Sessions.Items.OrderByDescending(s => s.UpdatedAt))
+            yield return new(item.Name, "Open", () => OpenFromPalette(item), item.MetaText, Keywords: item.Snippet);
+        if (!string.IsNullOrWhiteSpace(query))
+            yield return new($"Search the library for “{query.Trim()}”", "Search", () => SearchLibrary(query.Trim()), IsFallback: true);
+    }
+
     // ---------------------------------------------------------------------
     // Theme
     // ---------------------------------------------------------------------
@@ -248,7 +293,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     /// <summary>The theme's display name, for the palette and the chip's tooltip.</summary>
     private static string ThemeLabel(ThemeMode mode) => mode switch
     {
-        ThemeMode.Dim => "Dim",
+        ThemeMode.Dark => "Dark",
         ThemeMode.Paper => "Paper",
         ThemeMode.Light => "Light",
         ThemeMode.HighContrast => "High contrast",
@@ -280,17 +325,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     public bool ShowsNotesPanel => Profile.UsesNotesWorkflow;
     public bool ShowsSpeakerUi => Profile.ShowsSpeakerUi;
     public bool ShowsTalkPacing => ShowsSpeakerUi && IsRunning;
-    public bool ShowsSpeakerChips => Profile.SpeakerLabels == SpeakerLabelStyle.Chips;
-    public bool ShowsExplainTerm => Profile.PrimaryAction == ModePrimaryAction.ExplainTerm;
+    public bool ShowsSpeakerChips => Profile.SpeakerLabels == SpeakerLabelStyle.Named;
+    public bool ShowsExplainTerm => Profile.PrimaryAction == ModePrimaryAction.ExplainLastTerm;
 
     public bool IsEverythingLocal => AssistantPlacement.EverythingLocal;
 
     /// <summary>The status-bar placement line — what stays local and where the transcript goes.</summary>
     public string PlacementText => AssistantPlacement.Locality switch
     {
-        LlmLocality.OnDevice      => "Everything stays on this PC",
-        LlmLocality.SameNetwork   => "Transcription on this PC · Assistant: " + AssistantPlacement.Name + ", your network",
-        LlmLocality.Unconfigured  => "Transcription on this PC · Assistant: not set up",
+        LlmLocality.ThisPc        => "Everything stays on this PC",
+        LlmLocality.LocalNetwork  => "Transcription on this PC · Assistant: " + AssistantPlacement.Name + ", your network",
+        LlmLocality.NotConfigured => "Transcription on this PC · Assistant: not set up",
         _                         => "Transcription on this PC · Assistant: " + AssistantPlacement.Name,
     };
 
@@ -304,11 +349,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
                 : placement.Name + " (" + placement.Model + ")";
             var body = placement.Locality switch
             {
-                LlmLocality.OnDevice =>
+                LlmLocality.ThisPc =>
                     "Speech-to-text runs on this PC, and so does the assistant — " + who + ". Nothing you record leaves this machine.",
-                LlmLocality.SameNetwork =>
+                LlmLocality.LocalNetwork =>
                     "Speech-to-text runs on this PC. When the assistant answers, writes notes or names a session, the transcript goes to " + who + " on your local network — not to the internet.",
-                LlmLocality.Unconfigured =>
+                LlmLocality.NotConfigured =>
                     "Speech-to-text runs on this PC. The assistant has no server set up, so nothing is sent anywhere.",
                 _ =>
                     "Speech-to-text runs on this PC. When the assistant answers, writes notes or names a session, the relevant transcript is sent to " + who
@@ -428,7 +473,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         // When models are missing, nothing changes: Home stays visible and no session is created.
         if (!TryResolveModelsRoot(out _)) return;
         IsHomeVisible = false;
-        CreateNewSession(activate: true);
+        CreateNewSession(persistCurrent: true);
         CurrentMode = mode;
         // The tone is set even when defaults are not seeded. The other defaults depend on
         // seedDefaults.

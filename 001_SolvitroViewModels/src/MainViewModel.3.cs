@@ -43,23 +43,23 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 		_keys     = new ApiKeyResolver(_keyProtector);
 		_autoTitler = new SessionAutoTitler(CreateLlm);
 		EnsureDefaultTemplates();
-		_normalizeGain = _settings.NormalizeGain;
-		_inputGain     = _settings.InputGain;
-		_useDeviceAudio = _settings.UseDeviceAudio;
-		_isPinned      = _settings.IsPinned;
-		_sessionsCollapsed = _settings.SessionsCollapsed;
-		_transcriptCollapsed = _settings.TranscriptCollapsed;
-		_hasVoiceProfile = _settings.MeVoiceprint is { Length: > 0 };
-		_hasApiKey     = _keys.HasKey(_settings);
-		_assistantPlacement = AssistantLocality.Describe(_settings);
+		normalizeGain = _settings.NormalizeGain;
+		inputGain     = _settings.InputGain;
+		useDeviceAudio = _settings.UseDeviceAudio;
+		isPinned      = _settings.IsPinned;
+		sessionsCollapsed = _settings.SessionsCollapsed;
+		transcriptCollapsed = _settings.TranscriptCollapsed;
+		hasVoiceProfile = _settings.MeVoiceprint is { Length: > 0 };
+		hasApiKey     = _keys.HasKey(_settings);
+		assistantPlacement = AssistantLocality.Describe(_settings);
 
-		_currentMode = _settings.Mode;
-		_themeMode = _settings.ThemeMode;
+		currentMode = _settings.Mode;
+		themeMode = _settings.ThemeMode;
 		// The stored scale is snapped and written back so settings keep the value actually in use.
-		_textScale = ReadingScale.Snap(_settings.ReadingTextScale);
-		_settings.ReadingTextScale = _textScale;
+		textScale = ReadingScale.Snap(_settings.ReadingTextScale);
+		_settings.ReadingTextScale = textScale;
 		_theme.Apply(_settings.ThemeMode);    // initial pass over our own styles
-		_isHighContrast = _theme.Current == Core.Models.ThemeMode.HighContrast;
+		isHighContrast = _theme.Current == Core.Models.ThemeMode.HighContrast;
 		_theme.SystemAppearanceChanged += OnSystemAppearanceChanged;
 
 		_capture.NormalizeGain = _settings.NormalizeGain;
@@ -203,12 +203,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 			{
 				StopMonitor();
 				Notify(ex is null ? "The audio device stopped unexpectedly."
-					: $"The audio device stopped: {ex.Message}", ToastKind.Error, duration: null);
+					: $"The audio device stopped: {ex.Message}", ToastKind.Error, sticky: true);
 			}
 			else if (IsRunning)
 			{
 				Notify(ex is null ? "The audio device stopped unexpectedly."
-					: $"The audio device stopped: {ex.Message}", ToastKind.Error, duration: null);
+					: $"The audio device stopped: {ex.Message}", ToastKind.Error, sticky: true);
 				StopCapture();
 			}
 		});
@@ -239,7 +239,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 
 	private void LoadSessionLibrary()
 	{
-		foreach (var header in SessionLibrary.List(out var skipped))
+		var headers = SessionLibrary.List(out var skipped);
+		foreach (var header in headers)
 		{
 			var item = new SessionListItem
 			{
@@ -317,12 +318,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 		var result = await _shell.ShowSessionConfigAsync(
 			new SessionConfigRequest(
 				_settings.PromptTemplates,
-				defaultName: DateTimeOffset.Now.LocalDateTime.ToString("MMM d, h:mm tt"),
+				SessionName: DateTimeOffset.Now.LocalDateTime.ToString("MMM d, h:mm tt"),
 				// A new session starts in the default mode, with that mode's prompt tone.
-				defaultTemplateName: ModeProfile.For(_settings.Mode).DefaultPromptTone,
-				defaultContext: _settings.ConversationContext,
-				isNew: true,
-				defaultMode: _settings.Mode));
+				TemplateName: ModeProfile.For(_settings.Mode).DefaultPromptTone,
+				SessionContext: _settings.ConversationContext,
+				Creating: true,
+				InitialMode: _settings.Mode));
 		if (result is null) return;  // user cancelled
 
 		// The dialog is awaited before anything is torn down, so cancelling leaves the current
@@ -379,11 +380,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 
 		var result = await _shell.ShowSessionConfigAsync(new SessionConfigRequest(
 			_settings.PromptTemplates,
-			defaultName: item.Name,
-			defaultTemplateName: defaultTemplate,
-			defaultContext: defaultContext,
-			isNew: false,
-			defaultMode: item.Mode.GetValueOrDefault()));
+			SessionName: item.Name,
+			TemplateName: defaultTemplate,
+			SessionContext: defaultContext,
+			Creating: false,
+			InitialMode: item.Mode.GetValueOrDefault()));
 
 		if (result is null)
 			return;

@@ -28,10 +28,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         {
             case LlmProvider.OpenAI:
                 return new OpenAiCompatibleLlmService(
-                    null, Need(_keys.ResolveOpenAi(settings), "OpenAI", "OPENAI_API_KEY"), settings.OpenAiModel, settings);
+                    null, RequireKey(_keys.ResolveOpenAi(settings), "OpenAI", "OPENAI_API_KEY"), settings.OpenAiModel, settings);
             case LlmProvider.Gemini:
                 return new OpenAiCompatibleLlmService(
-                    OpenAiCompatibleLlmService.GeminiEndpoint, Need(_keys.ResolveGemini(settings), "Gemini", "GEMINI_API_KEY"), settings.GeminiModel, settings);
+                    OpenAiCompatibleLlmService.GeminiEndpoint, RequireKey(_keys.ResolveGemini(settings), "Gemini", "GEMINI_API_KEY"), settings.GeminiModel, settings);
             case LlmProvider.Ollama:
                 return new OpenAiCompatibleLlmService(
                     OllamaServer.ChatEndpoint(settings.OllamaBaseUrl), null, settings.OllamaModel, settings,
@@ -45,7 +45,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
                     OpenAiCompatibleServer.ChatEndpoint(settings.CustomBaseUrl), _keys.ResolveCustom(settings), settings.CustomModel, settings,
                     $"Can't reach the server at {OpenAiCompatibleServer.NormalizeBaseUrl(settings.CustomBaseUrl)} — is it running and reachable? Fix the URL (or its API key) in Settings › Assistant.");
             default:
-                return new AnthropicLlmService(Need(_keys.ResolveAnthropic(settings), "Anthropic", "ANTHROPIC_API_KEY"), settings);
+                return new AnthropicLlmService(RequireKey(_keys.ResolveAnthropic(settings), "Anthropic", "ANTHROPIC_API_KEY"), settings);
         }
     }
 
@@ -133,7 +133,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     {
         switch (Profile.PrimaryAction)
         {
-            case ModePrimaryAction.RefreshNotes:
+            case ModePrimaryAction.UpdateNotes:
                 if (Notes.RefreshNotesCommand.CanExecute(null))
                     Notes.RefreshNotesCommand.Execute(null);
                 return;
@@ -161,7 +161,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 
     private void OnSystemAppearanceChanged()
     {
-        if (_settings.ThemeMode is ThemeMode.Auto or ThemeMode.System)
+        if (_settings.ThemeMode is ThemeMode.System)
             UiPost(() => _theme.Apply(_settings.ThemeMode));
     }
 
@@ -644,7 +644,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
                 // The embedder is built and disposed inside the pool task, so the native model
                 // never lives on the UI thread.
                 using var embedder = new SherpaSpeakerEmbedder(speakerModel, settings.NumThreads, settings.Provider);
-                return embedder.Compute(samples);
+                return embedder.Compute(samples, 16000);
             });
         }
         catch (Exception ex)

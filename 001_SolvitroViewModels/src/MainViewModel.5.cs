@@ -8,89 +8,6 @@ namespace Solvitro.ViewModels;
 /// <summary>View-model for the main window.</summary>
 public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuidedTourHost, ITranscriptAudio
 {
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ListeningSourceText))]
-    public partial AudioInputDevice? SelectedDevice { get; set; }
-
-    /// <summary>
-    /// IsRunning gates downloading models and pausing, so both commands re-evaluate whenever it
-    /// flips.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsIdle), nameof(CanEnroll), nameof(ShowsSetupCards), nameof(ShowsHome),
-        nameof(ShowsAudioButton), nameof(ShowsTalkPacing), nameof(CaptureButtonText), nameof(StatusLine), nameof(IsLive))]
-    [NotifyCanExecuteChangedFor(nameof(DownloadModelsCommand), nameof(TogglePauseCommand))]
-    public partial bool IsRunning { get; set; }
-
-    /// <summary>
-    /// Warming up has no live session yet, so pausing must re-check its CanExecute as this changes.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(StatusLine), nameof(ListeningDetailText))]
-    [NotifyCanExecuteChangedFor(nameof(TogglePauseCommand))]
-    public partial bool IsWarmingUp { get; set; }
-
-    /// <summary>
-    /// Whether the running capture is paused. Distinct from <see cref="IsRunning"/> (a live session exists)
-    /// and <see cref="IsWarmingUp"/> (none exists yet).
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(StatusLine), nameof(IsLive), nameof(CaptureStateText), nameof(PauseButtonText))]
-    public partial bool IsPaused { get; set; }
-
-    /// <summary>A standing notice (e.g. "audio processing hit an error") the regular transcript status can't carry — it's overwritten by every new line.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusLine))]
-    public partial string? PersistentWarning { get; set; }
-
-    /// <summary>A short, factual progress line ("Preparing models… 62%").</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusLine))]
-    public partial string? ProgressText { get; set; }
-
-    /// <summary>The end-of-session recap.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusLine))]
-    public partial string? CaptureSummary { get; set; }
-
-    /// <summary>The ticking elapsed-time line shown while a live capture runs.</summary>
-    [ObservableProperty] public partial string CaptureElapsedText { get; set; } = string.Empty;
-
-    /// <summary>Whether the input level has stayed low long enough to call out "no audio".</summary>
-    [ObservableProperty] public partial bool IsInputSilent { get; set; }
-
-    /// <summary>True while the standalone level-only monitor is running.</summary>
-    [ObservableProperty] public partial bool IsMonitoring { get; set; }
-
-    /// <summary>Whether the audio popover is open.</summary>
-    [ObservableProperty] public partial bool IsAudioMenuOpen { get; set; }
-    /// <summary>
-    /// Enrolling counts against being idle, so capture and enrollment stay mutually exclusive in
-    /// the UI.
-    /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsIdle))] public partial bool IsEnrolling { get; set; }
-    [ObservableProperty] public partial string Status { get; set; } = "idle";
-
-    /// <summary>The engine's measured speed, shown while a live session runs.</summary>
-    [ObservableProperty] public partial string Diagnostics { get; set; } = string.Empty;
-
-    [ObservableProperty] public partial double Level { get; set; }
-
-    /// <summary>Whether the input is loud enough to be distorting.</summary>
-    [ObservableProperty] public partial bool IsClipping { get; set; }
-    /// <summary>
-    /// Gain settings are persisted when the audio popover closes or on dispose, not on every
-    /// change.
-    /// </summary>
-    [ObservableProperty] public partial bool NormalizeGain { get; set; } = true;
-    [ObservableProperty] public partial double InputGain { get; set; } = 3.0;
-
-    /// <summary>True when the capture source is device audio rather than a microphone.</summary>
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(ShowMicPicker), nameof(ShowDeviceNote), nameof(UseMicSource), nameof(UseDeviceSource), nameof(ListeningSourceText))]
-    public partial bool UseDeviceAudio { get; set; }
-
-    [ObservableProperty] public partial string EnrollmentStatus { get; set; } = string.Empty;
-    /// <summary>Whether a voice profile is stored on disk — drives the "Voice saved" indicator.</summary>
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(ShowsVoiceCard), nameof(ShowsSetupCards))] public partial bool HasVoiceProfile { get; set; }
-
-    [ObservableProperty] public partial bool IsPinned { get; set; }
-
     private async Task OpenSettingsDialog(SettingsPage page)
     {
         // Nothing below runs when the dialog is cancelled, so no settings are applied or models
@@ -199,7 +116,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         PersistAudioSettings();   // in case the window closes without the popup ever being shown
         // Capture is stopped before _capture is disposed, so no session is left running against a
         // disposed capture object.
-        StopCapture(clearStatus: true);
+        StopCapture(synchronousTeardown: true);
         _capture.Dispose();
         _dirtyTracker.Dispose();
     }

@@ -1,84 +1,11 @@
-using Solvitro.Core.Coordinator;
 using Solvitro.Core.Models;
-using Solvitro.Core.Diarization;
-using Solvitro.Core.Llm;
-using Solvitro.Core.Notes;
 using Solvitro.Core.Persistence;
-using Solvitro.Core.Speaker;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 
 namespace Solvitro.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuidedTourHost, ITranscriptAudio
 {
-    [ObservableProperty] private ThemeMode _themeMode = ThemeMode.Dark;
-    [ObservableProperty] private bool _isHighContrast;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(LargerTextCommand), nameof(SmallerTextCommand))]
-    private double _textScale = 1.0;
-
-    [ObservableProperty] private bool _isStealth;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsSessionsRail))]
-    private bool _sessionsCollapsed;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsTranscriptRail))]
-    private bool _transcriptCollapsed;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsHome), nameof(ShowsAudioButton), nameof(ShowsSessionsRail),
-        nameof(ShowsTranscriptRail), nameof(ShowsSessionTitle))]
-    private bool _isCompact;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsSessionTitle))]
-    private SessionListItem? _activeSession;
-
-    // Transient views opened from the utility bar (above every content area)
-    [ObservableProperty] private bool _isShortcutsOpen;
-
-    /// When Compact opens we collapse both rails (recording gets the screen);
-    /// these remember what the user had so leaving Compact restores it.
-    private bool _preCompactSessions;
-    private bool _preCompactTranscript;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Profile), nameof(ShowsAnswerPanel), nameof(ShowsNotesPanel),
-        nameof(ShowsSpeakerUi), nameof(ShowsTalkPacing), nameof(ShowsSpeakerChips),
-        nameof(ShowsExplainTerm), nameof(ShowsVoiceCard), nameof(ShowsSetupCards))]
-    private AppMode _currentMode = AppMode.Lecture;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsEverythingLocal), nameof(PlacementText), nameof(PlacementDetail))]
-    private AssistantPlacement _assistantPlacement;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsApiKeyCard), nameof(ShowsSetupCards))]
-    private bool _hasApiKey;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsHome), nameof(ShowsAudioButton))]
-    private bool _isHomeVisible = true;
-
-    [ObservableProperty] private string _homeGreetingText = "";
-    [ObservableProperty] private string _homeDateText = "";
-    [ObservableProperty] private string _homeWeekText = "";
-    [ObservableProperty] private bool _hasHomeWeek;
-
-    /// The local-model files for this mode aren't fully downloaded.
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsSetupCards), nameof(StatusLine), nameof(ShowsTourOffer))]
-    private bool _modelsMissing;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(StatusLine))]
-    [NotifyCanExecuteChangedFor(nameof(DownloadModelsCommand))]
-    private bool _isDownloadingModels;
-
     partial void OnSelectedDeviceChanged(AudioInputDevice? value) => RestartMonitor();
 
     /// <summary>
@@ -222,7 +149,4 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
             SessionsCollapsed = false;
         }
     }
-
-    [RelayCommand(CanExecute = nameof(CanTogglePause))]
-    private void TogglePause() => _runner.IsPaused = !_runner.IsPaused;
 }

@@ -76,6 +76,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ListeningSourceText))]
     private AudioInputDevice? selectedDevice;
+    /// <summary>
+    /// IsRunning gates downloading models and pausing, so both commands re-evaluate whenever it
+    /// flips.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsIdle))]
     [NotifyPropertyChangedFor(nameof(CanEnroll))]
@@ -89,6 +93,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [NotifyCanExecuteChangedFor(nameof(DownloadModelsCommand))]
     [NotifyCanExecuteChangedFor(nameof(TogglePauseCommand))]
     private bool isRunning;
+    /// <summary>
+    /// Warming up has no live session yet, so pausing must re-check its CanExecute as this changes.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(StatusLine))]
     [NotifyPropertyChangedFor(nameof(ListeningDetailText))]
@@ -102,6 +109,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     /// <summary>When the current pause began, or <c>null</c> while live — folded into
     /// <c>_pausedTotal</c> on resume.</summary>
     private DateTimeOffset? _pausedSince;
+    /// <summary>
+    /// Whether the running capture is paused. Distinct from <see cref="IsRunning"/> (a live session exists)
+    /// and <see cref="IsWarmingUp"/> (none exists yet).
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(StatusLine))]
     [NotifyPropertyChangedFor(nameof(IsLive))]
@@ -148,11 +159,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [ObservableProperty]
     private bool isInputSilent;
 
+    /// <summary>True while the standalone level-only monitor is running.</summary>
     [ObservableProperty]
     private bool isMonitoring;
 
+    /// <summary>Whether the audio popover is open.</summary>
     [ObservableProperty]
     private bool isAudioMenuOpen;
+    /// <summary>
+    /// Enrolling counts against being idle, so capture and enrollment stay mutually exclusive in
+    /// the UI.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsIdle))]
     private bool isEnrolling;
@@ -160,6 +177,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [ObservableProperty]
     private string status = string.Empty;
 
+    /// <summary>The engine's measured speed, shown while a live session runs.</summary>
     [ObservableProperty]
     private string diagnostics = string.Empty;
 
@@ -167,14 +185,20 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [ObservableProperty]
     private double level;
 
+    /// <summary>Whether the input is loud enough to be distorting.</summary>
     [ObservableProperty]
     private bool isClipping;
 
+    /// <summary>
+    /// Gain settings are persisted when the audio popover closes or on dispose, not on every
+    /// change.
+    /// </summary>
     [ObservableProperty]
     private bool normalizeGain;
     [ObservableProperty]
     private double inputGain = 1.0;
 
+    /// <summary>True when the capture source is device audio rather than a microphone.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowMicPicker))]
     [NotifyPropertyChangedFor(nameof(ShowDeviceNote))]
@@ -186,6 +210,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [ObservableProperty]
     private string enrollmentStatus = string.Empty;
 
+    /// <summary>Whether a voice profile is stored on disk — drives the "Voice saved" indicator.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowsVoiceCard))]
     [NotifyPropertyChangedFor(nameof(ShowsSetupCards))]
@@ -204,7 +229,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(LargerTextCommand))]
     [NotifyCanExecuteChangedFor(nameof(SmallerTextCommand))]
-    private double textScale;
+    private double textScale = 1.0;
 
     private Toast? _textSizeToast;
 
@@ -307,7 +332,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [NotifyPropertyChangedFor(nameof(ShowsExplainTerm))]
     [NotifyPropertyChangedFor(nameof(ShowsVoiceCard))]
     [NotifyPropertyChangedFor(nameof(ShowsSetupCards))]
-    private AppMode currentMode = AppMode.Meeting;
+    private AppMode currentMode = AppMode.Interview;
 
     /// <summary>Where the assistant runs.</summary>
     [ObservableProperty]
@@ -362,7 +387,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     public LlmPanelViewModel Llm { get; }
     public NotesViewModel Notes { get; }
     public SessionsViewModel Sessions { get; }
-    public ObservableCollection<AudioInputDevice> Devices { get; }
+    public ObservableCollection<AudioInputDevice> Devices { get; } = new();
 
     /// <summary>True while capture is running and not paused.</summary>
     public bool IsLive => IsRunning && !IsPaused;

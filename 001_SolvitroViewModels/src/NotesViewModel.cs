@@ -118,7 +118,7 @@ public sealed partial class NotesViewModel : ObservableObject
     public bool ShowsAutoNotes => Profile.UsesLivingNotes;
 
     public string UpdateActionText =>
-        Profile.PrimaryAction == ModePrimaryAction.HandleCommand
+        Profile.PrimaryAction == ModePrimaryAction.UpdateNotes
             ? Profile.NotesActionLabel + "  (Ctrl+Enter)"
             : Profile.NotesActionLabel;
 
@@ -402,7 +402,7 @@ public sealed partial class NotesViewModel : ObservableObject
                 StatusMessage = ex.Message; NoteFailure(configuration: true); return;
             }
 
-            var bodyFinish = LlmFinishReason.Unknown;
+            var bodyFinish = LlmFinishReason.Other;
             var bodyRequest = BodyRequest(fullRebuild, delta.Text, priorBody) with { OnFinished = r => bodyFinish = r };
             var bodyTask = doBody
                 ? StreamBodyAsync(llm, bodyRequest, streamToUi, token)
@@ -436,7 +436,7 @@ public sealed partial class NotesViewModel : ObservableObject
                 { problem = "Error: " + (bodyErr?.Message ?? "the notes update did not complete."); config |= bodyErr is not null && LlmFailure.IsConfiguration(bodyErr); }
                 else if (bodyText.Length == 0)
                     problem = "The model returned no notes text; document left unchanged.";
-                else if (bodyFinish == LlmFinishReason.Length)
+                else if (bodyFinish == LlmFinishReason.Truncated)
                     // A truncated note must never become the document: the deltas are forward-only, so a clipped
                     // section would be orphaned until the next full rebuild. Drop it and say why (NotesRedesign §1.2).
                     problem = "The notes update hit the output-token limit and was NOT saved — raise Max tokens in Settings.";

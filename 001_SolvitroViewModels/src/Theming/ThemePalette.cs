@@ -9,14 +9,14 @@ namespace Solvitro.ViewModels.Theming;
 /// </summary>
 public static class ThemePalette
 {
-    /// <summary>Resolves Auto to a concrete tone from the host's OS posture.</summary>
+    /// <summary>Resolves System to a concrete tone from the host's OS posture.</summary>
     public static ThemeMode Resolve(ThemeMode mode, bool osPrefersDark, bool osHighContrast = false) => mode switch
     {
-        ThemeMode.Auto => osHighContrast ? ThemeMode.HighContrast : osPrefersDark ? ThemeMode.Dark : ThemeMode.Light,
+        ThemeMode.System => osHighContrast ? ThemeMode.HighContrast : osPrefersDark ? ThemeMode.Dark : ThemeMode.Light,
         _ => mode,
     };
 
-    /// <summary>Each token's value per tone: Light, Dark, Studio and the high-contrast fallback.</summary>
+    /// <summary>Each token's value per tone: Light, Dark, Studio (the Paper tone) and the high-contrast fallback.</summary>
     public static readonly (string Key, string Light, string Dark, string Studio, string HighContrast)[] Entries =
     {
         ("App.Bg", "#F7F6F3", "#15181F", "#EFE7D9", "#000000"),
@@ -45,7 +45,7 @@ public static class ThemePalette
         Entries.Select(s => new KeyValuePair<string, string>(s.Key, concrete switch
         {
             ThemeMode.Dark => s.Dark,
-            ThemeMode.Studio => s.Studio,
+            ThemeMode.Paper => s.Studio,
             ThemeMode.HighContrast => s.HighContrast,
             _ => s.Light,
         }));
