@@ -29,8 +29,9 @@ public sealed class VmHarness : IDisposable
     /// <param name="seed">Runs before the view model exists: adjust settings, save sessions.</param>
     public VmHarness(Action<AppSettings>? seed = null)
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // The folders must exist, or .NET ignores the variables.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         var settings = new AppSettings { ModelsRoot = Path.Combine(Root, "models") };
         foreach (var model in ModelInstaller.Required(settings))
         {
