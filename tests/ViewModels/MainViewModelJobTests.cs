@@ -1,5 +1,6 @@
 using Solvitro.Core.Models;
 using Solvitro.Core.Persistence;
+using Solvitro.Tests.Speech;
 using Solvitro.ViewModels;
 using Solvitro.ViewModels.Platform;
 
@@ -19,7 +20,7 @@ public class MainViewModelJobTests
     {
         using var h = new VmHarness();
         StartLive(h);
-        h.Capture.Feed(Speech.Say("Hello everyone, thank you for joining the meeting today."));
+        h.Capture.Feed([.. SpokenAudio.Say("en-us", "Hello everyone, thank you for joining the meeting today."), .. SpokenAudio.Silence(2)]);
         VmHarness.WaitFor(() => h.Vm.Transcript.Rows.Count > 0);
         var id = h.Vm.ActiveSession!.Id;
 
@@ -35,11 +36,11 @@ public class MainViewModelJobTests
         using var h = new VmHarness();
         StartLive(h);
         h.Vm.TogglePauseCommand.Execute(null);
-        h.Capture.Feed(Speech.Say("This part is off the record."));
+        h.Capture.Feed([.. SpokenAudio.Say("en-us", "This part is off the record."), .. SpokenAudio.Silence(2)]);
         Assert.That((h.Vm.IsPaused, h.Vm.Level, h.Vm.Transcript.Rows.Count), Is.EqualTo((true, 0d, 0)));
 
         h.Vm.TogglePauseCommand.Execute(null);
-        h.Capture.Feed(Speech.Say("We are back on the record now."));
+        h.Capture.Feed([.. SpokenAudio.Say("en-us", "We are back on the record now."), .. SpokenAudio.Silence(2)]);
         VmHarness.WaitFor(() => h.Vm.Transcript.Rows.Count > 0);
         Assert.That(h.Vm.IsPaused, Is.False);
     }
@@ -150,7 +151,7 @@ public class MainViewModelJobTests
     {
         using var h = new VmHarness();
         h.Vm.EnrollMeCommand.Execute(null);
-        h.Capture.Feed(Speech.Say(GuidedTourViewModel.TrainingScript));
+        h.Capture.Feed(SpokenAudio.Say("en-us", GuidedTourViewModel.TrainingScript));
         for (int i = 0; i < 10; i++) h.Timers.Tick(TimeSpan.FromSeconds(1));
 
         VmHarness.WaitFor(() => h.Vm.HasVoiceProfile);

@@ -168,31 +168,3 @@ public sealed class FakeShell : IShellService
     public Task<bool> ShowSettingsAsync(AppSettings settings, IKeyProtector keyProtector, ApiKeyResolver keys, SettingsPage page) => Task.FromResult(false);
     public void ShowPromptViewer(string prompt) { }
 }
-
-public static class Speech
-{
-    /// <summary>Spoken text as 16 kHz samples, synthesised by espeak-ng.</summary>
-    public static float[] Say(string text)
-    {
-        var wav = Path.GetTempFileName();
-        try
-        {
-            using (var p = System.Diagnostics.Process.Start("espeak-ng", ["-v", "en-us", "-w", wav, text])) p.WaitForExit();
-            var bytes = File.ReadAllBytes(wav);
-            int rate = BitConverter.ToInt32(bytes, 24), data = 12;
-            while (System.Text.Encoding.ASCII.GetString(bytes, data, 4) != "data") data += 8 + BitConverter.ToInt32(bytes, data + 4);
-            var pcm = new float[BitConverter.ToInt32(bytes, data + 4) / 2];
-            for (int i = 0; i < pcm.Length; i++) pcm[i] = BitConverter.ToInt16(bytes, data + 8 + 2 * i) / 32768f;
-            // Linear resample to the capture rate, then two seconds of silence so the utterance ends.
-            var output = new float[(int)((long)pcm.Length * 16000 / rate) + 32000];
-            for (int i = 0; i < output.Length - 32000; i++)
-            {
-                double at = (double)i * rate / 16000;
-                int j = (int)at;
-                output[i] = j + 1 < pcm.Length ? (float)(pcm[j] + (pcm[j + 1] - pcm[j]) * (at - j)) : pcm[^1];
-            }
-            return output;
-        }
-        finally { File.Delete(wav); }
-    }
-}
