@@ -1,5 +1,4 @@
 using Solvitro.Core.Audio;
-using Solvitro.Core.Llm;
 using Solvitro.Core.Models;
 using Solvitro.Core.Persistence;
 using Solvitro.Core.Security;
@@ -102,7 +101,6 @@ public sealed class FakeCapture : IAudioCapture
         }
     }
 
-    public void Fail(Exception ex) => CaptureStopped?.Invoke(ex);
 }
 
 public sealed class ManualTimers : IUiTimerFactory
@@ -151,7 +149,6 @@ public sealed class FakeTheme : IThemeService
     public event Action? SystemAppearanceChanged;
     public event Action<ThemeMode>? Applied;
     public void Apply(ThemeMode mode) { Current = mode; Applied?.Invoke(mode); }
-    public void OsChanged() => SystemAppearanceChanged?.Invoke();
 }
 
 public sealed class FakeDialogs : IDialogService
