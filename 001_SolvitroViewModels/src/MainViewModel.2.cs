@@ -325,7 +325,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     public bool ShowsNotesPanel => Profile.UsesNotesWorkflow;
     public bool ShowsSpeakerUi => Profile.ShowsSpeakerUi;
     public bool ShowsTalkPacing => ShowsSpeakerUi && IsRunning;
-    public bool ShowsSpeakerChips => Profile.SpeakerLabels == SpeakerLabelStyle.Named;
+    public bool ShowsSpeakerChips => Profile.SpeakerLabels == SpeakerLabelStyle.MeVsOthers;
     public bool ShowsExplainTerm => Profile.PrimaryAction == ModePrimaryAction.ExplainLastTerm;
 
     public bool IsEverythingLocal => AssistantPlacement.EverythingLocal;
