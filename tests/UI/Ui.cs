@@ -1,0 +1,64 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Solvitro.Avalonia;
+using Solvitro.Avalonia.Views;
+using Solvitro.ViewModels;
+
+namespace Solvitro.Tests.UI;
+
+/// <summary>
+/// One headless app for every UI test: the real App (its theme and styles), drawn by Skia so text
+/// hit-tests like on screen. Each test runs on its UI thread.
+/// </summary>
+public static class Ui
+{
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Ui));
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia().WithInterFont()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    public static void Run(Action test) => Session.Dispatch(test, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>MainWindow shown on the view model, laid out.</summary>
+    public static MainWindow Open(MainViewModel vm)
+    {
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Settle();
+        return window;
+    }
+
+    /// <summary>Runs what is queued and renders a frame, so layout and posted work are done.</summary>
+    public static void Settle()
+    {
+        for (int i = 0; i < 3; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        }
+    }
+
+    public static T Find<T>(Visual root, Func<T, bool>? match = null) where T : Visual
+        => root.GetVisualDescendants().OfType<T>().First(c => match?.Invoke(c) ?? true);
+
+    /// <summary>A left (or other) click at the centre of a control, or at a point inside it.</summary>
+    public static void Click(Visual target, MouseButton button = MouseButton.Left, Point? at = null)
+    {
+        var top = TopLevel.GetTopLevel(target)!;
+        var point = target.TranslatePoint(at ?? new Rect(target.Bounds.Size).Center, top)!.Value;
+        top.MouseDown(point, button);
+        top.MouseUp(point, button);
+        Settle();
+    }
+
+    public static void Chord(TopLevel top, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        top.KeyPress(key, modifiers, PhysicalKey.None, null);
+        top.KeyRelease(key, modifiers, PhysicalKey.None, null);
+        Settle();
+    }
+}
