@@ -1,6 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Solvitro.Avalonia.Markdown;
 using Solvitro.Avalonia.Views;
 using Solvitro.Core.Models;
 using Solvitro.Tests.ViewModels;
@@ -67,6 +69,24 @@ public class MainWindowTests
         Ui.Click(sheet.FindControl<Button>("CloseButton")!);
 
         Assert.That((h.Vm.IsShortcutsOpen, sheet.IsVisible), Is.EqualTo((false, false)));
+        window.Close();
+    });
+
+    [Test]
+    public void A_citation_link_in_an_answer_reveals_its_transcript_line() => Ui.Run(() =>
+    {
+        using var h = new VmHarness(Ui.SaveTwoVoices);
+        var window = Ui.Open(h.Vm);
+        h.Vm.OpenRecentCommand.Execute(h.Vm.HomeRecents[0]);
+        var line = h.Vm.Transcript.Rows.Single(r => r.Text == "Yes, the numbers are in.");
+        h.Vm.Llm.ResponseText = $"The budget was settled [{line.TimeText}].";
+        Ui.Settle();
+
+        var answer = Ui.Find<SelectableTextBlock>(window, t => MarkdownLinks.GetLinks(t) is { Count: > 0 });
+        var link = answer.TextLayout.HitTestTextPosition(MarkdownLinks.GetLinks(answer)[0].Start).Center;
+        Ui.Click(answer, at: link + new Point(answer.Padding.Left, answer.Padding.Top));
+
+        Assert.That(line.IsHighlighted, Is.True);
         window.Close();
     });
 }

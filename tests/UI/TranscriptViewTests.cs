@@ -2,8 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Solvitro.Core.Models;
-using Solvitro.Core.Persistence;
-using Solvitro.Core.Speech;
 using Solvitro.Tests.ViewModels;
 
 namespace Solvitro.Tests.UI;
@@ -11,21 +9,10 @@ namespace Solvitro.Tests.UI;
 /// <summary>The transcript panel's own logic: the speaker chips' menu.</summary>
 public class TranscriptViewTests
 {
-    /// <summary>A saved session in which Dana and Lee each say one line.</summary>
-    private static void SaveTwoVoices(AppSettings _)
-    {
-        var registry = new SpeakerRegistry();
-        var store = new TranscriptStore();
-        var at = DateTimeOffset.Now;
-        store.AppendOrMerge(registry.CreateSpeaker("Dana"), new FinalizedUtterance("Shall we start with the budget?", at, at.AddSeconds(2), [], 16000), null, 0);
-        store.AppendOrMerge(registry.CreateSpeaker("Lee"), new FinalizedUtterance("Yes, the numbers are in.", at.AddSeconds(3), at.AddSeconds(5), [], 16000), null, 0);
-        SessionLibrary.Save(SessionStore.Capture(registry, store, Guid.NewGuid().ToString("N"), "Budget", at) with { UpdatedAt = at });
-    }
-
     [Test]
     public void A_speaker_chips_context_menu_merges_it_into_another_speaker() => Ui.Run(() =>
     {
-        using var h = new VmHarness(SaveTwoVoices);
+        using var h = new VmHarness(Ui.SaveTwoVoices);
         var window = Ui.Open(h.Vm);
         h.Vm.OpenRecentCommand.Execute(h.Vm.HomeRecents[0]);
         Ui.Settle();

@@ -6,6 +6,9 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Solvitro.Avalonia;
 using Solvitro.Avalonia.Views;
+using Solvitro.Core.Models;
+using Solvitro.Core.Persistence;
+using Solvitro.Core.Speech;
 using Solvitro.ViewModels;
 
 namespace Solvitro.Tests.UI;
@@ -60,5 +63,16 @@ public static class Ui
         top.KeyPress(key, modifiers, PhysicalKey.None, null);
         top.KeyRelease(key, modifiers, PhysicalKey.None, null);
         Settle();
+    }
+
+    /// <summary>A saved session in which Dana and Lee each say one line.</summary>
+    public static void SaveTwoVoices(AppSettings _)
+    {
+        var registry = new SpeakerRegistry();
+        var store = new TranscriptStore();
+        var at = DateTimeOffset.Now;
+        store.AppendOrMerge(registry.CreateSpeaker("Dana"), new FinalizedUtterance("Shall we start with the budget?", at, at.AddSeconds(2), [], 16000), null, 0);
+        store.AppendOrMerge(registry.CreateSpeaker("Lee"), new FinalizedUtterance("Yes, the numbers are in.", at.AddSeconds(3), at.AddSeconds(5), [], 16000), null, 0);
+        SessionLibrary.Save(SessionStore.Capture(registry, store, Guid.NewGuid().ToString("N"), "Budget", at) with { UpdatedAt = at });
     }
 }
