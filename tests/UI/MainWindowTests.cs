@@ -13,7 +13,7 @@ namespace Solvitro.Tests.UI;
 public class MainWindowTests
 {
     [Test]
-    public void Main_window_opens_with_every_panel_and_overlay() => Ui.Run(() =>
+    public void Main_window_opens_with_every_panel_and_overlay() => UiApp.Run(() =>
     {
         using var h = new VmHarness(_ => VmHarness.SaveSession("Kickoff", DateTimeOffset.Now, "Welcome aboard, everyone."));
         var window = Ui.Open(h.Vm);
@@ -43,7 +43,7 @@ public class MainWindowTests
     private static bool Hidden(Control c) => !c.IsEffectivelyVisible || c.Bounds.Height <= 0;
 
     [Test]
-    public void Ctrl_K_opens_the_palette_and_Enter_runs_the_typed_entry() => Ui.Run(() =>
+    public void Ctrl_K_opens_the_palette_and_Enter_runs_the_typed_entry() => UiApp.Run(() =>
     {
         using var h = new VmHarness();
         var window = Ui.Open(h.Vm);
@@ -58,7 +58,7 @@ public class MainWindowTests
     });
 
     [Test]
-    public void Ctrl_slash_opens_the_shortcuts_sheet_and_its_close_button_closes_it() => Ui.Run(() =>
+    public void Ctrl_slash_opens_the_shortcuts_sheet_and_its_close_button_closes_it() => UiApp.Run(() =>
     {
         using var h = new VmHarness();
         var window = Ui.Open(h.Vm);
@@ -73,7 +73,7 @@ public class MainWindowTests
     });
 
     [Test]
-    public void A_citation_link_in_an_answer_reveals_its_transcript_line() => Ui.Run(() =>
+    public void A_citation_link_in_an_answer_reveals_its_transcript_line() => UiApp.Run(() =>
     {
         using var h = new VmHarness(Ui.SaveTwoVoices);
         var window = Ui.Open(h.Vm);

@@ -10,7 +10,7 @@ namespace Solvitro.Tests.UI;
 public class TranscriptViewTests
 {
     [Test]
-    public void A_speaker_chips_context_menu_merges_it_into_another_speaker() => Ui.Run(() =>
+    public void A_speaker_chips_context_menu_merges_it_into_another_speaker() => UiApp.Run(() =>
     {
         using var h = new VmHarness(Ui.SaveTwoVoices);
         var window = Ui.Open(h.Vm);

@@ -4,7 +4,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Solvitro.Avalonia;
 using Solvitro.Avalonia.Views;
 using Solvitro.Core.Models;
 using Solvitro.Core.Persistence;
@@ -13,23 +12,14 @@ using Solvitro.ViewModels;
 
 namespace Solvitro.Tests.UI;
 
-/// <summary>
-/// One headless app for every UI test: the real App (its theme and styles), drawn by Skia so text
-/// hit-tests like on screen. Each test runs on its UI thread.
-/// </summary>
+/// <summary>What the UI tests do on <see cref="UiApp"/>'s thread: open, settle, find, click, press.</summary>
 public static class Ui
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Ui));
-
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia().WithInterFont()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
-
-    public static void Run(Action test) => Session.Dispatch(test, CancellationToken.None).GetAwaiter().GetResult();
-
     /// <summary>MainWindow shown on the view model, laid out.</summary>
     public static MainWindow Open(MainViewModel vm)
     {
         var window = new MainWindow { DataContext = vm };
+        UiApp.Lifetime.MainWindow = window;
         window.Show();
         Settle();
         return window;
