@@ -11,43 +11,51 @@ using Solvitro.ViewModels.Platform;
 namespace Solvitro.Tests.UI;
 
 /// <summary>
-/// The one headless app of the test run: the program's App (its theme and styles) in a headless
-/// unit-test session, under the desktop lifetime App is written for (its dialogs are owned by the
-/// lifetime's main window; App's own view model runs on test doubles in a temp config folder).
-/// Drawn by Skia, so text hit-tests as on screen (citation links). Every UI test runs its body on
-/// it; an exception on the UI thread fails the test even where App's handler would swallow it.
+/// The program's App, headless, on a UI thread of its own, under the desktop lifetime App is written for (its dialogs are
+/// owned by the lifetime's main window). App's own view model runs on test doubles in a temp config folder. Drawn by
+/// Skia, so text hit-tests as on screen (citation links). An exception on the UI thread fails the running test, even
+/// where App's handler marks it handled.
 /// </summary>
 public static class UiApp
 {
+    public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+    private static readonly Lazy<Thread> Thread = new(Start);
     private static readonly List<Exception> Failures = [];
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(UiApp));
-
-    public static ClassicDesktopStyleApplicationLifetime Lifetime => Desktop.Lifetime;
-
-    public static AppBuilder BuildAvaloniaApp()
-    {
-        var config = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solvitro-ui-" + Guid.NewGuid().ToString("N")));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config.FullName);
-        return AppBuilder.Configure(() => new App(() => AvaloniaPlatform.Create(new FakeCapture(), new PlainKeys(), NoTextToSpeech.Instance, NoAudioPlayer.Instance))
-            {
-                ApplicationLifetime = Desktop.Lifetime,
-            })
-            .UseSkia().WithInterFont()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-            .AfterSetup(_ => Dispatcher.UIThread.UnhandledException += (_, e) => Failures.Add(e.Exception));
-    }
 
     /// <summary>Runs the body on the UI thread and waits for it.</summary>
-    public static void Run(Action body) => Session.Dispatch(() =>
+    public static void Run(Action body)
     {
-        Failures.Clear();
-        body();
-        if (Failures.Count > 0) throw new AggregateException(Failures);
-    }, CancellationToken.None).GetAwaiter().GetResult();
+        _ = Thread.Value;
+        Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            Failures.Clear();
+            body();
+            if (Failures.Count > 0) throw new AggregateException(Failures);
+        }).GetTask().GetAwaiter().GetResult();
+    }
 
-    // Apart from UiApp: the UI thread reads it while UiApp's statics are still being set up.
-    private static class Desktop
+    private static Thread Start()
     {
-        public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        var ready = new ManualResetEventSlim();
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                var config = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solvitro-ui-" + Guid.NewGuid().ToString("N")));
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config.FullName);
+                AppBuilder.Configure(() => new App(() => AvaloniaPlatform.Create(new FakeCapture(), new PlainKeys(), NoTextToSpeech.Instance, NoAudioPlayer.Instance)))
+                    .UseSkia().WithInterFont()
+                    .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                    .SetupWithLifetime(Lifetime);
+                Dispatcher.UIThread.UnhandledException += (_, e) => Failures.Add(e.Exception);
+            }
+            catch (Exception ex) { failure = ex; }
+            ready.Set();
+            Dispatcher.UIThread.MainLoop(CancellationToken.None);
+        }) { IsBackground = true, Name = "UI" };
+        thread.Start();
+        ready.Wait();
+        return failure is null ? thread : throw failure;
     }
 }
