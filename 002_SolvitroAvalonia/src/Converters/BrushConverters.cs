@@ -60,8 +60,8 @@ public sealed class SpeakerAccentConverter : IMultiValueConverter
     public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
     {
         if (values.Count > 2 && values[2] is true) return Palette.Brush("App.Accent");
-        if (values.Count < 2 || values[0] is null || values[1] is not int index) return Palette.Brush("App.TextMuted");
-        return Palette.Speaker(SpeakerColors.ForIndex(Math.Max(0, index)));
+        if (values.Count < 2 || values[0] is null || values[1] is not int index || index < 0) return Palette.Brush("App.TextMuted");
+        return Palette.Speaker(SpeakerColors.ForIndex(index));
     }
 }
 
