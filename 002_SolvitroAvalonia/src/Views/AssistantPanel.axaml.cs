@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Solvitro.ViewModels;
@@ -27,6 +28,7 @@ public partial class AssistantPanel : UserControl
         InitializeComponent();
 
         AskBox.KeyDown += OnAskKeyDown;
+        QuestionList.ItemTemplate = new FuncDataTemplate<QueuedQuestion>((_, _) => BuildQueuedQuestionButton());
 
         Composer.PropertyChanged += (_, e) =>
         {

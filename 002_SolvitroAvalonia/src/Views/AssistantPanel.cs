@@ -23,14 +23,14 @@ namespace Solvitro.Avalonia.Views
             button.Classes.Add("queued");
             // The command lives on the list's own DataContext, not on the item, so the binding
             // climbs to the enclosing ItemsControl.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenQuestionCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.Llm.AnswerQueuedQuestionCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
             // An empty binding passes the whole item, so the command receives the queued entry
             // itself.
             button.Bind(Button.CommandParameterProperty, new Binding());
-            button.Bind(ToolTip.TipProperty, new Binding("Question.question")
+            button.Bind(ToolTip.TipProperty, new Binding("Segment.Text")
             {
                 Converter = ReadableTranscriptConverter.Instance
             });
@@ -63,7 +63,7 @@ namespace Solvitro.Avalonia.Views
                 TextWrapping = TextWrapping.NoWrap
             };
             Grid.SetColumn(questionText, 1);
-            questionText.Bind(TextBlock.TextProperty, new Binding("Question.question")
+            questionText.Bind(TextBlock.TextProperty, new Binding("Segment.Text")
             {
                 Converter = ReadableTranscriptConverter.Instance
             });
@@ -90,7 +90,7 @@ namespace Solvitro.Avalonia.Views
             draftedMark.Bind(TextBlock.ForegroundProperty, draftedMark.GetResourceObservable("App.TextMuted"));
             // Kept in the grid when hidden, so the auto column collapses and the text takes its
             // width.
-            draftedMark.Bind(Visual.IsVisibleProperty, new Binding("HasDraft"));
+            draftedMark.Bind(Visual.IsVisibleProperty, new Binding("IsAnswered"));
             ToolTip.SetTip(draftedMark, "An answer was drafted for this question.");
             grid.Children.Add(draftedMark);
 

@@ -18,6 +18,12 @@ namespace Solvitro.Avalonia.Views;
 
 public partial class HeaderBar : UserControl
 {
+    // The named parts HeaderBar.axaml.cs uses; assigned as the tree is built below.
+    private Border HeaderRoot = null!;
+    private ToggleButton AudioFlyoutButton = null!, PrivacyFlyoutButton = null!;
+    private Button StartButton = null!, PanicButton = null!;
+    private TextBlock PanicHint = null!;
+
     /// <summary>
     /// Builds the whole header in code. The selectors added to Styles act on the classes set below.
     /// "narrow" hides every hdrLabel. "compact" hides the mode and pause labels. "paused" recolours
@@ -53,7 +59,7 @@ public partial class HeaderBar : UserControl
             }
         });
 
-        var headerRoot = new Border
+        var headerRoot = HeaderRoot = new Border
         {
             Name = "HeaderRoot",
             BorderThickness = new Thickness(0, 0, 0, 1),
@@ -77,7 +83,7 @@ public partial class HeaderBar : UserControl
         navigation.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
-            Bindings = { new Binding("!IsCapturing"), new Binding("!IsCompact") },
+            Bindings = { new Binding("!IsRunning"), new Binding("!IsCompact") },
         });
         left.Children.Add(navigation);
 
@@ -149,7 +155,7 @@ public partial class HeaderBar : UserControl
     /// </summary>
     private Control BuildAudioButton(NameScope scope)
     {
-        var audioButton = new ToggleButton
+        var audioButton = AudioFlyoutButton = new ToggleButton
         {
             Name = "AudioFlyoutButton",
             Classes = { "seg" },
@@ -159,15 +165,15 @@ public partial class HeaderBar : UserControl
         scope.Register("AudioFlyoutButton", audioButton);
         // TwoWay keeps IsAudioPanelOpen in step with clicks on the toggle, and lets the view model
         // check or uncheck the button.
-        audioButton.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAudioPanelOpen") { Mode = BindingMode.TwoWay });
-        audioButton.Bind(Visual.IsVisibleProperty, new Binding("ShowAudioButton"));
+        audioButton.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAudioMenuOpen") { Mode = BindingMode.TwoWay });
+        audioButton.Bind(Visual.IsVisibleProperty, new Binding("ShowsAudioButton"));
         ToolTip.SetTip(audioButton, "Audio setup — source, microphone, live level, gain, and voice training.");
 
         var panel = new StackPanel { Width = 380 };
 
         // Shown only while capturing, to explain why the source and device controls are disabled.
         var capturingNote = Caption("Capturing — stop the session to change the source or microphone.", new Thickness(0, 0, 0, 10));
-        capturingNote.Bind(Visual.IsVisibleProperty, new Binding("IsCapturing"));
+        capturingNote.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
         panel.Children.Add(capturingNote);
 
         panel.Children.Add(Caption("Audio source", new Thickness(0, 0, 0, 5)));
@@ -176,25 +182,25 @@ public partial class HeaderBar : UserControl
         // Both are disabled unless CanChangeAudio is true, which blocks switching the source
         // mid-capture.
         var microphoneSource = new RadioButton { Classes = { "seg" }, GroupName = "AudioSource" };
-        microphoneSource.Bind(ToggleButton.IsCheckedProperty, new Binding("IsMicrophoneSource"));
-        microphoneSource.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeAudio"));
+        microphoneSource.Bind(ToggleButton.IsCheckedProperty, new Binding("UseMicSource"));
+        microphoneSource.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         ToolTip.SetTip(microphoneSource, "Transcribe your microphone.");
         microphoneSource.Content = Horizontal(7, Icon("\uEC40", "Type.BodySmall"), Label("Microphone"));
 
         var deviceSource = new RadioButton { Classes = { "seg" }, GroupName = "AudioSource" };
-        deviceSource.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDeviceAudioSource"));
-        deviceSource.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeAudio"));
+        deviceSource.Bind(ToggleButton.IsCheckedProperty, new Binding("UseDeviceSource"));
+        deviceSource.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         ToolTip.SetTip(deviceSource, "Transcribe the audio playing on this PC (e.g. the remote side of a call). Does NOT capture your own microphone.");
         deviceSource.Content = Horizontal(7, Icon("\uF109", "Type.BodySmall"), Label("Device audio"));
 
         panel.Children.Add(Horizontal(4, microphoneSource, deviceSource));
 
         var deviceAudioNote = Caption("Capturing this PC's output — default playback device", new Thickness(0, 5, 0, 0));
-        deviceAudioNote.Bind(Visual.IsVisibleProperty, new Binding("ShowDeviceAudioHint"));
+        deviceAudioNote.Bind(Visual.IsVisibleProperty, new Binding("ShowDeviceNote"));
         panel.Children.Add(deviceAudioNote);
 
         var microphoneSettings = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-        microphoneSettings.Bind(Visual.IsVisibleProperty, new Binding("ShowMicrophoneSettings"));
+        microphoneSettings.Bind(Visual.IsVisibleProperty, new Binding("ShowMicPicker"));
         microphoneSettings.Children.Add(Caption("Microphone", new Thickness(0, 0, 0, 5)));
 
         var deviceRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -207,12 +213,12 @@ public partial class HeaderBar : UserControl
         Grid.SetColumn(deviceList, 0);
         // The combo box lists InputDevices. The refresh button re-reads them and is disabled while
         // CanChangeAudio is false.
-        deviceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("InputDevices"));
-        deviceList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedInputDevice"));
-        deviceList.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeAudio"));
+        deviceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Devices"));
+        deviceList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDevice"));
+        deviceList.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         // The tooltip gives the full selected device name, which may be cut off in the fixed-width
         // combo box.
-        deviceList.Bind(ToolTip.TipProperty, new Binding("SelectedInputDevice.Name"));
+        deviceList.Bind(ToolTip.TipProperty, new Binding("SelectedDevice.Name"));
         deviceRow.Children.Add(deviceList);
 
         var refreshButton = new Button
@@ -224,7 +230,7 @@ public partial class HeaderBar : UserControl
         Grid.SetColumn(refreshButton, 1);
         ToolTip.SetTip(refreshButton, "Refresh devices");
         refreshButton.Bind(Button.CommandProperty, new Binding("RefreshDevicesCommand"));
-        refreshButton.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeAudio"));
+        refreshButton.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         deviceRow.Children.Add(refreshButton);
 
         microphoneSettings.Children.Add(deviceRow);
@@ -257,10 +263,10 @@ public partial class HeaderBar : UserControl
         panel.Children.Add(levelMeter);
 
         var monitorHint = Caption(null, new Thickness(0, 5, 0, 0));
-        monitorHint.Bind(Visual.IsVisibleProperty, new Binding("ShowMonitorHint"));
+        monitorHint.Bind(Visual.IsVisibleProperty, new Binding("IsMonitoring"));
         // The hint text depends on the current AudioSource. Whether it shows at all is controlled
         // by ShowMonitorHint.
-        monitorHint.Bind(TextBlock.TextProperty, new Binding("AudioSource") { Converter = MonitorHintConverter.Instance });
+        monitorHint.Bind(TextBlock.TextProperty, new Binding("UseDeviceAudio") { Converter = MonitorHintConverter.Instance });
         panel.Children.Add(monitorHint);
 
         panel.Children.Add(Caption("Input gain", new Thickness(0, 12, 0, 4)));
@@ -276,10 +282,10 @@ public partial class HeaderBar : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(gainSlider, 0);
-        gainSlider.Bind(RangeBase.ValueProperty, new Binding("Gain"));
+        gainSlider.Bind(RangeBase.ValueProperty, new Binding("InputGain"));
         // The slider is disabled while AutoGain is on, so the manual value cannot fight the
         // automatic leveling.
-        gainSlider.Bind(InputElement.IsEnabledProperty, new Binding("!AutoGain"));
+        gainSlider.Bind(InputElement.IsEnabledProperty, new Binding("!NormalizeGain"));
         gainRow.Children.Add(gainSlider);
 
         var gainValue = new TextBlock
@@ -291,7 +297,7 @@ public partial class HeaderBar : UserControl
         Grid.SetColumn(gainValue, 1);
         // Shows one decimal with a times sign: a Gain of 1.5 reads "1.5×" and 2 reads "2.0×".
         // MinWidth 36 stops the row from shifting as the text changes.
-        gainValue.Bind(TextBlock.TextProperty, new Binding("Gain") { StringFormat = "{0:0.0}×" });
+        gainValue.Bind(TextBlock.TextProperty, new Binding("InputGain") { StringFormat = "{0:0.0}×" });
         BindResource(gainValue, TextBlock.ForegroundProperty, "App.TextMuted");
         gainRow.Children.Add(gainValue);
 
@@ -302,7 +308,7 @@ public partial class HeaderBar : UserControl
             Margin = new Thickness(10, 0, 0, 0),
         };
         Grid.SetColumn(autoGain, 2);
-        autoGain.Bind(ToggleButton.IsCheckedProperty, new Binding("AutoGain"));
+        autoGain.Bind(ToggleButton.IsCheckedProperty, new Binding("NormalizeGain"));
         ToolTip.SetTip(autoGain, "Adaptive auto-leveling that takes over from the manual slider. Off is recommended — it can make a steady voice pump louder/quieter.");
         gainRow.Children.Add(autoGain);
         panel.Children.Add(gainRow);
@@ -314,15 +320,15 @@ public partial class HeaderBar : UserControl
         var voiceRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         var enrollButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
         Grid.SetColumn(enrollButton, 0);
-        enrollButton.Bind(Button.CommandProperty, new Binding("EnrollVoiceCommand"));
-        enrollButton.Bind(InputElement.IsEnabledProperty, new Binding("CanEnrollVoice"));
+        enrollButton.Bind(Button.CommandProperty, new Binding("EnrollMeCommand"));
+        enrollButton.Bind(InputElement.IsEnabledProperty, new Binding("CanEnroll"));
         ToolTip.SetTip(enrollButton, "Record ~10s of your voice so the app can reliably tell your lines from everyone else on the call. Do this before the meeting.");
         var enrollIcon = Icon(null, "Type.BodySmall");
         // The same glyph converter as the Start button, so enrolling shows the same icon as
         // capturing.
         enrollIcon.Bind(TextBlock.TextProperty, new Binding("IsEnrolling") { Converter = CaptureGlyphConverter.Instance });
         var enrollLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        enrollLabel.Bind(TextBlock.TextProperty, new Binding("IsVoiceEnrolled") { Converter = EnrollLabelConverter.Instance });
+        enrollLabel.Bind(TextBlock.TextProperty, new Binding("HasVoiceProfile") { Converter = EnrollLabelConverter.Instance });
         // Exactly one of the two labels is visible, chosen by IsEnrolling: the enrolled or
         // not-enrolled text when idle, "Stop" while recording.
         enrollLabel.Bind(Visual.IsVisibleProperty, new Binding("!IsEnrolling"));
@@ -338,16 +344,16 @@ public partial class HeaderBar : UserControl
             Margin = new Thickness(6, 0, 0, 0),
         };
         Grid.SetColumn(forgetButton, 1);
-        forgetButton.Bind(Button.CommandProperty, new Binding("ForgetVoiceCommand"));
+        forgetButton.Bind(Button.CommandProperty, new Binding("ClearVoiceProfileCommand"));
         // Forget only appears once a voice is enrolled.
-        forgetButton.Bind(Visual.IsVisibleProperty, new Binding("IsVoiceEnrolled"));
+        forgetButton.Bind(Visual.IsVisibleProperty, new Binding("HasVoiceProfile"));
         voiceRow.Children.Add(forgetButton);
         panel.Children.Add(voiceRow);
 
         var voiceStatus = Caption(null, new Thickness(0, 5, 0, 0));
-        voiceStatus.Bind(TextBlock.TextProperty, new Binding("VoiceStatus"));
+        voiceStatus.Bind(TextBlock.TextProperty, new Binding("EnrollmentStatus"));
         // The status line is hidden when VoiceStatus is null or empty, so it leaves no blank gap.
-        voiceStatus.Bind(Visual.IsVisibleProperty, new Binding("VoiceStatus") { Converter = StringConverters.IsNotNullOrEmpty });
+        voiceStatus.Bind(Visual.IsVisibleProperty, new Binding("EnrollmentStatus") { Converter = StringConverters.IsNotNullOrEmpty });
         panel.Children.Add(voiceStatus);
 
         // The flyout opens under the button, aligned to its left edge. The 380-wide panel sets its
@@ -360,10 +366,10 @@ public partial class HeaderBar : UserControl
 
         var sourceIcon = Icon(null, "Type.BodySmall");
         sourceIcon.Margin = new Thickness(0, 0, 7, 0);
-        sourceIcon.Bind(TextBlock.TextProperty, new Binding("AudioSource") { Converter = AudioSourceGlyphConverter.Instance });
+        sourceIcon.Bind(TextBlock.TextProperty, new Binding("UseDeviceAudio") { Converter = AudioSourceGlyphConverter.Instance });
         var sourceLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.SemiBold };
         BindResource(sourceLabel, TextBlock.FontSizeProperty, "Type.Label");
-        sourceLabel.Bind(TextBlock.TextProperty, new Binding("AudioSource") { Converter = AudioSourceLabelConverter.Instance });
+        sourceLabel.Bind(TextBlock.TextProperty, new Binding("UseDeviceAudio") { Converter = AudioSourceLabelConverter.Instance });
         // This small copy of the level meter sits on the button face, so input can be watched
         // without opening the flyout. It uses the same 0 to 1 range as the large meter.
         var miniMeter = new ProgressBar
@@ -391,7 +397,7 @@ public partial class HeaderBar : UserControl
     /// </summary>
     private Control BuildStartButton(NameScope scope)
     {
-        var startButton = new Button
+        var startButton = StartButton = new Button
         {
             Name = "StartButton",
             Classes = { "primary" },
@@ -401,12 +407,12 @@ public partial class HeaderBar : UserControl
         };
         scope.Register("StartButton", startButton);
         startButton.Bind(Visual.IsVisibleProperty, new Binding("!ModelsMissing"));
-        startButton.Bind(Button.CommandProperty, new Binding("StartCommand"));
+        startButton.Bind(Button.CommandProperty, new Binding("ToggleCaptureCommand"));
 
         var startIcon = Icon(null, "Type.BodySmall");
-        startIcon.Bind(TextBlock.TextProperty, new Binding("IsCapturing") { Converter = CaptureGlyphConverter.Instance });
+        startIcon.Bind(TextBlock.TextProperty, new Binding("IsRunning") { Converter = CaptureGlyphConverter.Instance });
         var startLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        startLabel.Bind(TextBlock.TextProperty, new Binding("StartLabel"));
+        startLabel.Bind(TextBlock.TextProperty, new Binding("CaptureButtonText"));
         startButton.Content = Horizontal(8, startIcon, startLabel);
 
         return startButton;
@@ -427,7 +433,7 @@ public partial class HeaderBar : UserControl
         pauseButton.BindClass("paused", new Binding("IsPaused"), null);
         // Pause only appears during capture. In compact view, the "compact" style hides its label
         // and leaves the glyph.
-        pauseButton.Bind(Visual.IsVisibleProperty, new Binding("IsCapturing"));
+        pauseButton.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
         pauseButton.Bind(Button.CommandProperty, new Binding("TogglePauseCommand"));
         // The button face may show only a glyph, so the automation name gives screen readers a
         // fixed description.
@@ -443,7 +449,7 @@ public partial class HeaderBar : UserControl
             FontWeight = FontWeight.SemiBold,
         };
         BindResource(pauseLabel, TextBlock.FontSizeProperty, "Type.Label");
-        pauseLabel.Bind(TextBlock.TextProperty, new Binding("PauseLabel"));
+        pauseLabel.Bind(TextBlock.TextProperty, new Binding("PauseButtonText"));
         pauseButton.Content = Horizontal(7, pauseIcon, pauseLabel);
 
         return pauseButton;
@@ -460,11 +466,11 @@ public partial class HeaderBar : UserControl
         downloadButton.Bind(Button.CommandProperty, new Binding("DownloadModelsCommand"));
         // Visibility comes from ShowDownloadButton. The label is made from DownloadProgress by a
         // converter.
-        downloadButton.Bind(Visual.IsVisibleProperty, new Binding("ShowDownloadButton"));
+        downloadButton.Bind(Visual.IsVisibleProperty, new Binding("ModelsMissing"));
         ToolTip.SetTip(downloadButton, "Downloads the speech-recognition, speaker and punctuation models (~380 MB, one time) next to the app.");
 
         var downloadLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        downloadLabel.Bind(TextBlock.TextProperty, new Binding("DownloadProgress") { Converter = DownloadLabelConverter.Instance });
+        downloadLabel.Bind(TextBlock.TextProperty, new Binding("ProgressText") { Converter = DownloadLabelConverter.Instance });
         downloadButton.Content = Horizontal(6, Icon("\uE0DD", "Type.BodySmall"), downloadLabel);
 
         return downloadButton;
@@ -520,7 +526,7 @@ public partial class HeaderBar : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        modeLabel.Bind(TextBlock.TextProperty, new Binding("ActiveMode.DisplayName"));
+        modeLabel.Bind(TextBlock.TextProperty, new Binding("Profile.DisplayName"));
         BindResource(modeLabel, TextBlock.FontSizeProperty, "Type.Label");
         var chevron = Icon("\uE488", "Type.Micro");
         chevron.Margin = new Thickness(8, 1, 0, 0);
@@ -532,7 +538,7 @@ public partial class HeaderBar : UserControl
 
     private Control BuildPrivacyButton(NameScope scope)
     {
-        var privacyButton = new ToggleButton
+        var privacyButton = PrivacyFlyoutButton = new ToggleButton
         {
             Name = "PrivacyFlyoutButton",
             Classes = { "quiet" },
@@ -548,27 +554,27 @@ public partial class HeaderBar : UserControl
         {
             Converter = PrivacyActiveBrushConverter.Instance,
             Mode = BindingMode.OneWay,
-            Bindings = { new Binding("IsTopmost"), new Binding("IsPrivate") },
+            Bindings = { new Binding("IsPinned"), new Binding("IsStealth") },
         });
 
         // MinWidth 250 matches the MaxWidth of the panic hint, so the hint wraps inside the panel.
         var panel = new StackPanel { MinWidth = 250, Spacing = 8 };
 
         var topmost = new CheckBox();
-        topmost.Bind(ToggleButton.IsCheckedProperty, new Binding("IsTopmost"));
+        topmost.Bind(ToggleButton.IsCheckedProperty, new Binding("IsPinned"));
         ToolTip.SetTip(topmost, "Keep this window above your meeting so you can glance at it.");
         topmost.Content = Horizontal(7, Icon("\uEE75", "Type.BodySmall"), Label("Keep window on top"));
         panel.Children.Add(topmost);
 
         var privateSharing = new CheckBox();
-        privateSharing.Bind(ToggleButton.IsCheckedProperty, new Binding("IsPrivate"));
+        privateSharing.Bind(ToggleButton.IsCheckedProperty, new Binding("IsStealth"));
         ToolTip.SetTip(privateSharing, "Leave this window out of screen shares, recordings and screenshots (Zoom, Teams, OBS). You still see it; others don't.");
         privateSharing.Content = Horizontal(7, Icon("\uE889", "Type.BodySmall"), Label("Private while sharing"));
         panel.Children.Add(privateSharing);
 
         panel.Children.Add(new Separator { Margin = new Thickness(0, 4, 0, 4) });
 
-        var panicButton = new Button
+        var panicButton = PanicButton = new Button
         {
             Name = "PanicButton",
             Content = "Panic hide now",
@@ -580,7 +586,7 @@ public partial class HeaderBar : UserControl
         ToolTip.SetTip(panicButton, "Instantly hide the window (capture keeps running).");
         panel.Children.Add(panicButton);
 
-        var panicHint = new TextBlock
+        var panicHint = PanicHint = new TextBlock
         {
             Name = "PanicHint",
             Classes = { "caption" },
@@ -598,7 +604,7 @@ public partial class HeaderBar : UserControl
         };
 
         var privacyLabel = new TextBlock { Classes = { "hdrLabel" }, VerticalAlignment = VerticalAlignment.Center };
-        privacyLabel.Bind(TextBlock.TextProperty, new Binding("IsPrivate") { Converter = PrivacyLabelConverter.Instance });
+        privacyLabel.Bind(TextBlock.TextProperty, new Binding("IsStealth") { Converter = PrivacyLabelConverter.Instance });
         privacyButton.Content = Horizontal(6, Icon("\uE889", "Type.BodySmall"), privacyLabel);
 
         return privacyButton;

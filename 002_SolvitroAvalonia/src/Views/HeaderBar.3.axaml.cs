@@ -1,9 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Solvitro.Avalonia.Converters;
+using Solvitro.Core.Models;
 
 namespace Solvitro.Avalonia.Views;
 
@@ -21,6 +23,20 @@ public partial class HeaderBar : UserControl
         text.Bind(TextBlock.TextProperty, new Binding("Title"));
         return text;
     }
+
+    /// <summary>The microphone picker's row: the device name, trimmed to the combo's width.</summary>
+    private static IDataTemplate CreateDeviceItemTemplate() =>
+        new FuncDataTemplate<AudioInputDevice>((_, _) =>
+        {
+            var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap };
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            return name;
+        });
+
+    /// <summary>The mode flyout's list: BuildModePanel holds one BuildModeOption per mode.</summary>
+    private static ITemplate<Panel?> CreateModeItemsPanel() => new FuncTemplate<Panel?>(() => (Panel)BuildModePanel());
+
+    private static IDataTemplate CreateModeItemTemplate() => new FuncDataTemplate<ModeProfile>((_, _) => BuildModeOption());
 
     private static Control BuildModePanel()
     {

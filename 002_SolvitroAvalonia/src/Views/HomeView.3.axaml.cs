@@ -10,13 +10,13 @@ using Solvitro.Avalonia.Converters;
 namespace Solvitro.Avalonia.Views;
 
 /// <summary>
-/// Landing page: gateway to the learning paths and the pillar chapters.
+/// Landing page: a card per mode to start from, the recent sessions and the set-up steps.
 /// </summary>
 public partial class HomeView : UserControl
 {
     public HomeView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
     }
 
     /// <summary>Card shown for each mode entry: glyph badge, title and caption.</summary>
@@ -52,12 +52,12 @@ public partial class HomeView : UserControl
             FontWeight = FontWeight.SemiBold,
             Margin = new Thickness(0, 10, 0, 2)
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         if (FindStaticResource("Type.Body") is double bodySize)
             title.FontSize = bodySize;
 
         var caption = new TextBlock();
-        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Tagline"));
         caption.Classes.Add("caption");
 
         var card = new Button
@@ -69,7 +69,7 @@ public partial class HomeView : UserControl
         card.Classes.Add("home-card");
         // The binding walks up to the enclosing HomeView and uses its DataContext, because the
         // card's own DataContext is the mode entry, which has no NavigateCommand.
-        card.Bind(Button.CommandProperty, new Binding("DataContext.NavigateCommand")
+        card.Bind(Button.CommandProperty, new Binding("DataContext.StartFreshSessionCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HomeView) }
         });

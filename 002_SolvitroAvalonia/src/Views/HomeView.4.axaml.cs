@@ -1,6 +1,5 @@
 using System;
 using Solvitro.Avalonia.Converters;
-using Solvitro.Core.Sessions;
 using Solvitro.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
@@ -15,8 +14,6 @@ namespace Solvitro.Avalonia.Views;
 
 public partial class HomeView : UserControl
 {
-    public HomeView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// One shared template builds a fresh card per item; the item type is object, so every property
     /// is reached by binding path and a missing one simply yields no value.
@@ -38,14 +35,14 @@ public partial class HomeView : UserControl
         // The card sits inside a templated item, so its DataContext is the session item; the
         // command is looked up on the enclosing HomeView's DataContext instead, and the item
         // itself goes in as the parameter.
-        card.Bind(Button.CommandProperty, new Binding("DataContext.OpenSessionCommand")
+        card.Bind(Button.CommandProperty, new Binding("DataContext.OpenRecentCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HomeView) },
         });
         // An empty-path binding passes the whole session item, so the command receives the clicked
         // session rather than its title.
         card.Bind(Button.CommandParameterProperty, new Binding());
-        card.Bind(ToolTip.TipProperty, new Binding("Title"));
+        card.Bind(ToolTip.TipProperty, new Binding("Name"));
 
         var content = new StackPanel();
         card.Content = content;
@@ -56,7 +53,7 @@ public partial class HomeView : UserControl
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         SetFromAppResource<double>("Type.Body", size => title.FontSize = size);
         content.Children.Add(title);
 
@@ -67,7 +64,7 @@ public partial class HomeView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         subtitle.Classes.Add("caption");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("MetaText"));
         content.Children.Add(subtitle);
 
         var summary = new TextBlock
@@ -77,10 +74,10 @@ public partial class HomeView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         summary.Classes.Add("caption");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Snippet"));
         // The summary line is hidden entirely when there is none, so the badges move up instead of
         // leaving a blank gap.
-        summary.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
+        summary.Bind(Visual.IsVisibleProperty, new Binding("HasSnippet"));
         content.Children.Add(summary);
 
         var badges = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
@@ -112,7 +109,7 @@ public partial class HomeView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        modeLabel.Bind(TextBlock.TextProperty, new Binding("ModeLabel"));
+        modeLabel.Bind(TextBlock.TextProperty, new Binding("ModeText"));
         SetFromAppResource<double>("Type.Caption", size => modeLabel.FontSize = size);
         modeLabel.Bind(TextBlock.ForegroundProperty, modeLabel.GetResourceObservable("App.TextMuted"));
         modeRow.Children.Add(modeLabel);
@@ -123,11 +120,11 @@ public partial class HomeView : UserControl
         ToolTip.SetTip(shareBadge, "Your share of the speaking time in this session.");
         // The share badge only appears when a speaking share exists; the mode badge is always
         // shown.
-        shareBadge.Bind(Visual.IsVisibleProperty, new Binding("HasSpeakingShare"));
+        shareBadge.Bind(Visual.IsVisibleProperty, new Binding("HasTalkShare"));
         badges.Children.Add(shareBadge);
 
         var shareText = new TextBlock { FontWeight = FontWeight.SemiBold };
-        shareText.Bind(TextBlock.TextProperty, new Binding("SpeakingShareText"));
+        shareText.Bind(TextBlock.TextProperty, new Binding("TalkShareText"));
         SetFromAppResource<double>("Type.Caption", size => shareText.FontSize = size);
         shareText.Bind(TextBlock.ForegroundProperty, shareText.GetResourceObservable("App.TextMuted"));
         shareBadge.Child = shareText;

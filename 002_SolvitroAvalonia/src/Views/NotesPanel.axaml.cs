@@ -33,10 +33,10 @@ public partial class NotesPanel : UserControl
         // Any modifier, such as Shift+Enter, falls through, so it still inserts a newline.
         if (e.Key != Key.Enter || e.KeyModifiers != KeyModifiers.None)
             return;
-        if (DataContext is not Solvitro.ViewModels.MainWindowViewModel vm)
+        if (DataContext is not Solvitro.ViewModels.MainViewModel vm)
             return;
         // When asking isn't possible, Enter is left unhandled and types a newline as usual.
-        if (!vm.Notes.CanAsk || vm.Notes.AskCommand is not { } command)
+        if (!vm.Llm.SendDirectCommand.CanExecute(null) || vm.Llm.SendDirectCommand is not { } command)
             return;
         e.Handled = true;           // Enter sends; it must not reach the box as a newline
         command.Execute(null);
@@ -66,7 +66,7 @@ public partial class NotesPanel : UserControl
         var modeGlyph = new TextBlock { Classes = { "icon" } };
         SetResource(modeGlyph, TextBlock.FontSizeProperty, "Type.Subtitle");
         BindResource(modeGlyph, TextBlock.ForegroundProperty, "App.Accent");
-        modeGlyph.Bind(TextBlock.TextProperty, new Binding("Mode") { Converter = ModeGlyphConverter.Instance });
+        modeGlyph.Bind(TextBlock.TextProperty, new Binding("CurrentMode") { Converter = ModeGlyphConverter.Instance });
 
         var sectionTitle = new TextBlock
         {
@@ -74,7 +74,7 @@ public partial class NotesPanel : UserControl
             Margin = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        sectionTitle.Bind(TextBlock.TextProperty, new Binding("ModeProfile.DocumentTitle"));
+        sectionTitle.Bind(TextBlock.TextProperty, new Binding("Profile.PanelTitle"));
 
         var headerTitle = new StackPanel
         {
@@ -95,10 +95,10 @@ public partial class NotesPanel : UserControl
 
         // Actions: update now / stop, living notes, explain, own notes.
         var update = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
-        update.BindClass("primary", new Binding("Document.IsUpdatePrimary"), null);
-        update.Bind(ContentControl.ContentProperty, new Binding("Document.UpdateLabel"));
-        update.Bind(Button.CommandProperty, new Binding("Document.UpdateCommand"));
-        update.Bind(Visual.IsVisibleProperty, new Binding("!Document.IsUpdating"));
+        update.BindClass("primary", new Binding("Notes.UpdateIsPrimary"), null);
+        update.Bind(ContentControl.ContentProperty, new Binding("Notes.UpdateActionText"));
+        update.Bind(Button.CommandProperty, new Binding("Notes.RefreshNotesCommand"));
+        update.Bind(Visual.IsVisibleProperty, new Binding("!Notes.IsBusy"));
         ToolTip.SetTip(update, "Runs the mode's document update now — fold new speech into the notes/summary, or polish the memo transcript into a draft.");
 
         var stopUpdate = new Button
@@ -113,8 +113,8 @@ public partial class NotesPanel : UserControl
                 Children = { Glyph("\uF188", "Type.BodySmall"), TextLabel("Stop") },
             },
         };
-        stopUpdate.Bind(Button.CommandProperty, new Binding("Document.CancelUpdateCommand"));
-        stopUpdate.Bind(Visual.IsVisibleProperty, new Binding("Document.IsUpdating"));
+        stopUpdate.Bind(Button.CommandProperty, new Binding("Notes.CancelCommand"));
+        stopUpdate.Bind(Visual.IsVisibleProperty, new Binding("Notes.IsBusy"));
 
         var autoUpdate = new CheckBox
         {
@@ -126,8 +126,8 @@ public partial class NotesPanel : UserControl
                 Children = { Glyph("\uECB4", "Type.BodySmall"), TextLabel("Keep notes up to date while I capture") },
             },
         };
-        autoUpdate.Bind(ToggleButton.IsCheckedProperty, new Binding("Document.AutoUpdate"));
-        autoUpdate.Bind(Visual.IsVisibleProperty, new Binding("Document.CanAutoUpdate"));
+        autoUpdate.Bind(ToggleButton.IsCheckedProperty, new Binding("Notes.AutoNotes"));
+        autoUpdate.Bind(Visual.IsVisibleProperty, new Binding("Notes.ShowsAutoNotesToggle"));
         ToolTip.SetTip(autoUpdate, "Living notes: while capture runs, new speech is folded into the document every minute or so — no clicking. Only the new speech is sent, so a long meeting doesn't cost more per update.");
 
         var explain = new Button
@@ -142,8 +142,8 @@ public partial class NotesPanel : UserControl
                 Children = { Glyph("\uEFD7", "Type.BodySmall"), TextLabel("Explain that term  (Ctrl+Enter)") },
             },
         };
-        explain.Bind(Visual.IsVisibleProperty, new Binding("IsExplainAvailable"));
-        explain.Bind(Button.CommandProperty, new Binding("ExplainTermCommand"));
+        explain.Bind(Visual.IsVisibleProperty, new Binding("ShowsExplainTerm"));
+        explain.Bind(Button.CommandProperty, new Binding("PrimaryActionCommand"));
         ToolTip.SetTip(explain, "Explains the most recent technical term or concept the speaker used. (Ctrl+Enter)");
 
         var myNotesCaption = new TextBlock
@@ -162,7 +162,7 @@ public partial class NotesPanel : UserControl
             MaxHeight = 180,
             PlaceholderText = "Jot your own bullets — they're never rewritten…",
         };
-        myNotes.Bind(TextBox.TextProperty, new Binding("Document.UserNotes"));
+        myNotes.Bind(TextBox.TextProperty, new Binding("Notes.UserNotesText"));
         BindResource(myNotes, TemplatedControl.FontSizeProperty, "Reading.EditorSize");
         ToolTip.SetTip(myNotes, "Jot your own bullets as the meeting runs. They are never rewritten — the assistant adds specifics from the transcript underneath each one.");
 
@@ -171,9 +171,9 @@ public partial class NotesPanel : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 0),
         };
-        documentError.Bind(TextBlock.TextProperty, new Binding("Document.Error"));
+        documentError.Bind(TextBlock.TextProperty, new Binding("Notes.StatusMessage"));
         BindResource(documentError, TextBlock.ForegroundProperty, "App.Danger");
-        documentError.Bind(Visual.IsVisibleProperty, new Binding("Document.Error") { Converter = StringConverters.IsNotNullOrEmpty });
+        documentError.Bind(Visual.IsVisibleProperty, new Binding("Notes.StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var actions = new StackPanel
         {
@@ -185,16 +185,16 @@ public partial class NotesPanel : UserControl
         // The living document.
         var documentStatus = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(documentStatus, 0);
-        documentStatus.Bind(TextBlock.TextProperty, new Binding("Document.StatusText"));
+        documentStatus.Bind(TextBlock.TextProperty, new Binding("Notes.LastUpdatedText"));
 
         var copy = Ghost(7, "Copy the notes — pastes with its formatting into email or a doc", GlyphLabel("\uE5D7", "Copy"));
-        copy.Bind(Button.CommandProperty, new Binding("Document.CopyCommand"));
+        copy.Bind(Button.CommandProperty, new Binding("Notes.CopyNotesCommand"));
 
         var export = Ghost(7, "Export the notes and the transcript as Markdown or plain text (or the transcript as subtitles)", GlyphLabel("\uE0DD", "Export"));
-        export.Bind(Button.CommandProperty, new Binding("ExportCommand"));
+        export.Bind(Button.CommandProperty, new Binding("ExportTranscriptCommand"));
 
         var regenerate = Ghost(7, "Write the notes again from the whole transcript (your own notes are kept)", GlyphLabel("\uE171", "Regenerate"));
-        regenerate.Bind(Button.CommandProperty, new Binding("Document.RegenerateCommand"));
+        regenerate.Bind(Button.CommandProperty, new Binding("Notes.RebuildNotesCommand"));
 
         var documentTools = new StackPanel
         {
@@ -211,16 +211,16 @@ public partial class NotesPanel : UserControl
             Children = { documentStatus, documentTools },
         };
         DockPanel.SetDock(documentToolbar, Dock.Top);
-        documentToolbar.Bind(Visual.IsVisibleProperty, new Binding("Document.HasContent"));
+        documentToolbar.Bind(Visual.IsVisibleProperty, new Binding("Notes.HasNotes"));
 
-        var documentView = CreateMarkdown("Document.DisplayMarkdown", "Font.Document", "Reading.DocumentSize", "Reading.DocumentLine");
+        var documentView = CreateMarkdown("Notes.NotesDisplay", "Font.Document", "Reading.DocumentSize", "Reading.DocumentLine");
         documentView.ContextFlyout = new MenuFlyout
         {
             Items =
             {
-                MenuEntry("Copy notes", "Document.CopyCommand", "\uE5D7"),
+                MenuEntry("Copy notes", "Notes.CopyNotesCommand", "\uE5D7"),
                 new Separator(),
-                MenuEntry("Rebuild from full transcript", "Document.RegenerateCommand", "\uE171"),
+                MenuEntry("Rebuild from full transcript", "Notes.RebuildNotesCommand", "\uE171"),
             },
         };
 
@@ -234,8 +234,8 @@ public partial class NotesPanel : UserControl
         };
         nameScope.Register("DocumentHint", documentHint);
         BindResource(documentHint, TextBlock.ForegroundProperty, "App.TextMuted");
-        documentHint.Bind(TextBlock.TextProperty, new Binding("Document.EmptyHint"));
-        documentHint.Bind(Visual.IsVisibleProperty, new Binding("Document.Markdown") { Converter = StringConverters.IsNullOrEmpty });
+        documentHint.Bind(TextBlock.TextProperty, new Binding("Notes.EmptyHint"));
+        documentHint.Bind(Visual.IsVisibleProperty, new Binding("Notes.NotesText") { Converter = StringConverters.IsNullOrEmpty });
 
         var documentBody = new Panel
         {
@@ -269,19 +269,19 @@ public partial class NotesPanel : UserControl
         BindResource(answerGlyph, TextBlock.ForegroundProperty, "App.TextMuted");
 
         var answerLabel = new TextBlock { Classes = { "caption" }, FontWeight = FontWeight.SemiBold };
-        answerLabel.Bind(TextBlock.TextProperty, new Binding("Notes.AnswerLabel"));
+        answerLabel.Bind(TextBlock.TextProperty, new Binding("Llm.ViewedHeading"));
 
         var answerTime = new TextBlock { Classes = { "caption" } };
-        answerTime.Bind(TextBlock.TextProperty, new Binding("Notes.AnswerTimestamp"));
+        answerTime.Bind(TextBlock.TextProperty, new Binding("Llm.ViewedWhen"));
 
         var answeredQuestion = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
-        answeredQuestion.Bind(TextBlock.TextProperty, new Binding("Notes.AnsweredQuestion"));
+        answeredQuestion.Bind(TextBlock.TextProperty, new Binding("Llm.ViewedQuestion"));
         SetResource(answeredQuestion, TextBlock.FontSizeProperty, "Type.Label");
-        answeredQuestion.Bind(Visual.IsVisibleProperty, new Binding("Notes.AnsweredQuestion") { Converter = StringConverters.IsNotNullOrEmpty });
+        answeredQuestion.Bind(Visual.IsVisibleProperty, new Binding("Llm.ViewedQuestion") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var answerHeader = new StackPanel
         {
@@ -298,7 +298,7 @@ public partial class NotesPanel : UserControl
             },
         };
         DockPanel.SetDock(answerHeader, Dock.Top);
-        answerHeader.Bind(Visual.IsVisibleProperty, new Binding("Notes.HasAnswerHeader"));
+        answerHeader.Bind(Visual.IsVisibleProperty, new Binding("Llm.ShowsViewedHeader"));
 
         var closeAnswer = Ghost(7, "Close this — it stays saved with the session", new StackPanel
         {
@@ -307,12 +307,12 @@ public partial class NotesPanel : UserControl
             Children = { Glyph("\uE6D3", "Type.Caption"), TextLabel("Close") },
         });
         SetResource(closeAnswer, TemplatedControl.FontSizeProperty, "Type.Label");
-        closeAnswer.Bind(Button.CommandProperty, new Binding("Notes.CloseAnswerCommand"));
-        closeAnswer.Bind(Visual.IsVisibleProperty, new Binding("Notes.CanCloseAnswer"));
+        closeAnswer.Bind(Button.CommandProperty, new Binding("Llm.CloseAnswerCommand"));
+        closeAnswer.Bind(Visual.IsVisibleProperty, new Binding("Llm.ShowsCloseAnswer"));
         AutomationProperties.SetName(closeAnswer, "Close answer");
 
         var olderAnswer = Ghost(6, "Older answer", Glyph("\uE48C", "Type.BodySmall"));
-        olderAnswer.Bind(Button.CommandProperty, new Binding("Notes.OlderAnswerCommand"));
+        olderAnswer.Bind(Button.CommandProperty, new Binding("Llm.PageOlderCommand"));
 
         var answerPosition = new TextBlock
         {
@@ -321,10 +321,10 @@ public partial class NotesPanel : UserControl
             MinWidth = 36,
             TextAlignment = TextAlignment.Center,
         };
-        answerPosition.Bind(TextBlock.TextProperty, new Binding("Notes.AnswerPosition"));
+        answerPosition.Bind(TextBlock.TextProperty, new Binding("Llm.AnswerPagerLabel"));
 
         var newerAnswer = Ghost(6, "Newer answer", Glyph("\uE48E", "Type.BodySmall"));
-        newerAnswer.Bind(Button.CommandProperty, new Binding("Notes.NewerAnswerCommand"));
+        newerAnswer.Bind(Button.CommandProperty, new Binding("Llm.PageNewerCommand"));
 
         var answerHistory = new StackPanel
         {
@@ -332,7 +332,7 @@ public partial class NotesPanel : UserControl
             Spacing = 6,
             Children = { olderAnswer, answerPosition, newerAnswer },
         };
-        answerHistory.Bind(Visual.IsVisibleProperty, new Binding("Notes.HasAnswerHistory"));
+        answerHistory.Bind(Visual.IsVisibleProperty, new Binding("Llm.ShowAnswerPager"));
 
         var answerFooter = new StackPanel
         {
@@ -345,16 +345,16 @@ public partial class NotesPanel : UserControl
         answerFooter.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.Or,
-            Bindings = { new Binding("Notes.CanCloseAnswer"), new Binding("Notes.HasAnswerHistory") },
+            Bindings = { new Binding("Llm.ShowsCloseAnswer"), new Binding("Llm.ShowAnswerPager") },
         });
 
-        var answerView = CreateMarkdown("Notes.Answer", "Font.Text", "Reading.AnswerSize", "Reading.AnswerLine");
+        var answerView = CreateMarkdown("Llm.DisplayedAnswerMarkup", "Font.Text", "Reading.AnswerSize", "Reading.AnswerLine");
         answerView.ContextFlyout = new MenuFlyout
         {
             Items =
             {
-                MenuEntry("Copy answer", "Notes.CopyAnswerCommand", "\uE5D7"),
-                MenuEntry("Show prompt", "Notes.ShowPromptCommand", "\uEF2D"),
+                MenuEntry("Copy answer", "Llm.CopyResponseCommand", "\uE5D7"),
+                MenuEntry("Show prompt", "Llm.ShowPromptCommand", "\uEF2D"),
             },
         };
 
@@ -381,7 +381,7 @@ public partial class NotesPanel : UserControl
         Grid.SetRow(answerCard, 3);
         SetResource(answerCard, Border.CornerRadiusProperty, "Radius.Sm");
         BindResource(answerCard, Border.BackgroundProperty, "App.SurfaceAlt");
-        answerCard.Bind(Visual.IsVisibleProperty, new Binding("Notes.HasAnswer"));
+        answerCard.Bind(Visual.IsVisibleProperty, new Binding("Llm.ShowsAskStrip"));
 
         var askError = new TextBlock
         {
@@ -390,8 +390,8 @@ public partial class NotesPanel : UserControl
         };
         Grid.SetRow(askError, 4);
         BindResource(askError, TextBlock.ForegroundProperty, "App.Danger");
-        askError.Bind(TextBlock.TextProperty, new Binding("Notes.AskError"));
-        askError.Bind(Visual.IsVisibleProperty, new Binding("Notes.AskError") { Converter = StringConverters.IsNotNullOrEmpty });
+        askError.Bind(TextBlock.TextProperty, new Binding("Llm.StatusMessage"));
+        askError.Bind(Visual.IsVisibleProperty, new Binding("Llm.StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
 
         // Ask about the session.
         var askBox = new TextBox
@@ -406,7 +406,7 @@ public partial class NotesPanel : UserControl
         };
         nameScope.Register("NotesAskBox", askBox);
         Grid.SetColumn(askBox, 0);
-        askBox.Bind(TextBox.TextProperty, new Binding("Notes.AskText"));
+        askBox.Bind(TextBox.TextProperty, new Binding("Llm.DirectPrompt"));
         ToolTip.SetTip(askBox, "Ask a question about what was said. After the session ends this reads the whole transcript, not just the recent lines.");
 
         var ask = new Button
@@ -417,8 +417,8 @@ public partial class NotesPanel : UserControl
             Content = Glyph("\uEFF7"),
         };
         Grid.SetColumn(ask, 1);
-        ask.Bind(Button.CommandProperty, new Binding("Notes.AskCommand"));
-        ask.Bind(Visual.IsVisibleProperty, new Binding("!Notes.IsAsking"));
+        ask.Bind(Button.CommandProperty, new Binding("Llm.SendDirectCommand"));
+        ask.Bind(Visual.IsVisibleProperty, new Binding("!Llm.IsBusy"));
         ToolTip.SetTip(ask, "Ask about this session (Enter)");
 
         var stopAsk = new Button
@@ -429,8 +429,8 @@ public partial class NotesPanel : UserControl
             Content = Glyph("\uF188"),
         };
         Grid.SetColumn(stopAsk, 1);
-        stopAsk.Bind(Button.CommandProperty, new Binding("Notes.CancelAskCommand"));
-        stopAsk.Bind(Visual.IsVisibleProperty, new Binding("Notes.IsAsking"));
+        stopAsk.Bind(Button.CommandProperty, new Binding("Llm.CancelCommand"));
+        stopAsk.Bind(Visual.IsVisibleProperty, new Binding("Llm.IsBusy"));
         ToolTip.SetTip(stopAsk, "Stop generating");
 
         var askRow = new Grid

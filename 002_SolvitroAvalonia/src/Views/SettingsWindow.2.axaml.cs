@@ -1,7 +1,6 @@
 using Solvitro.Core.Models;
 using Solvitro.Core.Llm;
 using Solvitro.Core.Persistence;
-using Solvitro.Core.Recording;
 using Solvitro.Core.Security;
 using Solvitro.Core.Speech;
 using Solvitro.ViewModels;
@@ -82,7 +81,7 @@ public partial class SettingsWindow : Window
     {
         var p = SelectedProvider();
         AnthropicRows.IsVisible = p == LlmProvider.Anthropic;
-        OpenAiModelRow.IsVisible = p == LlmProvider.OpenAi;
+        OpenAiModelRow.IsVisible = p == LlmProvider.OpenAI;
         GeminiRows.IsVisible = p == LlmProvider.Gemini;
         OllamaRows.IsVisible = p == LlmProvider.Ollama;
         LmStudioRows.IsVisible = p == LlmProvider.LmStudio;
@@ -317,7 +316,7 @@ public partial class SettingsWindow : Window
             Name = UniqueName("My prompt"),
             SystemPrompt = "You are a helpful, concise assistant.",
             UserTemplate = "{transcript}",
-            DefaultContext = ContextMode.Transcript,
+            DefaultContext = ContextMode.WholeTranscript,
         });
     }
 

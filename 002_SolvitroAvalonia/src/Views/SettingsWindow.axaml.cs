@@ -39,7 +39,6 @@ public partial class SettingsWindow : Window
     private ServerProbe? _ollamaProbe;
     private ServerProbe? _lmStudioProbe;
     private ServerProbe? _customProbe;
-    private bool _syncingPreset;
 
     public AppSettings Settings => _settings;
     /// <summary>Where session JSON files live, shown read-only so the data isn't a black box.</summary>
@@ -53,9 +52,9 @@ public partial class SettingsWindow : Window
 
     public IReadOnlyList<ContextModeOption> ContextModeOptions { get; } =
     [
-        new(ContextMode.RecentMessages, "Latest question from others"),
-        new(ContextMode.RecentLines, "Recent lines (last N)"),
-        new(ContextMode.FullTranscript, "Whole transcript"),
+        new(ContextMode.LastQuestionFromOthers, "Latest question from others"),
+        new(ContextMode.LastN, "Recent lines (last N)"),
+        new(ContextMode.WholeTranscript, "Whole transcript"),
     ];
 
     public IReadOnlyList<string> DecodingMethods { get; } = ["modified_beam_search", "greedy_search"];
@@ -135,7 +134,7 @@ public partial class SettingsWindow : Window
         InitializeAbout();
         // Fire-and-forget: the window opens at once and the size text fills in when the
         // measurement finishes.
-        RefreshAudioSizeAsync();
+        RefreshAudioUsageAsync();
         Loaded += OnWindowLoaded;
         Closed += OnWindowClosed;
     }
@@ -208,7 +207,7 @@ public partial class SettingsWindow : Window
             partial = true;
         }
 
-        await RefreshAudioSizeAsync();
+        await RefreshAudioUsageAsync();
         if (partial)
         {
             // Written after the refresh so it replaces the size text the refresh just set.
@@ -326,8 +325,8 @@ public partial class SettingsWindow : Window
     private static List<ProviderOption> BuildProviderOptions(IReadOnlyList<string> viable) =>
     [
         new ProviderOption("cpu", "CPU", IsViable: true),
-        new ProviderOption("cuda", $"NVIDIA CUDA{BackendHint("cuda", viable)}", viable.Contains("cuda")),
-        new ProviderOption("directml", $"DirectML (AMD/Intel/NVIDIA){BackendHint("directml", viable)}", viable.Contains("directml")),
+        new ProviderOption("cuda", DisclosureLabel("NVIDIA CUDA", IsViable("cuda", viable)), IsViable("cuda", viable)),
+        new ProviderOption("directml", DisclosureLabel("DirectML (AMD/Intel/NVIDIA)", IsViable("directml", viable)), IsViable("directml", viable)),
     ];
 
     private void SetKeyState(bool anthropic, bool openAi, bool gemini)
@@ -340,7 +339,7 @@ public partial class SettingsWindow : Window
         _llmProviderOptions =
         [
             new LlmProviderOption(LlmProvider.Anthropic, "Anthropic (Claude)", anthropic),
-            new LlmProviderOption(LlmProvider.OpenAi, "OpenAI", openAi),
+            new LlmProviderOption(LlmProvider.OpenAI, "OpenAI", openAi),
             new LlmProviderOption(LlmProvider.Gemini, "Google (Gemini)", gemini),
             new LlmProviderOption(LlmProvider.Ollama, "Ollama (local)", true),
             new LlmProviderOption(LlmProvider.LmStudio, "LM Studio (local)", true),

@@ -7,7 +7,7 @@ using Solvitro.Core.Llm;
 using Solvitro.Core.Models;
 using Avalonia.Controls;
 using MdBlock = Markdig.Syntax.Block;
-using MdInline = Markdig.Syntax.Inline;
+using MdInline = Markdig.Syntax.Inlines.Inline;
 using MdLeaf = Markdig.Syntax.LeafBlock;
 
 namespace Solvitro.Avalonia.Views;
@@ -47,9 +47,4 @@ public partial class SettingsWindow : Window
 
     private Task<IReadOnlyList<string>> ListCustomModelsAsync(string url) =>
         OpenAiCompatibleServer.ListModelsAsync(url, CustomKeyBox.Text);
-
-    /// <summary>
-    /// Zero is offered alongside day counts as a distinct retention choice.
-    /// </summary>
-    private static readonly int[] RetentionChoices = { 7, 30, 90, 0 };
 }
