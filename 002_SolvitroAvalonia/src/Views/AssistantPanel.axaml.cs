@@ -27,7 +27,8 @@ public partial class AssistantPanel : UserControl
     {
         InitializeComponent();
 
-        AskBox.KeyDown += OnAskKeyDown;
+        // Tunnel, so Enter is seen before the multi-line box takes it as a newline.
+        AskBox.AddHandler(KeyDownEvent, OnAskKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         QuestionList.ItemTemplate = new FuncDataTemplate<QueuedQuestion>((_, _) => BuildQueuedQuestionButton());
 
         Composer.PropertyChanged += (_, e) =>

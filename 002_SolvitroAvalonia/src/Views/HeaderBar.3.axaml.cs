@@ -119,7 +119,9 @@ public partial class HeaderBar : UserControl
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
-                AncestorType = typeof(UserControl)
+                AncestorType = typeof(UserControl),
+                // The options sit in the mode flyout, outside the header's visual tree; its logical tree leads back.
+                Tree = TreeType.Logical
             }
         };
     }
