@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Solvitro.ViewModels;
 
@@ -28,7 +29,7 @@ public partial class AssistantPanel : UserControl
         InitializeComponent();
 
         // Tunnel, so Enter is seen before the multi-line box takes it as a newline.
-        AskBox.AddHandler(KeyDownEvent, OnAskKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AskBox.AddHandler(KeyDownEvent, OnAskKeyDown, RoutingStrategies.Tunnel);
         QuestionList.ItemTemplate = new FuncDataTemplate<QueuedQuestion>((_, _) => BuildQueuedQuestionButton());
 
         Composer.PropertyChanged += (_, e) =>

@@ -30,6 +30,9 @@ public sealed class TemplateEditItem : System.ComponentModel.INotifyPropertyChan
 {
     public bool IsBuiltIn { get; init; }
 
+    /// <summary>Carried through unedited, so a saved template keeps asking for citations.</summary>
+    public bool Cites { get; init; }
+
     private string _name = string.Empty;
     public string Name
     {
@@ -77,6 +80,7 @@ public sealed class TemplateEditItem : System.ComponentModel.INotifyPropertyChan
     public static TemplateEditItem From(Solvitro.Core.Llm.PromptTemplate template, bool isBuiltIn) => new()
     {
         IsBuiltIn = isBuiltIn,
+        Cites = template.Cites,
         Name = template.Name,
         SystemPrompt = template.SystemPrompt,
         UserTemplate = template.UserTemplate,
@@ -88,5 +92,5 @@ public sealed class TemplateEditItem : System.ComponentModel.INotifyPropertyChan
     /// non-universal, even when the row came from a built-in.
     /// </summary>
     public Solvitro.Core.Llm.PromptTemplate ToTemplate() =>
-        new(Name.Trim(), SystemPrompt, UserTemplate, DefaultContext, Universal: false);
+        new(Name.Trim(), SystemPrompt, UserTemplate, DefaultContext, includeProfile: false) { Cites = Cites };
 }
