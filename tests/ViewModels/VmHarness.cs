@@ -1,5 +1,4 @@
 using Solvitro.Core.Audio;
-using Solvitro.Core.Llm;
 using Solvitro.Core.Models;
 using Solvitro.Core.Persistence;
 using Solvitro.Core.Security;
@@ -29,8 +28,9 @@ public sealed class VmHarness : IDisposable
     /// <param name="seed">Runs before the view model exists: adjust settings, save sessions.</param>
     public VmHarness(Action<AppSettings>? seed = null)
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // The folders must exist, or .NET ignores the variables.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         var settings = new AppSettings { ModelsRoot = Path.Combine(Root, "models") };
         foreach (var model in ModelInstaller.Required(settings))
         {
@@ -101,7 +101,6 @@ public sealed class FakeCapture : IAudioCapture
         }
     }
 
-    public void Fail(Exception ex) => CaptureStopped?.Invoke(ex);
 }
 
 public sealed class ManualTimers : IUiTimerFactory
@@ -150,7 +149,6 @@ public sealed class FakeTheme : IThemeService
     public event Action? SystemAppearanceChanged;
     public event Action<ThemeMode>? Applied;
     public void Apply(ThemeMode mode) { Current = mode; Applied?.Invoke(mode); }
-    public void OsChanged() => SystemAppearanceChanged?.Invoke();
 }
 
 public sealed class FakeDialogs : IDialogService
@@ -166,32 +164,4 @@ public sealed class FakeShell : IShellService
     public Task<SessionConfigResult?> ShowSessionConfigAsync(SessionConfigRequest request) => Task.FromResult(Config);
     public Task<bool> ShowSettingsAsync(AppSettings settings, IKeyProtector keyProtector, ApiKeyResolver keys, SettingsPage page) => Task.FromResult(false);
     public void ShowPromptViewer(string prompt) { }
-}
-
-public static class Speech
-{
-    /// <summary>Spoken text as 16 kHz samples, synthesised by espeak-ng.</summary>
-    public static float[] Say(string text)
-    {
-        var wav = Path.GetTempFileName();
-        try
-        {
-            using (var p = System.Diagnostics.Process.Start("espeak-ng", ["-v", "en-us", "-w", wav, text])) p.WaitForExit();
-            var bytes = File.ReadAllBytes(wav);
-            int rate = BitConverter.ToInt32(bytes, 24), data = 12;
-            while (System.Text.Encoding.ASCII.GetString(bytes, data, 4) != "data") data += 8 + BitConverter.ToInt32(bytes, data + 4);
-            var pcm = new float[BitConverter.ToInt32(bytes, data + 4) / 2];
-            for (int i = 0; i < pcm.Length; i++) pcm[i] = BitConverter.ToInt16(bytes, data + 8 + 2 * i) / 32768f;
-            // Linear resample to the capture rate, then two seconds of silence so the utterance ends.
-            var output = new float[(int)((long)pcm.Length * 16000 / rate) + 32000];
-            for (int i = 0; i < output.Length - 32000; i++)
-            {
-                double at = (double)i * rate / 16000;
-                int j = (int)at;
-                output[i] = j + 1 < pcm.Length ? (float)(pcm[j] + (pcm[j + 1] - pcm[j]) * (at - j)) : pcm[^1];
-            }
-            return output;
-        }
-        finally { File.Delete(wav); }
-    }
 }
