@@ -230,6 +230,7 @@ public partial class NotesPanel : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
             TextAlignment = TextAlignment.Center,
+            TextWrapping = TextWrapping.Wrap,
             MaxWidth = 300,
         };
         nameScope.Register("DocumentHint", documentHint);
