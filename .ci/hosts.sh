@@ -3,7 +3,7 @@
 
 # X display
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :99 -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 &
+  Xvfb :99 -screen 0 1920x1080x24 -nolisten tcp >/dev/null 2>&1 &
   export DISPLAY=:99
 fi
 
