@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Solvitro.ViewModels;
 
@@ -26,7 +28,9 @@ public partial class AssistantPanel : UserControl
     {
         InitializeComponent();
 
-        AskBox.KeyDown += OnAskKeyDown;
+        // Tunnel, so Enter is seen before the multi-line box takes it as a newline.
+        AskBox.AddHandler(KeyDownEvent, OnAskKeyDown, RoutingStrategies.Tunnel);
+        QuestionList.ItemTemplate = new FuncDataTemplate<QueuedQuestion>((_, _) => BuildQueuedQuestionButton());
 
         Composer.PropertyChanged += (_, e) =>
         {
