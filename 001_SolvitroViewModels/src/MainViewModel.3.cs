@@ -163,6 +163,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 		_dirtyTracker.Watch(_store.Segments);
 		_dirtyTracker.Watch(_registry.Speakers);
 		_store.NotesChanged += (_, _) => _sessionDirty = true;
+		_store.Segments.CollectionChanged += (_, _) => OnWordCountChanged();
 		Llm.History.CollectionChanged += (_, _) => _sessionDirty = true;
 
 		// After every Sessions mutation.

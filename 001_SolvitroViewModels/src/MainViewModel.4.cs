@@ -357,6 +357,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         // committed speech.
         orchestrator.SegmentCommitted += (_, seg) =>
         {
+            OnWordCountChanged(); // a merge grows the last segment's text
             if (ShowsAnswerPanel) Llm.OnSegmentCommitted(seg);
         };
         // Handlers are attached before Start so no event raised by the first audio is missed.

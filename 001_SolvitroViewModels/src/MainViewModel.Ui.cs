@@ -3,29 +3,19 @@ namespace Solvitro.ViewModels;
 /// <summary>What the status bar shows that no other member holds.</summary>
 public sealed partial class MainViewModel
 {
-    private bool _wordCountWatched;
-
     /// <summary>Whether the status bar shows the word count: once the transcript has a word.</summary>
     public bool ShowWordCount => WordCount > 0;
 
     /// <summary>The transcript's word count, as "1 word" or "1,204 words".</summary>
     public string WordCountText => WordCount == 1 ? "1 word" : $"{WordCount:N0} words";
 
-    private int WordCount
+    private int WordCount =>
+        _store.Segments.Sum(s => s.Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length);
+
+    /// <summary>Raised when a segment is added, removed or merged into, and when a session loads.</summary>
+    private void OnWordCountChanged()
     {
-        get
-        {
-            // Watched from the first read on: every segment added or removed recounts.
-            if (!_wordCountWatched)
-            {
-                _wordCountWatched = true;
-                _store.Segments.CollectionChanged += (_, _) =>
-                {
-                    OnPropertyChanged(nameof(ShowWordCount));
-                    OnPropertyChanged(nameof(WordCountText));
-                };
-            }
-            return _store.Segments.Sum(s => s.Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length);
-        }
+        OnPropertyChanged(nameof(ShowWordCount));
+        OnPropertyChanged(nameof(WordCountText));
     }
 }
