@@ -23,36 +23,7 @@ internal sealed class CommandAudioPlayer(string command) : IAudioPlayer
 			using (var wav = new WavWriter(path))
 				wav.Write(samples);
 
-			var start = new ProcessStartInfo(command)
-			{
-				UseShellExecute = false,
-				CreateNoWindow = true,
-			};
-			start.ArgumentList.Add(path);
-
-			using var process = Process.Start(start);
-			if (process is null) return false;
-
-			try
-			{
-				await process.WaitForExitAsync(ct).ConfigureAwait(false);
-			}
-			catch (OperationCanceledException)
-			{
-				try
-				{
-					process.Kill();
-				}
-				catch
-				{
-					// already gone
-				}
-				// Cancellation counts as success; only a failed start, an error or a nonzero exit
-				// returns false.
-				return true; // cancelled, not failed
-			}
-
-			return process.ExitCode == 0;
+			return await RunAsync(command, [path], ct).ConfigureAwait(false);
 		}
 		catch (Exception)
 		{
@@ -71,5 +42,41 @@ internal sealed class CommandAudioPlayer(string command) : IAudioPlayer
 				// a leftover temp file: not worth failing over
 			}
 		}
+	}
+
+	/// <summary>Runs <paramref name="command"/> to its end; cancelling kills it. Throws when it can't start.</summary>
+	internal static async Task<bool> RunAsync(string command, IEnumerable<string> arguments, CancellationToken ct)
+	{
+		var start = new ProcessStartInfo(command)
+		{
+			UseShellExecute = false,
+			CreateNoWindow = true,
+		};
+		foreach (var argument in arguments)
+			start.ArgumentList.Add(argument);
+
+		using var process = Process.Start(start);
+		if (process is null) return false;
+
+		try
+		{
+			await process.WaitForExitAsync(ct).ConfigureAwait(false);
+		}
+		catch (OperationCanceledException)
+		{
+			try
+			{
+				process.Kill();
+			}
+			catch
+			{
+				// already gone
+			}
+			// Cancellation counts as success; only a failed start, an error or a nonzero exit
+			// returns false.
+			return true; // cancelled, not failed
+		}
+
+		return process.ExitCode == 0;
 	}
 }

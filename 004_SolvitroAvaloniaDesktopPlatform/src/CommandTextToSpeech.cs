@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Solvitro.ViewModels.Platform;
 
 namespace Solvitro.Avalonia.Desktop.Platform;
@@ -13,36 +12,7 @@ internal sealed class CommandTextToSpeech(string command, params string[] argume
 	{
 		try
 		{
-			var start = new ProcessStartInfo(command)
-			{
-				UseShellExecute = false,
-				CreateNoWindow = true,
-			};
-			foreach (var argument in arguments)
-				start.ArgumentList.Add(argument);
-			start.ArgumentList.Add(text);
-
-			using var process = Process.Start(start);
-			if (process is null) return false;
-
-			try
-			{
-				await process.WaitForExitAsync(ct).ConfigureAwait(false);
-			}
-			catch (OperationCanceledException)
-			{
-				try
-				{
-					process.Kill();
-				}
-				catch
-				{
-					// already gone
-				}
-				return true; // cancelled, not failed
-			}
-
-			return process.ExitCode == 0;
+			return await CommandAudioPlayer.RunAsync(command, [.. arguments, text], ct).ConfigureAwait(false);
 		}
 		catch (Exception)
 		{

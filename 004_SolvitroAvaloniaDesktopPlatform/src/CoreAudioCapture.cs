@@ -119,21 +119,7 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 	{
 		// Reference comparison: a frame from any session but the current one is dropped.
 		if (_session != from) return; // stopped, or a microphone switch built a new session
-		var gain = InputGain;
-		if (gain != 1f)
-			for (var i = 0; i < count; i++)
-				frame[i] = Math.Clamp(frame[i] * gain, -1f, 1f); // before metering and the consumer
-		// Normalisation sees the gained signal, so the meter and consumer get the final samples.
-		if (NormalizeGain)
-			_agc.Process(frame, count); // after the input gain
-		// Level is the peak absolute sample of this frame, from 0 to 1 after clamping.
-		var level = 0f;
-		for (var i = 0; i < count; i++)
-		{
-			var a = Math.Abs(frame[i]);
-			if (a > level) level = a;
-		}
-		LevelChanged?.Invoke(level); // before the consumer
+		LevelChanged?.Invoke(CaptureFrame.Condition(frame, count, InputGain, NormalizeGain ? _agc : null)); // before the consumer
 		SamplesAvailable?.Invoke(frame, count);
 	}
 

@@ -122,9 +122,17 @@ internal static class SecurityTool
 	internal static string StoreCommand(string service, string account, string secret)
 		=> $"add-generic-password -U -s {service} -a {account} -X {Convert.ToHexStringLower(Encoding.UTF8.GetBytes(secret))}\n";
 
-	static Process? Start(params string[] arguments)
+	static Process? Start(params string[] arguments) => KeyTool.Start("security", arguments);
+
+	static bool Wait(Process process) => KeyTool.Wait(process, Timeout);
+}
+
+/// <summary>Starts a keyring tool with its three streams redirected, and waits for it with a time limit.</summary>
+internal static class KeyTool
+{
+	public static Process? Start(string tool, string[] arguments)
 	{
-		var start = new ProcessStartInfo("security")
+		var start = new ProcessStartInfo(tool)
 		{
 			RedirectStandardInput = true,
 			RedirectStandardOutput = true,
@@ -137,9 +145,9 @@ internal static class SecurityTool
 		return Process.Start(start);
 	}
 
-	static bool Wait(Process process)
+	public static bool Wait(Process process, TimeSpan timeout)
 	{
-		if (process.WaitForExit(Timeout))
+		if (process.WaitForExit(timeout))
 			return true;
 		try
 		{

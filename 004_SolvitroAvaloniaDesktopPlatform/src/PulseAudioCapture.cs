@@ -76,19 +76,7 @@ public sealed class PulseAudioCapture : IAudioCapture, IDisposable
 	void Emit(Session from, float[] frame, int count)
 	{
 		if (_session != from) return;
-		var gain = InputGain;
-		if (gain != 1f)
-			for (var i = 0; i < count; i++)
-				frame[i] = Math.Clamp(frame[i] * gain, -1f, 1f);
-		if (NormalizeGain)
-			_agc.Process(frame, count);
-		var level = 0f;
-		for (var i = 0; i < count; i++)
-		{
-			var a = Math.Abs(frame[i]);
-			if (a > level) level = a;
-		}
-		LevelChanged?.Invoke(level);
+		LevelChanged?.Invoke(CaptureFrame.Condition(frame, count, InputGain, NormalizeGain ? _agc : null));
 		SamplesAvailable?.Invoke(frame, count);
 	}
 

@@ -98,33 +98,7 @@ internal static class SecretTool
 		return Lookup(service, account) == secret;
 	}
 
-	static Process? Start(params string[] arguments)
-	{
-		var start = new ProcessStartInfo("secret-tool")
-		{
-			RedirectStandardInput = true,
-			RedirectStandardOutput = true,
-			RedirectStandardError = true,
-			UseShellExecute = false,
-			CreateNoWindow = true,
-		};
-		foreach (var argument in arguments)
-			start.ArgumentList.Add(argument);
-		return Process.Start(start);
-	}
+	static Process? Start(params string[] arguments) => KeyTool.Start("secret-tool", arguments);
 
-	static bool Wait(Process process)
-	{
-		if (process.WaitForExit(Timeout))
-			return true;
-		try
-		{
-			process.Kill(entireProcessTree: true);
-		}
-		catch
-		{
-			// about to be abandoned either way
-		}
-		return false;
-	}
+	static bool Wait(Process process) => KeyTool.Wait(process, Timeout);
 }

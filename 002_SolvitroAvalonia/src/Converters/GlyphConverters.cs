@@ -27,49 +27,25 @@ public sealed class ModeSelectionConverter : IMultiValueConverter
 }
 
 /// <summary>Record while idle, Stop while capturing.</summary>
-public sealed class CaptureGlyphConverter : IValueConverter
+public sealed class CaptureGlyphConverter() : BoolLabelConverter(Glyphs.Stop, Glyphs.Record)
 {
     public static readonly CaptureGlyphConverter Instance = new();
-
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Glyphs.Stop : Glyphs.Record;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
 }
 
 /// <summary>Pause while running, Play (resume) while paused.</summary>
-public sealed class PauseGlyphConverter : IValueConverter
+public sealed class PauseGlyphConverter() : BoolLabelConverter(Glyphs.Play, Glyphs.Pause)
 {
     public static readonly PauseGlyphConverter Instance = new();
-
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Glyphs.Play : Glyphs.Pause;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
 }
 
 /// <summary>Compact while the full window shows, Expand while compact.</summary>
-public sealed class CompactGlyphConverter : IValueConverter
+public sealed class CompactGlyphConverter() : BoolLabelConverter(Glyphs.Expand, Glyphs.Compact)
 {
     public static readonly CompactGlyphConverter Instance = new();
-
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Glyphs.Expand : Glyphs.Compact;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
 }
 
 /// <summary>The audio source's glyph: true (device audio) is the speaker, otherwise the mic.</summary>
-public sealed class AudioSourceGlyphConverter : IValueConverter
+public sealed class AudioSourceGlyphConverter() : BoolLabelConverter(Glyphs.Speaker, Glyphs.Mic)
 {
     public static readonly AudioSourceGlyphConverter Instance = new();
-
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Glyphs.Speaker : Glyphs.Mic;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
 }

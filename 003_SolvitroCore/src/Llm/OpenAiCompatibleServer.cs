@@ -10,18 +10,11 @@ namespace Solvitro.Core.Llm;
 public static class OpenAiCompatibleServer
 {
     /// <summary>
-    /// Trims, adds <c>http://</c> when there is no scheme, drops a trailing slash and tolerates a trailing <c>/v1</c>. Blank stays
-    /// blank. Never throws: the result goes into messages.
+    /// <see cref="OllamaServer.NormalizeBaseUrl"/>'s rules, except that blank stays blank (there is no default server). Never
+    /// throws: the result goes into messages.
     /// </summary>
-    public static string NormalizeBaseUrl(string? baseUrl)
-    {
-        string normalized = (baseUrl ?? string.Empty).Trim().TrimEnd('/');
-        if (normalized.Length == 0) return normalized;
-        if (!normalized.Contains("://", StringComparison.Ordinal)) normalized = "http://" + normalized;
-        if (normalized.EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
-            normalized = normalized[..^3].TrimEnd('/');
-        return normalized;
-    }
+    public static string NormalizeBaseUrl(string? baseUrl) =>
+        (baseUrl ?? string.Empty).Trim().TrimEnd('/').Length == 0 ? string.Empty : OllamaServer.NormalizeBaseUrl(baseUrl);
 
     /// <summary>The server's OpenAI-compatible API root, <c>{base}/v1</c>; a blank or invalid URL throws with a message for the user.</summary>
     public static Uri ChatEndpoint(string? baseUrl)
