@@ -93,9 +93,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [RelayCommand]
     private void RefreshDevices()
     {
+        // The list's selection goes with the cleared item, so the chosen microphone is picked again.
+        string? selectedId = SelectedDevice?.Id ?? _settings.SelectedInputDeviceId;
         Devices.Clear();
         foreach (AudioInputDevice device in _capture.ListInputDevices())
             Devices.Add(device);
+        SelectedDevice = Devices.FirstOrDefault(d => d.Id == selectedId) ?? Devices.FirstOrDefault();
         if (Devices.Count == 0)
             Notify("No microphone found. Connect an input device and press refresh in the audio menu.", ToastKind.Warning);
     }

@@ -1,12 +1,20 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.VisualTree;
+using Solvitro.Avalonia.Platform;
+using Solvitro.Avalonia.Views;
 using Solvitro.Core.Models;
+using Solvitro.Tests.Speech;
 using Solvitro.Tests.ViewModels;
+using Solvitro.ViewModels;
+using Solvitro.ViewModels.Platform;
 
 namespace Solvitro.Tests.UI;
 
-/// <summary>The transcript panel's own logic: the speaker chips' menu.</summary>
+/// <summary>The transcript panel's own logic: following new lines, and the speaker chips' menu.</summary>
 public class TranscriptViewTests
 {
     [Test]
@@ -25,6 +33,36 @@ public class TranscriptViewTests
         Ui.Click(entries.Single(m => m.Header is "Merge into “Lee”"));
 
         Assert.That(h.Vm.Speakers.Speakers.Select(s => s.Name), Is.EqualTo(new[] { "Lee" }));
+        window.Close();
+    });
+
+    [Test]
+    public void Scrolling_up_while_recording_stops_follow_until_Jump_to_latest() => UiApp.Run(() =>
+    {
+        var earlier = Enumerable.Range(1, 40).Select(i => $"Line {i} of what was said before.").ToArray();
+        using var h = new VmHarness(_ => VmHarness.SaveSession("Standup", DateTimeOffset.Now.AddHours(-1), earlier));
+        using var vm = new MainViewModel(AvaloniaPlatform.Create(h.Capture, new PlainKeys(), NoTextToSpeech.Instance, NoAudioPlayer.Instance));
+        var window = Ui.Open(vm);
+        vm.OpenRecentCommand.Execute(vm.HomeRecents[0]);
+        Ui.Settle();
+        var panel = Ui.Find<TranscriptPanel>(window);
+        var scroll = panel.FindControl<ListBox>("TranscriptList")!.FindDescendantOfType<ScrollViewer>()!;
+        var jump = panel.FindControl<Button>("JumpToLatestButton")!;
+        bool AtEnd() => scroll.Offset.Y >= scroll.ScrollBarMaximum.Y - 1;
+        Assert.That((scroll.ScrollBarMaximum.Y > 0, AtEnd()), Is.EqualTo((true, true)));
+
+        vm.ToggleCaptureCommand.Execute(null);
+        Ui.Until(() => vm.IsRunning && !vm.IsWarmingUp);
+        window.MouseWheel(scroll.TranslatePoint(new Rect(scroll.Bounds.Size).Center, window)!.Value, new Vector(0, 50));
+        Ui.Settle();
+        h.Capture.Feed([.. SpokenAudio.Say("en-us", "Thank you all for joining the meeting today."), .. SpokenAudio.Silence(2)]);
+        Ui.Until(() => vm.Transcript.Rows.Count > earlier.Length);
+        Ui.Settle();
+        Assert.That((scroll.Offset.Y, jump.IsVisible), Is.EqualTo((0d, true)));
+
+        Ui.Click(jump);
+        Assert.That((AtEnd(), jump.IsVisible), Is.EqualTo((true, false)));
+        vm.ToggleCaptureCommand.Execute(null);
         window.Close();
     });
 }

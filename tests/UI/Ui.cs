@@ -35,6 +35,18 @@ public static class Ui
         }
     }
 
+    /// <summary>Runs the UI's queued work until the condition holds.</summary>
+    public static void Until(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) Assert.Fail("Timed out waiting.");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
     public static T Find<T>(Visual root, Func<T, bool>? match = null) where T : Visual
         => root.GetVisualDescendants().OfType<T>().First(c => match?.Invoke(c) ?? true);
 

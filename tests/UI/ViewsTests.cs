@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Solvitro.Avalonia.Markdown;
@@ -39,18 +41,6 @@ public class ViewsTests
 
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
         root.GetVisualDescendants().OfType<T>().First(match);
-
-    /// <summary>Runs the UI's queued work until the condition holds.</summary>
-    private static void Until(Func<bool> condition)
-    {
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > until) Assert.Fail("Timed out waiting.");
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-    }
 
     [Test]
     public void Settings_opens_on_each_page_and_Save_writes_provider_and_theme_while_Cancel_restores() => UiApp.Run(() =>
@@ -100,7 +90,7 @@ public class ViewsTests
 
         Click(window, Find<Button>(home, b => b.DataContext is ModeProfile { Mode: AppMode.Lecture }));
 
-        Until(() => h.Vm.IsRunning);
+        Ui.Until(() => h.Vm.IsRunning);
         Assert.That(h.Vm.CurrentMode, Is.EqualTo(AppMode.Lecture));
         window.Close();
     });
@@ -113,12 +103,29 @@ public class ViewsTests
         var start = window.FindControl<HeaderBar>("Header")!.FindControl<Button>("StartButton")!;
 
         Click(window, start);
-        Until(() => h.Vm.IsRunning);
+        Ui.Until(() => h.Vm.IsRunning);
         Assert.That(start.Classes, Does.Contain("recording"));
 
         Click(window, start);
-        Until(() => !h.Vm.IsRunning);
+        Ui.Until(() => !h.Vm.IsRunning);
         Assert.That(start.Classes, Does.Not.Contain("recording"));
+        window.Close();
+    });
+
+    [Test]
+    public void Refresh_in_the_header_audio_menu_keeps_the_chosen_microphone() => UiApp.Run(() =>
+    {
+        using var h = new VmHarness();
+        h.Vm.IsHomeVisible = false;
+        var window = Show(h.Vm);
+        var audio = window.FindControl<HeaderBar>("Header")!.GetLogicalDescendants().OfType<ToggleButton>().Single(b => b.Name == "AudioFlyoutButton");
+        Click(window, audio);
+        var menu = (Control)((Flyout)audio.Flyout!).Content!;
+
+        menu.GetLogicalDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) is "Refresh devices").Command!.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.That((h.Vm.SelectedDevice?.Id, menu.GetLogicalDescendants().OfType<ComboBox>().First().SelectedItem), Is.EqualTo(("mic", h.Vm.Devices[0])));
         window.Close();
     });
 
@@ -140,7 +147,7 @@ public class ViewsTests
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
 
             var answer = Find<MarkdownView>(panel, _ => true);
-            Until(() => answer.Markdown?.Contains("\"Why did you pick Rust?\"") == true && !h.Vm.Llm.IsBusy);
+            Ui.Until(() => answer.Markdown?.Contains("\"Why did you pick Rust?\"") == true && !h.Vm.Llm.IsBusy);
             Assert.That(askBox.Text, Is.Empty);
             window.Close();
         });
@@ -168,7 +175,7 @@ public class ViewsTests
             Click(window, Find<Button>(panel, b => Equals(b.Content, h.Vm.Notes.UpdateActionText)));
 
             var notes = Find<MarkdownView>(panel, _ => true);
-            Until(() => notes.Markdown?.Contains("We ship the beta on Friday.") == true && !h.Vm.Notes.IsBusy);
+            Ui.Until(() => notes.Markdown?.Contains("We ship the beta on Friday.") == true && !h.Vm.Notes.IsBusy);
             window.Close();
         });
     }

@@ -125,6 +125,7 @@ public partial class TranscriptPanel : UserControl
     /// </summary>
     private void ScrollToEnd()
     {
+        Scroll();
         // ItemCount of zero gives -1, which the next check turns into a no-op.
         var last = TranscriptList.ItemCount - 1;
         if (last < 0) return;
