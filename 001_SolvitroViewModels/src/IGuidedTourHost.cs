@@ -31,7 +31,7 @@ public interface IGuidedTourHost
     /// </summary>
     void SwitchPracticeToDeviceAudio();
 
-    /// <summary>Every buffered line at or after <paramref name="since"/>.</summary>
+    /// <summary>Every buffered line that ends at or after <paramref name="since"/>.</summary>
     IReadOnlyList<TourLine> LinesSince(DateTimeOffset since);
 
     /// <summary>Speak a phrase through the platform speaker.</summary>

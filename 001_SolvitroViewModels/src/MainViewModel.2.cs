@@ -23,7 +23,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 
     IReadOnlyList<TourLine> IGuidedTourHost.LinesSince(DateTimeOffset since) =>
         _store.Segments
-            .Where(s => s.StartTime >= since && !string.IsNullOrWhiteSpace(s.Text))
+            .Where(s => s.EndTime >= since && !string.IsNullOrWhiteSpace(s.Text))
             .Select(s => new TourLine(s.StartTime, _registry.FindById(s.SpeakerId)?.IsMe ?? false))
             .ToList();
 

@@ -621,8 +621,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         _capture.Stop();
         Level = 0;
         IsClipping = false;
-        IsEnrolling = false;
-        UpdateMonitor();
 
         float[] samples = _enrollBuffer.ToArray();
         _enrollBuffer.Clear();
@@ -631,6 +629,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         // shorter takes make a weak voiceprint.
         if (samples.Length < 16000 * 3 || NonSpeechFilter.Rms(samples) < 0.005f)
         {
+            IsEnrolling = false;
+            UpdateMonitor();
             EnrollmentStatus = "Didn't hear enough — raise Input gain / speak up and try again.";
             Notify("Voice training didn't capture enough audio.", ToastKind.Warning);
             return;
@@ -655,6 +655,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         {
             EnrollmentStatus = $"Training failed: {ex.Message}";
             return;
+        }
+        finally
+        {
+            // Training counts as running until the voiceprint is computed or has failed.
+            IsEnrolling = false;
+            UpdateMonitor();
         }
 
         if (embedding.Length == 0)

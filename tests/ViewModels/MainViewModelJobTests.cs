@@ -1,6 +1,8 @@
+using Solvitro.Avalonia.Platform;
 using Solvitro.Core.Models;
 using Solvitro.Core.Persistence;
 using Solvitro.Tests.Speech;
+using Solvitro.Tests.UI;
 using Solvitro.ViewModels;
 using Solvitro.ViewModels.Platform;
 
@@ -157,4 +159,48 @@ public class MainViewModelJobTests
         VmHarness.WaitFor(() => h.Vm.HasVoiceProfile);
         Assert.That(SettingsStore.Load().MeVoiceprint, Is.Not.Empty);
     }
+
+    /// <summary>The view model as the program runs it, on the UI thread: pipeline posts, awaits and the tour's polls share one thread.</summary>
+    private static MainViewModel OnUiThread(VmHarness h) =>
+        new(new AppPlatform(h.Capture, new PlainKeys(), h.Timers, new AvaloniaUiDispatcher(), new FakeClipboard(),
+            h.Theme, h.Dialogs, h.Shell, NoTextToSpeech.Instance, NoAudioPlayer.Instance));
+
+    /// <summary>One tour poll; true once the step has succeeded or reports a problem.</summary>
+    private static bool Judged(VmHarness h, MainViewModel vm)
+    {
+        h.Timers.Tick(GuidedTourViewModel.PollInterval);
+        return vm.Tour.HasSuccess || vm.Tour.HasProblem;
+    }
+
+    [Test]
+    public void Tour_voice_training_step_succeeds_once_the_voiceprint_is_computed() => UiApp.Run(() =>
+    {
+        using var h = new VmHarness();
+        using var vm = OnUiThread(h);
+        vm.Tour.StartCommand.Execute(null);
+        vm.Tour.PrimaryCommand.Execute(null);
+        h.Capture.Feed(SpokenAudio.Say("en-us", GuidedTourViewModel.TrainingScript));
+        for (int i = 0; i < 10; i++) h.Timers.Tick(TimeSpan.FromSeconds(1));
+
+        Ui.Until(() => Judged(h, vm));
+        Assert.That((vm.Tour.Success, vm.Tour.Problem), Is.EqualTo(("Voice trained", "")));
+    });
+
+    [Test]
+    public void Tour_other_voice_step_counts_a_line_that_began_before_Play_and_ended_after() => UiApp.Run(() =>
+    {
+        using var h = new VmHarness();
+        using var vm = OnUiThread(h);
+        vm.Tour.StartCommand.Execute(null);
+        vm.Tour.NextCommand.Execute(null);   // Say hello: the practice session records
+        Ui.Until(() => vm.IsRunning && !vm.IsWarmingUp);
+        vm.Tour.NextCommand.Execute(null);
+        h.Capture.Feed(SpokenAudio.Silence(1));
+
+        vm.Tour.PrimaryCommand.Execute(null);   // no speech voice here: a line heard from elsewhere counts
+        h.Capture.Feed([.. SpokenAudio.Say("en-us", GuidedTourViewModel.OtherVoiceLine), .. SpokenAudio.Silence(2)]);
+
+        Ui.Until(() => Judged(h, vm) && vm.Tour.HasSuccess);
+        Assert.That(vm.Tour.Success, Is.EqualTo("Labelled as the other side"));
+    });
 }
