@@ -215,9 +215,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 		});
 
 		// ── Capture devices ────────────────────────────────────────────────
-		RefreshDevices();
-		SelectedDevice = Devices.FirstOrDefault(d => d.Id == _settings.SelectedInputDeviceId)
-						 ?? Devices.FirstOrDefault();
+		RefreshDevices();   // also selects the saved microphone
 
 		RefreshModelsPresence();
 		if (ModelsMissing)
