@@ -37,7 +37,7 @@ public class TranscriptViewTests
     });
 
     [Test]
-    public void Scrolling_up_while_recording_stops_follow_until_Jump_to_latest() => UiApp.Run(() =>
+    public void Recording_follows_new_lines_pauses_when_scrolled_up_and_resumes_after_Jump_to_latest() => UiApp.Run(() =>
     {
         var earlier = Enumerable.Range(1, 40).Select(i => $"Line {i} of what was said before.").ToArray();
         using var h = new VmHarness(_ => VmHarness.SaveSession("Standup", DateTimeOffset.Now.AddHours(-1), earlier));
@@ -49,18 +49,30 @@ public class TranscriptViewTests
         var scroll = panel.FindControl<ListBox>("TranscriptList")!.FindDescendantOfType<ScrollViewer>()!;
         var jump = panel.FindControl<Button>("JumpToLatestButton")!;
         bool AtEnd() => scroll.Offset.Y >= scroll.ScrollBarMaximum.Y - 1;
-        Assert.That((scroll.ScrollBarMaximum.Y > 0, AtEnd()), Is.EqualTo((true, true)));
+        void Say(string text)
+        {
+            var rows = vm.Transcript.Rows.Count;
+            h.Capture.Feed([.. SpokenAudio.Say("en-us", text), .. SpokenAudio.Silence(2)]);
+            Ui.Until(() => vm.Transcript.Rows.Count > rows);
+            Ui.Settle();
+        }
+        Assert.That((scroll.ScrollBarMaximum.Y > 0, AtEnd(), jump.IsVisible), Is.EqualTo((true, true, false)));
 
         vm.ToggleCaptureCommand.Execute(null);
         Ui.Until(() => vm.IsRunning && !vm.IsWarmingUp);
+        // Nobody has scrolled: a row added to the full list is followed.
+        Say("Thank you all for joining the meeting today.");
+        Assert.That((AtEnd(), jump.IsVisible), Is.EqualTo((true, false)));
+
         window.MouseWheel(scroll.TranslatePoint(new Rect(scroll.Bounds.Size).Center, window)!.Value, new Vector(0, 50));
         Ui.Settle();
-        h.Capture.Feed([.. SpokenAudio.Say("en-us", "Thank you all for joining the meeting today."), .. SpokenAudio.Silence(2)]);
-        Ui.Until(() => vm.Transcript.Rows.Count > earlier.Length);
-        Ui.Settle();
+        Say("Let us look at the numbers for this quarter.");
         Assert.That((scroll.Offset.Y, jump.IsVisible), Is.EqualTo((0d, true)));
 
         Ui.Click(jump);
+        Assert.That((AtEnd(), jump.IsVisible), Is.EqualTo((true, false)));
+        // Follow goes on after Jump to latest.
+        Say("The next item on the agenda is hiring.");
         Assert.That((AtEnd(), jump.IsVisible), Is.EqualTo((true, false)));
         vm.ToggleCaptureCommand.Execute(null);
         window.Close();

@@ -111,9 +111,10 @@ public partial class TranscriptPanel : UserControl
             // The handler fires for every ScrollViewer property, so anything other than an offset
             // change must be ignored.
             if (e.Property != ScrollViewer.OffsetProperty || _scroll == null) return;
-            // The 1-pixel slack counts an offset that lands a fraction short of the maximum as
-            // still at the bottom; e.g. maximum 480.0 and offset 479.4 keeps follow on.
-            _autoScroll = _scroll.Offset.Y >= _scroll.ScrollBarMaximum.Y - 1;
+            // Reaching the bottom (within 1 pixel) turns follow on; only a move up turns it off, as
+            // ScrollIntoView may stop a row's margin short of the maximum while following.
+            if (_scroll.Offset.Y >= _scroll.ScrollBarMaximum.Y - 1) _autoScroll = true;
+            else if (_scroll.Offset.Y < e.GetOldValue<Vector>().Y) _autoScroll = false;
             JumpToLatestButton.IsVisible = !_autoScroll && TranscriptList.ItemCount > 0;
         };
         return _scroll;
