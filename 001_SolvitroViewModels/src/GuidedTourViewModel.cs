@@ -83,6 +83,8 @@ public sealed partial class GuidedTourViewModel : ObservableObject
             return;
         }
 
+        // Flags of an earlier run would otherwise carry into this one's steps.
+        _trainingStarted = _askedAssistant = _offerDeviceAudio = false;
         Enter(TourStep.TrainVoice);
         _poll.Start();
     }

@@ -314,10 +314,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 
 	private async Task PromptAndCreateSessionAsync()
 	{
+		var defaultName = DateTimeOffset.Now.LocalDateTime.ToString("MMM d, h:mm tt");
 		var result = await _shell.ShowSessionConfigAsync(
 			new SessionConfigRequest(
 				_settings.PromptTemplates,
-				SessionName: DateTimeOffset.Now.LocalDateTime.ToString("MMM d, h:mm tt"),
+				SessionName: defaultName,
 				// A new session starts in the default mode, with that mode's prompt tone.
 				TemplateName: ModeProfile.For(_settings.Mode).DefaultPromptTone,
 				SessionContext: _settings.ConversationContext,
@@ -331,7 +332,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 		// The mode is applied before the config, so the template chosen in the sheet replaces the
 		// mode's default tone instead of being replaced by it.
 		ApplySessionMode(result.SelectedMode);
-		ApplyConfigToActiveSession(result);
+		// A kept default name gives way to the new session's own stamp, which may be a minute
+		// later, so the session still counts as untitled.
+		ApplyConfigToActiveSession(result.SessionName == defaultName ? result with { SessionName = _sessionName } : result);
 	}
 
 	/// <summary>

@@ -327,7 +327,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         catch (Exception ex)
         {
             // AttachPipeline's own failures (SeedEnrolledMe, Start) leave the UI
-            // stuck mid-warmup without this.
+            // stuck mid-warmup without this. An orchestrator not yet published is published here,
+            // so StopCapture disposes it with its models.
+            lock (_audioGate) { _orchestrator ??= pipeline.Orchestrator; }
             Notify($"Couldn't start: {ex.Message}", ToastKind.Error);
             StopCapture();
         }
@@ -669,9 +671,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
             return;
         }
 
-        ApplyEnrolledVoiceprint(embedding);
+        bool saved = ApplyEnrolledVoiceprint(embedding);
         EnrollmentStatus = $"✓ Voice trained ({samples.Length / 16000.0:F0}s). Your lines will be marked “Me”.";
-        Notify("Voice profile saved — your lines will be marked “Me”.", ToastKind.Success);
+        if (saved) Notify("Voice profile saved — your lines will be marked “Me”.", ToastKind.Success);
+        else Notify("Your voice profile couldn't be saved — it lasts only until Solvitro closes.", ToastKind.Warning);
     }
 
     private void CancelEnrollment(string message)
@@ -694,12 +697,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         _enrollTimer = null;
     }
 
-    /// <summary>Persist a trained voiceprint and mark its speaker as "Me".</summary>
-    private void ApplyEnrolledVoiceprint(float[] embedding)
+    /// <summary>Persist a trained voiceprint and mark its speaker as "Me". False when the settings couldn't be saved.</summary>
+    private bool ApplyEnrolledVoiceprint(float[] embedding)
     {
         _settings.MeVoiceprint = embedding;
         _settings.MeVoiceprintDim = embedding.Length;
-        try { SettingsStore.Save(_settings); } catch { }
+        bool saved = true;
+        try { SettingsStore.Save(_settings); } catch { saved = false; }
         HasVoiceProfile = true;
 
         // Reuses an existing Me speaker so earlier segments keep their attribution; otherwise a
@@ -711,6 +715,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         _registry.MarkAsMe(me);
 
         _sessionDirty = true;
+        return saved;
     }
 
     /// <summary>Reuse the enrolled voiceprint for a new session's "Me" speaker.</summary>

@@ -399,7 +399,9 @@ public sealed partial class NotesViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                StatusMessage = ex.Message; NoteFailure(configuration: true); return;
+                StatusMessage = ex.Message; NoteFailure(configuration: true);
+                if (streamToUi) StatusReporter?.Invoke(string.Empty);
+                return;
             }
 
             var bodyFinish = LlmFinishReason.Other;
@@ -416,7 +418,7 @@ public sealed partial class NotesViewModel : ObservableObject
 
             // After a cancel nothing is committed. The draft is reverted to the store, and the
             // finally block still restores busy state for the current run.
-            if (token.IsCancellationRequested) { NotesText = _store.Notes; return; }
+            if (token.IsCancellationRequested) { NotesText = _store.Notes; if (streamToUi) StatusReporter?.Invoke(string.Empty); return; }
 
             string? bodyText = bodyTask.Status == TaskStatus.RanToCompletion ? bodyTask.Result : null;
             string? detailText = detailTask.Status == TaskStatus.RanToCompletion ? detailTask.Result : null;
@@ -461,10 +463,13 @@ public sealed partial class NotesViewModel : ObservableObject
                 else
                 {
                     var parsed = NotesExpansions.Parse(detailText, anchors);
-                    // An empty parse is accepted only when there was no prior detail to lose. It
-                    // still counts as evaluated, so the anchor set is marked committed.
-                    if (parsed.Count > 0 || priorDetail.Count == 0)
-                        adoptedExpansions = parsed;               // an empty parse never wipes existing detail
+                    // An empty parse never wipes existing detail: it keeps priorDetail, or, when none
+                    // was sent (as on a rebuild), the store's committed expansions. It still counts
+                    // as evaluated, so the anchor set is marked committed.
+                    if (parsed.Count > 0)
+                        adoptedExpansions = parsed;
+                    else if (priorDetail.Count == 0)
+                        adoptedExpansions = new(_store.Expansions);
                     adoptedDetail = true;
                 }
             }

@@ -55,11 +55,12 @@ public sealed class ToastQueue
 
         var toast = new Toast(this, text, kind, actionLabel, action, sticky) { ExpiresAt = _now() + LifetimeFor(kind) };
         Items.Add(toast);
-        // The new toast is last, so the oldest non-sticky one goes first. If every toast is sticky
-        // the loop stops, and the count may stay above MaxVisible.
+        // The new toast is last, so the oldest non-sticky one goes first; the new one itself is never
+        // evicted. If every other toast is sticky the loop stops, and the count may stay above
+        // MaxVisible.
         while (Items.Count > MaxVisible)
         {
-            var oldestTimed = Items.FirstOrDefault(t => !t.IsSticky);
+            var oldestTimed = Items.FirstOrDefault(t => !t.IsSticky && t != toast);
             if (oldestTimed is null)
                 break;
             Items.Remove(oldestTimed);

@@ -339,6 +339,8 @@ public sealed partial class TranscriptViewModel : ObservableObject
         var err = await _clipboard.TrySetTextAsync(row.Text).ConfigureAwait(true);
         if (err is null)
             Notifier?.Invoke("Line copied.", ToastKind.Success);
+        else
+            Notifier?.Invoke("Couldn't copy — clipboard is in use (" + err + ")", ToastKind.Warning);
     }
 
     [RelayCommand]
