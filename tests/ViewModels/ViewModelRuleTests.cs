@@ -81,5 +81,8 @@ public class ViewModelRuleTests
             Is.EqualTo(new[] { "So the plan, as agreed, ships on Monday.", "Any questions?", "None from me." }));
         Assert.That(transcript.Rows[0].Contains(tail.Id) && transcript.Rows[0].SpeakerName == "Dana", Is.True);
         Assert.That(transcript.Rows.Select(r => r.IsLatest), Is.EqualTo(new[] { false, false, true }));
+
+        store.Segments.Add(Say(lee, "[laughs] Sounds good.", 6)); // a tag is no word: still a two-word reply
+        Assert.That(transcript.Rows[^1].IsMinor, Is.True);
     }
 }

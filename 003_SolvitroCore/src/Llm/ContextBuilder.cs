@@ -31,9 +31,10 @@ public static class ContextBuilder
         // Speakers are resolved by id; a segment whose id is null or missing from the index counts
         // as someone else, never as me.
         var byId = SpeakerLabel.Index(speakers);
-        // The question is the last segment not said by me, whatever the window; if every segment
-        // is mine it is empty and the id null.
-        var lastOthers = segments.LastOrDefault(s => s.SpeakerId is null || !byId.TryGetValue(s.SpeakerId, out var p) || !p.IsMe);
+        // The question is the last non-blank segment not said by me, whatever the window; if there
+        // is none it is empty and the id null.
+        var lastOthers = segments.LastOrDefault(s => !string.IsNullOrWhiteSpace(s.Text)
+            && (s.SpeakerId is null || !byId.TryGetValue(s.SpeakerId, out var p) || !p.IsMe));
         var question = lastOthers?.Text ?? string.Empty;
 
         // A lastN of zero or less takes no segments in LastN mode; one above the count takes all
@@ -42,8 +43,7 @@ public static class ContextBuilder
         var lines = new List<string>();
         foreach (var seg in window)
         {
-            // Blank segments are dropped from the context but can still be chosen as the question
-            // above.
+            // Blank segments are dropped from the context, as they are from the question above.
             if (string.IsNullOrWhiteSpace(seg.Text)) continue;
             var labelled = $"{SpeakerLabel.For(seg, byId)}: {seg.Text.Trim()}";
             lines.Add(withTimestamps ? $"[{Citations.Stamp(seg.StartTime)}] {labelled}" : labelled);

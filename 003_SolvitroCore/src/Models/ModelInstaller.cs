@@ -528,6 +528,7 @@ public sealed class ModelInstaller
                 "Could not run 'tar' to extract the model archive. Windows 10 and later include it; " +
                 "on this system, install tar and try the download again. (" + ex.Message + ")");
         }
+        using var tar = proc;
         // Stderr is read to the end before waiting for exit, so a full pipe cannot deadlock the
         // two processes.
         string stderr = await proc.StandardError.ReadToEndAsync(ct).ConfigureAwait(false);

@@ -21,6 +21,10 @@ public sealed class SessionDirtyTracker : IDisposable
     {
         collection.CollectionChanged += OnCollectionChanged;
         _collections.Add(collection);
+        // Items already in the collection are hooked up as if they had just been added.
+        if (collection is System.Collections.IEnumerable items)
+            foreach (INotifyPropertyChanged item in _trackedItems[collection] = [.. items.OfType<INotifyPropertyChanged>()])
+                item.PropertyChanged += OnItemChanged;
     }
 
     private void OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)

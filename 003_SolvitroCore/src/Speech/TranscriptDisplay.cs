@@ -134,8 +134,9 @@ public static class TranscriptDisplay
         if (string.IsNullOrWhiteSpace(text)) return false;
         // Tag-only text counts as a fragment before word counting, so tags cannot be counted as
         // words.
-        if (TranscriptText.StripNonSpeechTags(text).Length == 0) return true; // music/noise tags alone, no words
-        int words = WordCount(text);
+        string speech = TranscriptText.StripNonSpeechTags(text);
+        if (speech.Length == 0) return true; // music/noise tags alone, no words
+        int words = WordCount(speech);
         if (words <= BackchannelWords) return true;
         return words <= MinorFragmentWords && !EndsSentence(text);                    // mid-clause only — a complete sentence stands
     }

@@ -155,8 +155,9 @@ public sealed class TranscriptStore
 
     private static float[]? Average(float[]? a, float[]? b)
     {
-        // When the old embedding is missing or its length differs, the result is a copy of the new
-        // one.
+        // When the new embedding is missing the old one stays; when the old one is missing or its
+        // length differs, the result is a copy of the new one.
+        if (b == null) return a;
         if (a == null || a.Length != b!.Length) return (float[])b!.Clone();
         var result = new float[a.Length];
         for (int i = 0; i < a.Length; i++) result[i] = (a[i] + b[i]) / 2f;

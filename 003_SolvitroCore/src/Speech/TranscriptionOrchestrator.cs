@@ -77,6 +77,8 @@ public sealed class TranscriptionOrchestrator : IDisposable
     public void Start()
     {
         if (IsRunning) return;
+        // A restart after Stop delivers results again.
+        _stopped = false;
         _cts = new CancellationTokenSource();
         _worker = Task.Run(() => WorkerLoopAsync(_cts.Token));
         _recognizer.Start();

@@ -229,19 +229,20 @@ public class SessionSummaryTests
     [Test]
     public void GroupFor_BucketsByLocalCalendarDay()
     {
-        var now = new DateTimeOffset(2026, 7, 26, 14, 0, 0, TimeSpan.Zero);
-        // Only the day is taken from the argument. Year, month and the UTC offset are fixed.
-        DateTimeOffset At(DateTimeOffset day, int hour) => new(2026, 7, day.Day, hour, 0, 0, TimeSpan.Zero);
+        // GroupFor compares local calendar dates, so the instants are stamped with the machine's
+        // local offset for that day and stay on the days they name.
+        var local = TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 7, 26));
+        var now = new DateTimeOffset(2026, 7, 26, 14, 0, 0, local);
+        // Only the day is taken from the argument. Year, month and the offset are fixed.
+        DateTimeOffset At(DateTimeOffset day, int hour) => new(2026, 7, day.Day, hour, 0, 0, local);
 
-        // GroupFor compares local calendar dates, so the expected groups assume the machine's
-        // local offset does not move these instants onto a different day.
         Assert.That(SessionSummary.GroupFor(At(now, 1), now), Is.EqualTo(SessionSummary.GroupToday));
-        Assert.That(SessionSummary.GroupFor(new DateTimeOffset(2026, 7, 25, 23, 59, 0, TimeSpan.Zero), now), Is.EqualTo(SessionSummary.GroupYesterday));
+        Assert.That(SessionSummary.GroupFor(new DateTimeOffset(2026, 7, 25, 23, 59, 0, local), now), Is.EqualTo(SessionSummary.GroupYesterday));
         // July 21 is 5 days before July 26, which is inside the 7-day window of today plus the 6
         // days before it.
-        Assert.That(SessionSummary.GroupFor(new DateTimeOffset(2026, 7, 21, 10, 0, 0, TimeSpan.Zero), now), Is.EqualTo(SessionSummary.GroupThisWeek));
+        Assert.That(SessionSummary.GroupFor(new DateTimeOffset(2026, 7, 21, 10, 0, 0, local), now), Is.EqualTo(SessionSummary.GroupThisWeek));
         // July 12 is 14 days back, which is outside that window, so it belongs to Earlier.
-        Assert.That(SessionSummary.GroupFor(new DateTimeOffset(2026, 7, 12, 10, 0, 0, TimeSpan.Zero), now), Is.EqualTo(SessionSummary.GroupEarlier));
+        Assert.That(SessionSummary.GroupFor(new DateTimeOffset(2026, 7, 12, 10, 0, 0, local), now), Is.EqualTo(SessionSummary.GroupEarlier));
     }
 
     [Test]
