@@ -53,8 +53,13 @@ public static class MarkdownLinks
                 ? _handCursor ??= new global::Avalonia.Input.Cursor(StandardCursorType.Hand)
                 : null;
             // Assigning only on a change keeps pointer moves within one state from re-setting the
-            // property.
-            if (!ReferenceEquals(block.Cursor, cursor)) block.Cursor = cursor;
+            // property. Off a link the hand is cleared rather than replaced by a local null, which
+            // would hide the block's themed cursor.
+            if (cursor is null)
+            {
+                if (ReferenceEquals(block.Cursor, _handCursor)) block.ClearValue(InputElement.CursorProperty);
+            }
+            else if (!ReferenceEquals(block.Cursor, cursor)) block.Cursor = cursor;
         };
 
         block.PointerReleased += (_, e) =>

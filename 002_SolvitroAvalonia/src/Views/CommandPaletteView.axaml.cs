@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -10,15 +11,21 @@ namespace Solvitro.Avalonia.Views;
 
 public partial class CommandPaletteView : UserControl
 {
+	// Removes the handler added for the previous view model's palette.
+	private Action? _detach;
+
 	public CommandPaletteView()
 	{
 		InitializeComponent();
 
-		// A handler is attached to the palette on every DataContext change and never removed.
+		// A handler is attached to the palette on every DataContext change; _detach removes it on
+		// the next one.
 		DataContextChanged += (_, _) =>
 		{
+			_detach?.Invoke();
+			_detach = null;
 			if (DataContext is not MainViewModel vm) return;
-			vm.Palette.PropertyChanged += (_, e) =>
+			PropertyChangedEventHandler changed = (_, e) =>
 			{
 				if (e.PropertyName == nameof(CommandPaletteViewModel.IsOpen) && vm.Palette.IsOpen)
 				{
@@ -32,6 +39,8 @@ public partial class CommandPaletteView : UserControl
 					PaletteList.ScrollIntoView(p);
 				}
 			};
+			vm.Palette.PropertyChanged += changed;
+			_detach = () => vm.Palette.PropertyChanged -= changed;
 		};
 
 		PaletteBox.KeyDown += OnBoxKeyDown;

@@ -77,7 +77,7 @@ public partial class HeaderBar : UserControl
 
         var headerRow = new StackPanel
         {
-            Orientation = Orientation.Vertical,
+            Orientation = Orientation.Horizontal,
             Spacing = 8d
         };
         content.Children.Add(headerRow);

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -9,26 +10,33 @@ namespace Solvitro.Avalonia.Views;
 
 public partial class HeaderBar : UserControl
 {
+    // Removes the handlers added for the previous view model.
+    private Action? _detach;
+
     public HeaderBar()
     {
         InitializeComponent();
 
         DataContextChanged += (_, _) =>
         {
+            _detach?.Invoke();
+            _detach = null;
             if (DataContext is not MainViewModel vm) return;
             ApplyRecordingClass(vm.IsRunning);
-            // Subscribed on every DataContext change; handlers on a previous view model are not
-            // removed.
-            vm.PropertyChanged += (_, e) =>
+            // Subscribed on every DataContext change; _detach removes them on the next one.
+            PropertyChangedEventHandler changed = (_, e) =>
             {
                 if (e.PropertyName == nameof(MainViewModel.IsRunning))
                     ApplyRecordingClass(vm.IsRunning);
                 else if (e.PropertyName == nameof(MainViewModel.IsAudioMenuOpen))
                     SyncAudioFlyout(vm);
             };
-
-            if (AudioFlyoutButton.Flyout is { } flyout)
-                flyout.Closed += (_, _) => vm.IsAudioMenuOpen = false;
+            vm.PropertyChanged += changed;
+            EventHandler closed = (_, _) => vm.IsAudioMenuOpen = false;
+            var flyout = AudioFlyoutButton.Flyout;
+            if (flyout is not null)
+                flyout.Closed += closed;
+            _detach = () => { vm.PropertyChanged -= changed; if (flyout is not null) flyout.Closed -= closed; };
         };
 
         PanicButton.Click += (_, _) =>

@@ -604,8 +604,13 @@ public partial class MainWindow : Window
     {
         // Each call cancels any running fade first, so the most recent call decides the final
         // state. For example, home reopened mid-fade-out stops the fade-out before fading in.
-        _homeFadeCts?.Cancel();
-        _homeFadeCts = null;
+        // Only another animated hide mid-fade-out leaves that fade-out running, as it already
+        // ends with home hidden.
+        if (show || !animate || !_homeFadingOut)
+        {
+            _homeFadeCts?.Cancel();
+            _homeFadeCts = null;
+        }
 
         if (show)
         {

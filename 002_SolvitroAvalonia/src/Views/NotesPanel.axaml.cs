@@ -23,7 +23,9 @@ public partial class NotesPanel : UserControl
         base.OnDataContextChanged(e);
         var textBox = this.FindControl<TextBox>("NotesAskBox");
         // Tunnel routing lets this handler see Enter before the TextBox, which accepts returns and
-        // would otherwise take the key as a newline.
+        // would otherwise take the key as a newline. The handler from an earlier data context is
+        // removed first, so it is added once.
+        textBox?.RemoveHandler(InputElement.KeyDownEvent, OnInputKeyDown);
         if (textBox is not null)
             textBox.AddHandler(InputElement.KeyDownEvent, OnInputKeyDown, RoutingStrategies.Tunnel);
     }
