@@ -20,7 +20,7 @@ internal sealed class CommandAudioPlayer(string command) : IAudioPlayer
 		try
 		{
 			// The writer is disposed before the player starts, so the WAV is complete on disk.
-			using (var wav = new WavWriter(path))
+			using (var wav = new WavWriter(path, sampleRate))
 				wav.Write(samples);
 
 			return await RunAsync(command, [path], ct).ConfigureAwait(false);

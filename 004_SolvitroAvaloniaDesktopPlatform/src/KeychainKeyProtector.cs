@@ -77,11 +77,11 @@ internal static class SecurityTool
 				return null;
 			// Stdin is closed so the tool can't wait on input.
 			security.StandardInput.Close();
-			// Stdout is read to the end before waiting, so a full pipe can't stall the tool.
-			var stdout = security.StandardOutput.ReadToEnd();
+			// Stdout is read while waiting, so a full pipe can't stall the tool and the timeout applies.
+			var stdout = security.StandardOutput.ReadToEndAsync();
 			if (!Wait(security) || security.ExitCode is not 0)
 				return null;
-			var line = stdout.TrimEnd('\r', '\n'); // `security` appends a newline
+			var line = stdout.Result.TrimEnd('\r', '\n'); // `security` appends a newline
 			return line.Length > 0 ? line : null;
 		}
 		catch
@@ -91,8 +91,8 @@ internal static class SecurityTool
 	}
 
 	/// <summary>
-	/// Adds or updates (<c>-U</c>) the item through <c>security</c>'s interactive mode
-	/// (<c>-i</c>), with the password given as hex (<c>-X</c>) so nothing in it can break
+	/// Adds the item, never replacing one already there, through <c>security</c>'s interactive
+	/// mode (<c>-i</c>), with the password given as hex (<c>-X</c>) so nothing in it can break
 	/// the batch line. Succeeds when reading it back returns what was stored.
 	/// </summary>
 	public static bool StorePassword(string service, string account, string secret)
@@ -104,7 +104,7 @@ internal static class SecurityTool
 				return false;
 			batch.StandardInput.Write(StoreCommand(service, account, secret));
 			batch.StandardInput.Close();
-			batch.StandardOutput.ReadToEnd(); // drain and discard the echo
+			_ = batch.StandardOutput.ReadToEndAsync(); // drain and discard the echo while waiting
 			if (!Wait(batch))
 				return false;
 		}
@@ -117,10 +117,11 @@ internal static class SecurityTool
 	}
 
 	/// <summary>
-	/// One batch line adding the item; the secret goes in as hex digits.
+	/// One batch line adding the item (no <c>-U</c>, so an existing one is kept and a fresh
+	/// master key can't overwrite it); the secret goes in as hex digits.
 	/// </summary>
 	internal static string StoreCommand(string service, string account, string secret)
-		=> $"add-generic-password -U -s {service} -a {account} -X {Convert.ToHexStringLower(Encoding.UTF8.GetBytes(secret))}\n";
+		=> $"add-generic-password -s {service} -a {account} -X {Convert.ToHexStringLower(Encoding.UTF8.GetBytes(secret))}\n";
 
 	static Process? Start(params string[] arguments) => KeyTool.Start("security", arguments);
 

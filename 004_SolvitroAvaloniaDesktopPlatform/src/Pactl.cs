@@ -121,16 +121,16 @@ public static class Pactl
             {
                 return null;
             }
-            // Stdout is read to the end before the wait, so a full pipe cannot stall the child;
-            // the timeout therefore applies only after output closes.
-            var output = process.StandardOutput.ReadToEnd();
+            // Stdout is read during the wait, so a full pipe cannot stall the child and the timeout
+            // applies even while output stays open.
+            var output = process.StandardOutput.ReadToEndAsync();
             if (!process.WaitForExit((int)Timeout.TotalMilliseconds))
             {
                 // Kill can throw if the process has already exited; that is ignored.
                 try { process.Kill(entireProcessTree: true); } catch { }
                 return null;
             }
-            return process.ExitCode == 0 ? output : null;
+            return process.ExitCode == 0 ? output.Result : null;
         }
         catch
         {

@@ -33,7 +33,12 @@ internal sealed class WindowsAudioPlayer : IAudioPlayer
 			var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 			// Handler attached before Play so a very short clip can't finish before anyone
 			// listens.
-			output.PlaybackStopped += (_, _) => finished.TrySetResult();
+			// A device that fails or goes away mid-clip stops it with an error, which fails the wait.
+			output.PlaybackStopped += (_, e) =>
+			{
+				if (e.Exception is null) finished.TrySetResult();
+				else finished.TrySetException(e.Exception);
+			};
 			output.Init(source);
 			output.Play();
 
@@ -54,7 +59,7 @@ internal sealed class WindowsAudioPlayer : IAudioPlayer
 		}
 		catch (Exception)
 		{
-			// No output device, or the hardware rejected the format
+			// No output device, the hardware rejected the format, or the device failed mid-clip
 			return false;
 		}
 	}

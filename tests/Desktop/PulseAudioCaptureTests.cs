@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Versioning;
 using Solvitro.Avalonia.Desktop.Platform;
 
@@ -28,6 +30,33 @@ public class PulseAudioCaptureTests
 		Assert.That(heard, Is.GreaterThan(0.3f));
 		Assert.That(level, Is.GreaterThan(0.3f));
 		Assert.That(stopped, Is.False); // a requested stop isn't a fault
+	}
+
+	[Test]
+	public async Task Samples_PlayAtTheirOwnRate()
+	{
+		var clock = Stopwatch.StartNew();
+		Assert.That(await new CommandAudioPlayer("paplay").PlayAsync(new float[4 * 8000], 8000), Is.True);
+		Assert.That(clock.Elapsed.TotalSeconds, Is.GreaterThan(3.5)); // four seconds, not two as 16 kHz
+	}
+
+	[Test]
+	public void ListInputDevices_FromAServerThatNeverAnswers_IsEmptyWithinTheBound()
+	{
+		using var silent = new TcpListener(IPAddress.Loopback, 0);
+		silent.Start(); // connections land in the backlog and are never answered
+		var previous = Environment.GetEnvironmentVariable("PULSE_SERVER");
+		Environment.SetEnvironmentVariable("PULSE_SERVER", $"tcp:127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+		try
+		{
+			var listing = Task.Run(() => new PulseAudioCapture().ListInputDevices());
+			Assert.That(listing.Wait(TimeSpan.FromSeconds(10)), Is.True);
+			Assert.That(listing.Result, Is.Empty);
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("PULSE_SERVER", previous);
+		}
 	}
 
 	[Test]

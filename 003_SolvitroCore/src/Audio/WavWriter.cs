@@ -4,9 +4,10 @@ using System.Text;
 namespace Solvitro.Core.Audio;
 
 /// <summary>
-/// Streams 16-bit mono PCM at <see cref="WavFormat.SampleRate"/> to a WAVE file without holding
-/// the audio in memory. The header sizes are rewritten and the file flushed every five seconds of
-/// audio, so a crash leaves a readable file that lacks at most the audio since the last patch.
+/// Streams 16-bit mono PCM at <see cref="WavFormat.SampleRate"/>, or the rate it is given, to a
+/// WAVE file without holding the audio in memory. The header sizes are rewritten and the file
+/// flushed every 80000 samples (five seconds at 16 kHz), so a crash leaves a readable file that
+/// lacks at most the audio since the last patch.
 /// </summary>
 public sealed class WavWriter : IDisposable
 {
@@ -16,6 +17,7 @@ public sealed class WavWriter : IDisposable
     private const long PatchEverySamples = WavFormat.SampleRate * 5; // 5 s of audio
 
     private readonly FileStream _stream;
+    private readonly int _sampleRate;
     private long _samples;
     private long _samplesAtLastPatch;
     /// <summary>
@@ -23,8 +25,9 @@ public sealed class WavWriter : IDisposable
     /// </summary>
     private readonly byte[] _buffer = new byte[WavFormat.SampleRate * WavFormat.BytesPerSample]; // 1 s per write
 
-    public WavWriter(string path)
+    public WavWriter(string path, int sampleRate = WavFormat.SampleRate)
     {
+        _sampleRate = sampleRate;
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // FileShare.Read lets WavReader open the file while it is still being written.
         _stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
@@ -80,7 +83,7 @@ public sealed class WavWriter : IDisposable
 
     private void WriteHeader(long dataBytes)
     {
-        var header = WavReader.BuildHeader(dataBytes);
+        var header = WavReader.BuildHeader(dataBytes, _sampleRate);
         _stream.Position = 0;
         _stream.Write(header, 0, header.Length);
         // Extends the file to full header size even if the header came out short.
@@ -128,12 +131,12 @@ public static class WavReader
         return Math.Max(0, (bytes - WavFormat.HeaderBytes) / WavFormat.BytesPerSample) / (double)WavFormat.SampleRate;
     }
 
-    /// <summary>The canonical 44-byte header for 16-bit mono PCM at
-    /// <see cref="WavFormat.SampleRate"/>. Patched in place by <see cref="WavWriter"/> every few
-    /// seconds while recording.</summary>
-    public static byte[] BuildHeader(long dataBytes)
+    /// <summary>The canonical 44-byte header for 16-bit mono PCM at <paramref name="sampleRate"/>,
+    /// <see cref="WavFormat.SampleRate"/> unless given. Patched in place by <see cref="WavWriter"/>
+    /// every few seconds while recording.</summary>
+    public static byte[] BuildHeader(long dataBytes, int sampleRate = WavFormat.SampleRate)
     {
-        const int byteRate = WavFormat.SampleRate * WavFormat.BytesPerSample;        // mono
+        var byteRate = sampleRate * WavFormat.BytesPerSample;        // mono
         const int blockAlign = WavFormat.BytesPerSample;
 
         // Clamped so that 36 + the data size still fits in the 32-bit RIFF size field.
@@ -152,7 +155,7 @@ public static class WavReader
         Ascii(12, "fmt "); U32(16, 16); U16(20, 1); U16(22, 1);
         // A 16000 Hz rate gives a byte rate of 32000 and a 2-byte block; the last field is 16 bits
         // per sample.
-        U32(24, WavFormat.SampleRate); U32(28, byteRate); U16(32, blockAlign); U16(34, 16);
+        U32(24, (uint)sampleRate); U32(28, (uint)byteRate); U16(32, blockAlign); U16(34, 16);
         Ascii(36, "data"); U32(40, dataSize);
 
         return header;
