@@ -65,10 +65,11 @@ internal static class SecretTool
 			if (tool is null)
 				return null;
 			tool.StandardInput.Close();
-			var stdout = tool.StandardOutput.ReadToEnd();
+			// Stdout is read while waiting, so a tool stalled on a prompt still meets the timeout.
+			var stdout = tool.StandardOutput.ReadToEndAsync();
 			if (!Wait(tool) || tool.ExitCode is not 0)
 				return null;
-			var line = stdout.TrimEnd('\r', '\n');
+			var line = stdout.Result.TrimEnd('\r', '\n');
 			return line.Length > 0 ? line : null;
 		}
 		catch
@@ -87,7 +88,7 @@ internal static class SecretTool
 				return false;
 			tool.StandardInput.Write(secret);
 			tool.StandardInput.Close();
-			tool.StandardOutput.ReadToEnd();
+			_ = tool.StandardOutput.ReadToEndAsync(); // drained while waiting
 			if (!Wait(tool))
 				return false;
 		}
