@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         // handed to both the recorder (clip offsets) and the pipeline (segment
         // timestamps) so the two share a single time origin — never compare
         // against the store's clock, it drifts from capture time.
-        var capturedAt = DateTimeOffset.Now - TimeSpan.FromSeconds(count / 16000.0);
+        var capturedAt = DateTimeOffset.Now - TimeSpan.FromSeconds(count / (double)IAudioCapture.SampleRate);
 
         TranscriptionOrchestrator orchestrator;
         lock (_audioGate)
@@ -629,7 +629,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 
         // Needs at least 3 s at 16 kHz (48000 samples) and an RMS of at least 0.005; quieter or
         // shorter takes make a weak voiceprint.
-        if (samples.Length < 16000 * 3 || NonSpeechFilter.Rms(samples) < 0.005f)
+        if (samples.Length < IAudioCapture.SampleRate * 3 || NonSpeechFilter.Rms(samples) < 0.005f)
         {
             IsEnrolling = false;
             UpdateMonitor();
@@ -650,7 +650,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
                 // The embedder is built and disposed inside the pool task, so the native model
                 // never lives on the UI thread.
                 using var embedder = new SherpaSpeakerEmbedder(speakerModel, settings.NumThreads, settings.Provider);
-                return embedder.Compute(samples, 16000);
+                return embedder.Compute(samples, IAudioCapture.SampleRate);
             });
         }
         catch (Exception ex)
@@ -672,7 +672,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         }
 
         bool saved = ApplyEnrolledVoiceprint(embedding);
-        EnrollmentStatus = $"✓ Voice trained ({samples.Length / 16000.0:F0}s). Your lines will be marked “Me”.";
+        EnrollmentStatus = $"✓ Voice trained ({samples.Length / (double)IAudioCapture.SampleRate:F0}s). Your lines will be marked “Me”.";
         if (saved) Notify("Voice profile saved — your lines will be marked “Me”.", ToastKind.Success);
         else Notify("Your voice profile couldn't be saved — it lasts only until Solvitro closes.", ToastKind.Warning);
     }

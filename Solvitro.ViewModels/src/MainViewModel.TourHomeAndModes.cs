@@ -167,7 +167,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         }
         // The samples are handed over as 16 kHz. An empty read returns false without calling the
         // player.
-        return samples.Length != 0 && await _player.PlayAsync(samples, 16000, ct);
+        return samples.Length != 0 && await _player.PlayAsync(samples, WavFormat.SampleRate, ct);
     }
 
     // ---------------------------------------------------------------------

@@ -11,7 +11,7 @@ public readonly record struct CapturedFrame(float[] Samples, DateTimeOffset Capt
     /// <summary>
     /// Duration assumes the 16 kHz rate, so 8000 samples end half a second after CapturedAt.
     /// </summary>
-    public DateTimeOffset End => CapturedAt + TimeSpan.FromSeconds(Samples.Length / 16000.0);
+    public DateTimeOffset End => CapturedAt + TimeSpan.FromSeconds(Samples.Length / (double)PrerollBuffer.SampleRate);
 }
 
 /// <summary>
