@@ -70,7 +70,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         }
         // Exactly 1.0 is the default size; any other scale, such as 1.1, gets a hint that Ctrl+0
         // resets it.
-        string hint = value == 1.0 ? " (default)" : " · Ctrl+0 resets";
+        string hint = value == ReadingScale.Default ? " (default)" : " · Ctrl+0 resets";
         _textSizeToast = Toasts.Show("Text size " + ReadingScale.Percent(value) + hint, ToastKind.Info, null, null, false);
     }
 

@@ -190,7 +190,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 			// A peak above 0.98 counts as clipping; a peak of 0.02 or more while recording counts
 			// as speech heard.
 			IsClipping = peak > 0.98;
-			if (IsRunning && peak >= 0.02) MarkHeard();
+			if (IsRunning && peak >= CaptureClock.AudibleLevel) MarkHeard();
 		});
 		// An unexpected device shutdown — Bluetooth disconnect, permission revoked.
 		// Post to the UI dispatcher.

@@ -408,7 +408,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         foreach (var item in Sessions.Items
             .Where(s => s.IsSubstantial)
             .OrderByDescending(s => s.UpdatedAt)
-            .Take(8))
+            .Take(HomeRecentsCount))
         {
             HomeRecents.Add(item);
         }

@@ -229,7 +229,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(LargerTextCommand))]
     [NotifyCanExecuteChangedFor(nameof(SmallerTextCommand))]
-    private double textScale = 1.0;
+    private double textScale = ReadingScale.Default;
 
     private Toast? _textSizeToast;
 
@@ -581,7 +581,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
     private void SmallerText() => TextScale = ReadingScale.Smaller(TextScale);
 
     [RelayCommand]
-    private void ResetTextSize() => TextScale = 1d;
+    private void ResetTextSize() => TextScale = ReadingScale.Default;
 
     /// <summary>
     /// These follow ReadingScale's limits. The commands are re-queried whenever TextScale changes,
