@@ -141,10 +141,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 			// Recolouring speakers changes observed speaker objects, which fires the dirty
 			// tracker; the flag is put back afterwards so a theme change alone never causes a
 			// save.
-			var savedVoice = _sessionDirty;
+			var wasDirty = _sessionDirty;
 			Speakers.RefreshColors();
 			Transcript.RefreshSpeakerColors();
-			_sessionDirty = savedVoice;           // a voice colour isn't a session edit
+			_sessionDirty = wasDirty;             // a voice colour isn't a session edit
 			IsHighContrast = applied == Core.Models.ThemeMode.HighContrast;
 		};
 
