@@ -16,8 +16,8 @@ public static class ThemePalette
         _ => mode,
     };
 
-    /// <summary>Each token's value per tone: Light, Dark, Studio (the Paper tone) and the high-contrast fallback.</summary>
-    public static readonly (string Key, string Light, string Dark, string Studio, string HighContrast)[] Entries =
+    /// <summary>Each token's value per tone: Light, Dark, Paper and the high-contrast fallback.</summary>
+    public static readonly (string Key, string Light, string Dark, string Paper, string HighContrast)[] Entries =
     {
         ("App.Bg", "#F7F6F3", "#15181F", "#EFE7D9", "#000000"),
         ("App.Surface", "#FFFFFF", "#1E222B", "#FCFAF4", "#000000"),
@@ -45,7 +45,7 @@ public static class ThemePalette
         Entries.Select(s => new KeyValuePair<string, string>(s.Key, concrete switch
         {
             ThemeMode.Dark => s.Dark,
-            ThemeMode.Paper => s.Studio,
+            ThemeMode.Paper => s.Paper,
             ThemeMode.HighContrast => s.HighContrast,
             _ => s.Light,
         }));
