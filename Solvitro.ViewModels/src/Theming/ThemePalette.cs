@@ -108,16 +108,16 @@ public static class ThemePalette
 
         // 6. role-coloured tokens PROVE their own pairing or inherit the text.
         foreach (var key in new[] { "App.Tertiary", "App.Danger", "App.MeterGood", "App.MeterClip", "App.Recording" })
-            if (Min4_5(palette[key])) palette[key] = text;
+            if (FailsAa(palette[key])) palette[key] = text;
 
         // Contrast of the colour against the surface it sits on worst — it only counts
         // if it clears AA for BOTH grounds.
-        double Contrast4_5Floor(string colour) =>
+        double WorstContrast(string colour) =>
             Math.Min(Contrast(colour, ground), Contrast(colour, raised));
 
         // This is true when the colour falls below 4.5 against either the ground or the raised
         // surface; such role colours are then replaced by the text colour.
-        bool Min4_5(string colour) => Contrast4_5Floor(colour) < 4.5;
+        bool FailsAa(string colour) => WorstContrast(colour) < 4.5;
 
         // 7. App.Recording is a BACKGROUND (its label sits on it): prove its pair or proxy
         // the accent.
