@@ -864,10 +864,10 @@ public sealed partial class LlmPanelViewModel : ObservableObject
                     // History change handler then pulls the cursor back into range.
                     while (History.Count > 100) { History.RemoveAt(History.Count - 1); }
                     UpdateModelStats(ttftMs, sw.ElapsedMilliseconds, sb.Length);
-                    if (answersSegmentId is { } opened)
+                    if (answersSegmentId is { } answered)
                     {
-                        MarkQueueAnswered(opened);
-                        if (markAutoAnswered) { MarkAutoAnswered(opened); }
+                        MarkQueueAnswered(answered);
+                        if (markAutoAnswered) { MarkAutoAnswered(answered); }
                     }
                 }
                 else
