@@ -129,7 +129,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 		Llm.PromptViewer = ShowPrompt;
 		Notes.StatusReporter = ReportProgress;
 		Notes.Notifier = NotifyOutcome;
-		Notes.FirstNotesCommitted = () => _ = SuggestSessionTitleAsync();
+		Notes.NotesCommitted = () => _ = SuggestSessionTitleAsync();
 		Notes.Mode = CurrentMode;
 		Transcript.LabelStyle = Profile.SpeakerLabels;
 		Transcript.OthersLabel = Profile.OthersLabel;

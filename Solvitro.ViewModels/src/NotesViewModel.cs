@@ -65,7 +65,7 @@ public sealed partial class NotesViewModel : ObservableObject
     public Action<string, ToastKind>? Notifier { get; set; }
 
     /// <summary>Raised whenever a notes update commits a new body.</summary>
-    public Action? FirstNotesCommitted { get; set; }
+    public Action? NotesCommitted { get; set; }
 
     public NotesViewModel(TranscriptStore store, SpeakerRegistry registry, AppSettings settings,
         Func<ILlmService> llmFactory, IUiTimerFactory timers, IClipboardService clipboard)
@@ -485,7 +485,7 @@ public sealed partial class NotesViewModel : ObservableObject
                 // and remains regenerable after a crash (§16.9.4, §16.9.7).
                 if (adoptedDetail) _committedAnchors = NotesExpansions.Signature(anchors);
                 _lastUpdatedStamp = $"Updated {DateTime.Now:h:mm tt}";
-                if (adoptedBody) FirstNotesCommitted?.Invoke();
+                if (adoptedBody) NotesCommitted?.Invoke();
             }
 
             // A partial success still commits whatever succeeded above, but it counts as a failure
