@@ -426,7 +426,7 @@ public sealed partial class NotesViewModel : ObservableObject
             var detailErr = detailTask.Exception?.GetBaseException();
 
             string? problem = null;
-            var config = false;
+            var configurationError = false;
             var adoptBody = priorBody;
             var adoptedBody = false;
             if (doBody)
@@ -435,7 +435,7 @@ public sealed partial class NotesViewModel : ObservableObject
                 // adoptBody as priorBody. A detail-only commit then rewrites the same body text
                 // instead of dropping it.
                 if (bodyText is null)
-                { problem = "Error: " + (bodyErr?.Message ?? "the notes update did not complete."); config |= bodyErr is not null && LlmFailure.IsConfiguration(bodyErr); }
+                { problem = "Error: " + (bodyErr?.Message ?? "the notes update did not complete."); configurationError |= bodyErr is not null && LlmFailure.IsConfiguration(bodyErr); }
                 else if (bodyText.Length == 0)
                     problem = "The model returned no notes text; document left unchanged.";
                 else if (bodyFinish == LlmFinishReason.Truncated)
@@ -454,7 +454,7 @@ public sealed partial class NotesViewModel : ObservableObject
                     // ??= keeps the body's problem message when both streams fail, since the body
                     // error is the one shown.
                     problem ??= "Detail update failed: " + (detailErr?.Message ?? "it did not complete.");
-                    config |= detailErr is not null && LlmFailure.IsConfiguration(detailErr);
+                    configurationError |= detailErr is not null && LlmFailure.IsConfiguration(detailErr);
                     // A failed detail pass takes the store's expansions as they are now rather
                     // than priorDetail. On a rebuild priorDetail is empty and would otherwise wipe
                     // committed detail.
@@ -495,7 +495,7 @@ public sealed partial class NotesViewModel : ObservableObject
                 StatusMessage = problem;
                 NotesText = _store.Notes;   // revert any partial draft
                 if (streamToUi) Notifier?.Invoke("Notes update failed — see the notes panel.", ToastKind.Error);
-                NoteFailure(config);
+                NoteFailure(configurationError);
                 return;
             }
             _consecutiveFailures = 0;
