@@ -607,7 +607,7 @@ public sealed partial class NotesViewModel : ObservableObject
     private string _notesText = string.Empty;
 
     public string NotesDisplay =>
-        Citations.Linkify(_notesText, _store.Segments);
+        Citations.Linkify(NotesText, _store.Segments);
 
     /// <summary>The user's in-progress working notes, restored across restart through <see cref="TranscriptStore.UserNotes"/>.</summary>
     [ObservableProperty]
