@@ -13,7 +13,7 @@ namespace Solvitro.ViewModels;
 /// <summary>
 /// Owns the AI-maintained meeting notes: the ~5s auto-trigger loop, manual refresh/rebuild, cancel,
 /// copy-as-markdown, failure backoff, and the notes delta. The watermark bookkeeping lives next to
-/// <see cref="TranscriptStore.AiNotes"/> (architecture §3.5). Statuses go through <see cref="StatusReporter"/>.
+/// <see cref="TranscriptStore.AiNotes"/>. Statuses go through <see cref="StatusReporter"/>.
 /// </summary>
 public sealed partial class NotesViewModel : ObservableObject
 {
@@ -38,7 +38,7 @@ public sealed partial class NotesViewModel : ObservableObject
 
     /// <summary>
     /// The largest prefix of the transcript the accumulated notes genuinely cover. Owned here, next to the delta
-    /// bookkeeping it serves — the document must not carry model-invented positions (architecture §3.5).
+    /// bookkeeping it serves — the document must not carry model-invented positions.
     /// </summary>
     private NotesWatermark _watermark = NotesWatermark.Empty;
 
@@ -49,19 +49,19 @@ public sealed partial class NotesViewModel : ObservableObject
     private bool _syncingUserNotes;
     private string _lastUpdatedStamp = string.Empty;
 
-    /// <summary>Anchor set incorporated into the expansions we currently hold (architecture §3.5, §16.9).</summary>
+    /// <summary>Anchor set incorporated into the expansions we currently hold.</summary>
     private string _committedAnchors = string.Empty;
 
     /// <summary>Most recent anchor set observed in the user text, whether or not it has been committed yet.</summary>
     private string _lastSeenAnchors = string.Empty;
 
-    /// <summary>When <see cref="_lastSeenAnchors"/> last changed — debounces the expansion trigger (§16.9.9).</summary>
+    /// <summary>When <see cref="_lastSeenAnchors"/> last changed — debounces the expansion trigger.</summary>
     private DateTime _anchorsChangedUtc = DateTime.UtcNow;
 
     /// <summary>Reports a page-level status line (empty clears), e.g. "Updating notes…" / "Notes updated.".</summary>
     public Action<string>? StatusReporter { get; set; }
 
-    /// <summary>Interrupts the page with a transient toast — visibility contract, architecture §11.</summary>
+    /// <summary>Interrupts the page with a transient toast.</summary>
     public Action<string, ToastKind>? Notifier { get; set; }
 
     /// <summary>Raised whenever a notes update commits a new body.</summary>
@@ -76,7 +76,7 @@ public sealed partial class NotesViewModel : ObservableObject
         _llmFactory = llmFactory;
         _clipboard = clipboard;
 
-        // Notes are meant to survive a restart (architecture §3.5): the store seeds the persisted document.
+        // Notes are meant to survive a restart: the store seeds the persisted document.
         _notesText = store.Notes;
 
         // The user's own draft is restorable the same way.
@@ -114,7 +114,7 @@ public sealed partial class NotesViewModel : ObservableObject
         }
     }
 
-    // Living notes are a per-mode feature (NotesRedesign.md §3); modes without them show no auto-notes switch.
+    // Living notes are a per-mode feature; modes without them show no auto-notes switch.
     public bool ShowsAutoNotes => Profile.UsesLivingNotes;
 
     public string UpdateActionText =>
@@ -125,7 +125,7 @@ public sealed partial class NotesViewModel : ObservableObject
     public string EmptyHint => Profile.NotesEmptyHint;
 
     /// <summary>
-    /// True while a capture is running for this ViewModel; gates the auto-notes loop (NotesRedesign.md §2.1/§3).
+    /// True while a capture is running for this ViewModel; gates the auto-notes loop.
     /// </summary>
     public bool CaptureRunning
     {
@@ -144,7 +144,7 @@ public sealed partial class NotesViewModel : ObservableObject
 
     public bool ShowsAutoNotesToggle => ShowsAutoNotes && (_captureRunning || string.IsNullOrWhiteSpace(NotesText));
 
-    /// <summary>Drives the column's transcript↔notes split pane and label (NotesRedesign.md §2.1/§5.4).</summary>
+    /// <summary>Drives the column's transcript↔notes split pane and label.</summary>
     public bool HasNotes => !string.IsNullOrWhiteSpace(NotesText);
 
     private ModeProfile Profile => ModeProfile.For(_mode);
@@ -155,7 +155,7 @@ public sealed partial class NotesViewModel : ObservableObject
     /// <summary>
     /// The auto-update loop is ON (switch) AND the current mode runs living notes AND a transcript is actually
     /// streaming. The switch alone MUST NOT start timers in modes that produce no document, and a finished
-    /// transcript MUST NOT keep the model loop warm (architecture §3.11/§11).
+    /// transcript MUST NOT keep the model loop warm.
     /// </summary>
     private void UpdateTimerState()
     {
@@ -187,7 +187,7 @@ public sealed partial class NotesViewModel : ObservableObject
         var anchorsChanged = ObserveAnchors(out var anchors);
         var hasWork = !delta.IsEmpty || anchorsChanged;
 
-        // Fresh anchors wait for the same cadence as new speech; they do not run on their own poll (§16.9.9).
+        // Fresh anchors wait for the same cadence as new speech; they do not run on their own poll.
         if (!hasWork)
         {
             // Nothing pending: close the eligibility window.
@@ -195,7 +195,7 @@ public sealed partial class NotesViewModel : ObservableObject
             return;
         }
 
-        // Eligibility window opens at the first change and is never reset by accumulation (§16.9.4).
+        // Eligibility window opens at the first change and is never reset by accumulation.
         if (!delta.IsEmpty) _pendingSinceUtc ??= DateTime.UtcNow;
         var now = DateTime.UtcNow;
         var opts = NotesCadenceOptions.Default;
@@ -211,7 +211,7 @@ public sealed partial class NotesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Called when capture stops: drains a pending body delta and a pending anchor expansion (§16.9.9) right away
+    /// Called when capture stops: drains a pending body delta and a pending anchor expansion right away
     /// rather than leaving them for a later start.
     /// </summary>
     public void RunPendingUpdate()
@@ -263,11 +263,11 @@ public sealed partial class NotesViewModel : ObservableObject
     private NotesDelta BuildDelta() =>
         NotesDeltaBuilder.Build(_store.Segments, _registry.Speakers, _watermark, Cites);
 
-    // ---- Meeting notes: living notes + per-anchor expansions (NotesRedesign.md §16.9) ----
+    // ---- Meeting notes: living notes + per-anchor expansions ----
 
     /// <summary>
     /// Snapshot the user's TEXT anchors and detect growth, WITHOUT committing (the body worker may adopt nothing
-    /// while busy, but the eligibility window must keep counting — §16.9.4).
+    /// while busy, but the eligibility window must keep counting).
     /// </summary>
     private bool ObserveAnchors(out IReadOnlyList<NotesAnchor> anchors)
     {
@@ -283,7 +283,7 @@ public sealed partial class NotesViewModel : ObservableObject
         return sig != _committedAnchors;
     }
 
-    /// <summary>Only the first observation and a reconnect earn a whole-transcript pass (§16.9.4). Ordinary new
+    /// <summary>Only the first observation and a reconnect earn a whole-transcript pass. Ordinary new
     /// speech NEVER forces a rebuild from Segments[0].</summary>
     private bool NeedsFullBuild(NotesDelta delta) =>
         string.IsNullOrWhiteSpace(_store.AiNotes) || delta.IsResync;
@@ -298,7 +298,7 @@ public sealed partial class NotesViewModel : ObservableObject
         var delta = BuildDelta();
         var anchorsChanged = ObserveAnchors(out var anchors);
         var anchorPending = anchors.Any(a => a.IsExpandable);
-        // Nothing new and no pending anchor edit: say so instead of re-running (§16.9.13).
+        // Nothing new and no pending anchor edit: say so instead of re-running.
         if (!NeedsFullBuild(delta) && delta.IsEmpty && !(anchorPending && anchorsChanged))
         {
             Notifier?.Invoke("Notes are already up to date.", ToastKind.Info);
@@ -312,14 +312,14 @@ public sealed partial class NotesViewModel : ObservableObject
     {
         FlushUserNotes();
         if (_store.Segments.Count == 0) { StatusMessage = "Nothing to summarize yet — start capturing first."; return Task.CompletedTask; }
-        // The explicit identity refresh: restructure the body AND refresh every expandable anchor (§16.9.3).
+        // The explicit identity refresh: restructure the body AND refresh every expandable anchor.
         return RunAsync(BuildDelta(), forceFullRebuild: true, expandWholeTranscript: true, streamToUi: true);
     }
 
     /// <summary>Cancels an in-flight notes update; the draft reverts to the committed document.</summary>
     public void CancelRefresh() => _cts?.Cancel();
 
-    /// <summary>Cancels the in-flight notes update (NotesRedesign.md §6.4/§12).</summary>
+    /// <summary>Cancels the in-flight notes update.</summary>
     [RelayCommand]
     private void Cancel() => CancelRefresh();
 
@@ -339,7 +339,7 @@ public sealed partial class NotesViewModel : ObservableObject
 
     /// <summary>
     /// Commits the body and all detail panels as one store replacement. Overlap between a watermark response
-    /// and a new delta is accepted (architecture §3.5).
+    /// and a new delta is accepted.
     /// </summary>
     private async Task RunAsync(NotesDelta delta, bool forceFullRebuild, bool expandWholeTranscript, bool streamToUi)
     {
@@ -354,7 +354,7 @@ public sealed partial class NotesViewModel : ObservableObject
         var anchorsPending = anchors.Any(a => a.IsExpandable);
         var doBody = !delta.IsEmpty;
 
-        // A whole-transcript pass re-expands every expandable anchor (§16.9.4). Otherwise only a genuine transcript
+        // A whole-transcript pass re-expands every expandable anchor. Otherwise only a genuine transcript
         // delta earns another per-anchor pass.
         var wholePass = expandWholeTranscript || fullRebuild;
         var doDetail = anchorsPending && (wholePass || !delta.IsEmpty);
@@ -440,7 +440,7 @@ public sealed partial class NotesViewModel : ObservableObject
                     problem = "The model returned no notes text; document left unchanged.";
                 else if (bodyFinish == LlmFinishReason.Truncated)
                     // A truncated note must never become the document: the deltas are forward-only, so a clipped
-                    // section would be orphaned until the next full rebuild. Drop it and say why (NotesRedesign §1.2).
+                    // section would be orphaned until the next full rebuild. Drop it and say why.
                     problem = "The notes update hit the output-token limit and was NOT saved — raise Max tokens in Settings.";
                 else { adoptBody = bodyText; adoptedBody = true; }
             }
@@ -482,7 +482,7 @@ public sealed partial class NotesViewModel : ObservableObject
                 // the same delta pending for the next body run.
                 if (adoptedBody) { _watermark = delta.Watermark; _pendingSinceUtc = null; }
                 // Only the anchors this pass actually evaluated are settled — an uncommitted edit keeps its debounce
-                // and remains regenerable after a crash (§16.9.4, §16.9.7).
+                // and remains regenerable after a crash.
                 if (adoptedDetail) _committedAnchors = NotesExpansions.Signature(anchors);
                 _lastUpdatedStamp = $"Updated {DateTime.Now:h:mm tt}";
                 if (adoptedBody) NotesCommitted?.Invoke();
@@ -631,12 +631,12 @@ public sealed partial class NotesViewModel : ObservableObject
     {
         if (_syncingUserNotes) return;
 
-        // Persist after the user stops typing instead of on every keystroke (architecture §16.2).
+        // Persist after the user stops typing instead of on every keystroke.
         _userNotesTimer.Stop();
         _userNotesTimer.Start();
     }
 
-    /// <summary>Commit the deferred user-notes draft before a document write needs the current text (NotesRedesign.md §1.2).</summary>
+    /// <summary>Commit the deferred user-notes draft before a document write needs the current text.</summary>
     public void FlushUserNotes()
     {
         // This does nothing when no debounce is pending, so nothing is written to the store when
@@ -647,7 +647,7 @@ public sealed partial class NotesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The switch is a user preference (architecture §3.11), so a change is always persisted immediately — a toggle
+    /// The switch is a user preference, so a change is always persisted immediately — a toggle
     /// followed by a crash must not resurrect the old preference.
     /// </summary>
     partial void OnAutoNotesChanged(bool value)
