@@ -60,7 +60,7 @@ public static class ThemePalette
         // which role colours and which scrim the palette starts from.
         var dark = Luminance(ground) < 0.5;
 
-        // 2. FOUR surfaces: bg ← Window, raised ← 10 % toward the text, border = text.
+        // FOUR surfaces: bg ← Window, raised ← 10 % toward the text, border = text.
         var palette = Entries.ToDictionary(s => s.Key, s => s.HighContrast);
         // The bundled high-contrast role colours are bright and suited to a black ground, so a
         // light OS ground swaps in the darker signal set before any contrast checks run.
@@ -83,10 +83,10 @@ public static class ThemePalette
         palette["App.Secondary"] = text;
         palette["Brand.MarkBar"] = text;
 
-        // 3. The hover SCRIM keeps its ALPHA (it layers over each element's own ground).
+        // The hover SCRIM keeps its ALPHA (it layers over each element's own ground).
         palette["App.HoverScrim"] = dark ? "#40FFFFFF" : "#33000000";
 
-        // 4./5. Every PAIR keeps its own role: one accent, and its hover state.
+        // Every PAIR keeps its own role: one accent, and its hover state.
         var accent = new[] { os.Highlight, os.Hotlight }
             .FirstOrDefault(c => !string.IsNullOrEmpty(c) && Math.Min(Contrast(c, ground), Contrast(c, raised)) >= 4.5)
             ?? text;
@@ -106,7 +106,7 @@ public static class ThemePalette
         // it fails either check, it collapses to the plain ground.
         palette["App.AccentSoft"] = Contrast(text, soft) >= 4.5 && Contrast(accent, soft) >= 3 ? soft : ground;
 
-        // 6. role-coloured tokens PROVE their own pairing or inherit the text.
+        // Role-coloured tokens PROVE their own pairing or inherit the text.
         foreach (var key in new[] { "App.Tertiary", "App.Danger", "App.MeterGood", "App.MeterClip", "App.Recording" })
             if (FailsAa(palette[key])) palette[key] = text;
 
@@ -119,7 +119,7 @@ public static class ThemePalette
         // surface; such role colours are then replaced by the text colour.
         bool FailsAa(string colour) => WorstContrast(colour) < 4.5;
 
-        // 7. App.Recording is a BACKGROUND (its label sits on it): prove its pair or proxy
+        // App.Recording is a BACKGROUND (its label sits on it): prove its pair or proxy
         // the accent.
         if (Contrast(palette["App.OnAccent"], palette["App.Recording"]) < 4.5)
             palette["App.Recording"] = accent;
