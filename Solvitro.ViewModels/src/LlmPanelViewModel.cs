@@ -814,7 +814,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
             // Auto-answers pass false so a card the user is reading is not yanked back to the live
             // answer.
             if (userInitiated) { SetAnswerCursor(0); }
-            // Built before anything streams: a bad endpoint or missing SOLVITRO_LLM_API_KEY fails
+            // Built before anything streams: a bad endpoint or a missing API key fails
             // here and the message stands.
             ILlmService service;
             try { service = _llmFactory(); }
