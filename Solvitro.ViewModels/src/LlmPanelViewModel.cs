@@ -814,7 +814,7 @@ public sealed partial class LlmPanelViewModel : ObservableObject
             // Auto-answers pass false so a card the user is reading is not yanked back to the live
             // answer.
             if (userInitiated) { SetAnswerCursor(0); }
-            // Built before anything streams: a bad endpoint or missing SOLVITRO_LLM_API_KEY fails
+            // Built before anything streams: a bad endpoint or a missing API key fails
             // here and the message stands.
             ILlmService service;
             try { service = _llmFactory(); }
@@ -864,10 +864,10 @@ public sealed partial class LlmPanelViewModel : ObservableObject
                     // History change handler then pulls the cursor back into range.
                     while (History.Count > 100) { History.RemoveAt(History.Count - 1); }
                     UpdateModelStats(ttftMs, sw.ElapsedMilliseconds, sb.Length);
-                    if (answersSegmentId is { } opened)
+                    if (answersSegmentId is { } answered)
                     {
-                        MarkQueueAnswered(opened);
-                        if (markAutoAnswered) { MarkAutoAnswered(opened); }
+                        MarkQueueAnswered(answered);
+                        if (markAutoAnswered) { MarkAutoAnswered(answered); }
                     }
                 }
                 else

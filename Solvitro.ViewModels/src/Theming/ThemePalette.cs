@@ -16,8 +16,8 @@ public static class ThemePalette
         _ => mode,
     };
 
-    /// <summary>Each token's value per tone: Light, Dark, Studio (the Paper tone) and the high-contrast fallback.</summary>
-    public static readonly (string Key, string Light, string Dark, string Studio, string HighContrast)[] Entries =
+    /// <summary>Each token's value per tone: Light, Dark, Paper and the high-contrast fallback.</summary>
+    public static readonly (string Key, string Light, string Dark, string Paper, string HighContrast)[] Entries =
     {
         ("App.Bg", "#F7F6F3", "#15181F", "#EFE7D9", "#000000"),
         ("App.Surface", "#FFFFFF", "#1E222B", "#FCFAF4", "#000000"),
@@ -45,7 +45,7 @@ public static class ThemePalette
         Entries.Select(s => new KeyValuePair<string, string>(s.Key, concrete switch
         {
             ThemeMode.Dark => s.Dark,
-            ThemeMode.Paper => s.Studio,
+            ThemeMode.Paper => s.Paper,
             ThemeMode.HighContrast => s.HighContrast,
             _ => s.Light,
         }));
@@ -60,7 +60,7 @@ public static class ThemePalette
         // which role colours and which scrim the palette starts from.
         var dark = Luminance(ground) < 0.5;
 
-        // 2. FOUR surfaces: bg ← Window, raised ← 10 % toward the text, border = text.
+        // FOUR surfaces: bg ← Window, raised ← 10 % toward the text, border = text.
         var palette = Entries.ToDictionary(s => s.Key, s => s.HighContrast);
         // The bundled high-contrast role colours are bright and suited to a black ground, so a
         // light OS ground swaps in the darker signal set before any contrast checks run.
@@ -83,10 +83,10 @@ public static class ThemePalette
         palette["App.Secondary"] = text;
         palette["Brand.MarkBar"] = text;
 
-        // 3. The hover SCRIM keeps its ALPHA (it layers over each element's own ground).
+        // The hover SCRIM keeps its ALPHA (it layers over each element's own ground).
         palette["App.HoverScrim"] = dark ? "#40FFFFFF" : "#33000000";
 
-        // 4./5. Every PAIR keeps its own role: one accent, and its hover state.
+        // Every PAIR keeps its own role: one accent, and its hover state.
         var accent = new[] { os.Highlight, os.Hotlight }
             .FirstOrDefault(c => !string.IsNullOrEmpty(c) && Math.Min(Contrast(c, ground), Contrast(c, raised)) >= 4.5)
             ?? text;
@@ -106,20 +106,20 @@ public static class ThemePalette
         // it fails either check, it collapses to the plain ground.
         palette["App.AccentSoft"] = Contrast(text, soft) >= 4.5 && Contrast(accent, soft) >= 3 ? soft : ground;
 
-        // 6. role-coloured tokens PROVE their own pairing or inherit the text.
+        // Role-coloured tokens PROVE their own pairing or inherit the text.
         foreach (var key in new[] { "App.Tertiary", "App.Danger", "App.MeterGood", "App.MeterClip", "App.Recording" })
-            if (Min4_5(palette[key])) palette[key] = text;
+            if (FailsAa(palette[key])) palette[key] = text;
 
         // Contrast of the colour against the surface it sits on worst — it only counts
         // if it clears AA for BOTH grounds.
-        double Contrast4_5Floor(string colour) =>
+        double WorstContrast(string colour) =>
             Math.Min(Contrast(colour, ground), Contrast(colour, raised));
 
         // This is true when the colour falls below 4.5 against either the ground or the raised
         // surface; such role colours are then replaced by the text colour.
-        bool Min4_5(string colour) => Contrast4_5Floor(colour) < 4.5;
+        bool FailsAa(string colour) => WorstContrast(colour) < 4.5;
 
-        // 7. App.Recording is a BACKGROUND (its label sits on it): prove its pair or proxy
+        // App.Recording is a BACKGROUND (its label sits on it): prove its pair or proxy
         // the accent.
         if (Contrast(palette["App.OnAccent"], palette["App.Recording"]) < 4.5)
             palette["App.Recording"] = accent;

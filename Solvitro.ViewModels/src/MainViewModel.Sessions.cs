@@ -129,7 +129,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 		Llm.PromptViewer = ShowPrompt;
 		Notes.StatusReporter = ReportProgress;
 		Notes.Notifier = NotifyOutcome;
-		Notes.FirstNotesCommitted = () => _ = SuggestSessionTitleAsync();
+		Notes.NotesCommitted = () => _ = SuggestSessionTitleAsync();
 		Notes.Mode = CurrentMode;
 		Transcript.LabelStyle = Profile.SpeakerLabels;
 		Transcript.OthersLabel = Profile.OthersLabel;
@@ -141,10 +141,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 			// Recolouring speakers changes observed speaker objects, which fires the dirty
 			// tracker; the flag is put back afterwards so a theme change alone never causes a
 			// save.
-			var savedVoice = _sessionDirty;
+			var wasDirty = _sessionDirty;
 			Speakers.RefreshColors();
 			Transcript.RefreshSpeakerColors();
-			_sessionDirty = savedVoice;           // a voice colour isn't a session edit
+			_sessionDirty = wasDirty;             // a voice colour isn't a session edit
 			IsHighContrast = applied == Core.Models.ThemeMode.HighContrast;
 		};
 
@@ -190,7 +190,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
 			// A peak above 0.98 counts as clipping; a peak of 0.02 or more while recording counts
 			// as speech heard.
 			IsClipping = peak > 0.98;
-			if (IsRunning && peak >= 0.02) MarkHeard();
+			if (IsRunning && peak >= CaptureClock.AudibleLevel) MarkHeard();
 		});
 		// An unexpected device shutdown — Bluetooth disconnect, permission revoked.
 		// Post to the UI dispatcher.

@@ -167,7 +167,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         }
         // The samples are handed over as 16 kHz. An empty read returns false without calling the
         // player.
-        return samples.Length != 0 && await _player.PlayAsync(samples, 16000, ct);
+        return samples.Length != 0 && await _player.PlayAsync(samples, WavFormat.SampleRate, ct);
     }
 
     // ---------------------------------------------------------------------
@@ -408,7 +408,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
         foreach (var item in Sessions.Items
             .Where(s => s.IsSubstantial)
             .OrderByDescending(s => s.UpdatedAt)
-            .Take(8))
+            .Take(HomeRecentsCount))
         {
             HomeRecents.Add(item);
         }
