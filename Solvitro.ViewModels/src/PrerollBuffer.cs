@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Solvitro.Core.Audio;
 
 namespace Solvitro.ViewModels;
 
@@ -26,7 +27,7 @@ public readonly record struct CapturedFrame(float[] Samples, DateTimeOffset Capt
 /// </summary>
 public sealed class PrerollBuffer
 {
-    public const int SampleRate = 16000;
+    public const int SampleRate = IAudioCapture.SampleRate;
 
     private readonly int _maxSamples;
     private readonly Queue<CapturedFrame> _frames = new();
