@@ -375,8 +375,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
             if (_preroll is not null)
             {
                 // Replayed with the original capture times so segment timestamps line up with the
-                // recorder's clip offsets; the drain arguments appear to cap chunk size at 1600
-                // samples (0.1 s at 16 kHz).
+                // recorder's clip offsets; a chunk closes once it holds 1600 samples (0.1 s at
+                // 16 kHz).
                 foreach (CapturedFrame f in _preroll.Drain(1600, TimeSpan.FromMilliseconds(50)))
                     orchestrator.PushAudio(f.Samples, f.Samples.Length, f.CapturedAt);
             }

@@ -20,7 +20,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
             Llm.RefreshTemplates();
             // Settings may have switched the provider, so any summary wired to the old one is
             // dropped here, after the templates are refreshed.
-            Llm.OnProviderChanged();  // the provider may have changed in Settings — drop any summary wired to the old one
+            Llm.OnProviderChanged();
             HasApiKey = _keys.HasKey(_settings);
             // The key (or its absence) may have changed where asking the AI sends the transcript.
             AssistantPlacement = AssistantLocality.Describe(_settings);
