@@ -53,17 +53,17 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 				{
 					// Zero input channels means the device only outputs, so it can't be a
 					// microphone.
-					if (CoreAudio.ChannelCount(device, 1768845428u /* 'inpt' */) == 0)
+					if (CoreAudio.ChannelCount(device, CoreAudio.ScopeInput) == 0)
 						continue; // output only (speakers, HDMI sinks, ...)
 
-					var uid = CoreAudio.GetString(device, 1969841184u /* 'uid ' */, 1735159650u /* 'glob' */);
+					var uid = CoreAudio.GetString(device, CoreAudio.DeviceUid, CoreAudio.ScopeGlobal);
 					// Aggregates built for device audio carry this prefix and are skipped while
 					// they exist.
 					if (string.IsNullOrEmpty(uid) || uid.StartsWith(AggregateUidPrefix, StringComparison.Ordinal))
 						continue; // ours, not the user's microphone
 					devices.Add(new AudioInputDevice(
 						uid,
-						CoreAudio.GetString(device, 1819173229u /* 'lnam' */, 1735159650u /* 'glob' */) ?? uid
+						CoreAudio.GetString(device, CoreAudio.ObjectName, CoreAudio.ScopeGlobal) ?? uid
 					));
 				}
 				catch
@@ -184,7 +184,7 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 			var device = deviceId is null ? null : CoreAudio.DeviceForUid(deviceId);
 			// Falls back to the system default input when no id was given or the uid no longer
 			// resolves.
-			var id = device ?? CoreAudio.GetUInt32(1u /* system object */, 1682533920u /* 'dIn ' */, 1735159650u /* 'glob' */).GetValueOrDefault();
+			var id = device ?? CoreAudio.GetUInt32(CoreAudio.SystemObject, CoreAudio.HardwareDefaultInputDevice, CoreAudio.ScopeGlobal).GetValueOrDefault();
 			// An id of 0 means no device at all, not a valid device.
 			if (id == 0)
 				throw new InvalidOperationException("There's no microphone to capture from — connect one and press Start again.");
@@ -205,7 +205,7 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 			try
 			{
 				// the aggregate lists its subdevice's input channels first, so the tap's sit past them
-				var captured = CoreAudio.ChannelCount(handles.Aggregate, 1768845428u /* 'inpt' */);
+				var captured = CoreAudio.ChannelCount(handles.Aggregate, CoreAudio.ScopeInput);
 				// Example: 4 aggregate input channels and a 2-channel tap skip the first 2; never
 				// negative.
 				var skip = captured > handles.Channels ? captured - handles.Channels : 0;
@@ -274,7 +274,7 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 					// a device that also reports not alive.
 					if (
 						Environment.TickCount64 - Volatile.Read(ref _lastCallbackTicks) > StallMilliseconds
-						&& CoreAudio.GetUInt32(_device, 1818850926u /* 'livn' */, 1735159650u /* 'glob' */) is not 1
+						&& CoreAudio.GetUInt32(_device, CoreAudio.DeviceIsAlive, CoreAudio.ScopeGlobal) is not 1
 					) // no callback and the device no longer alive: it was removed
 					{
 						fault = new InvalidOperationException($"Audio capture stopped: the {_what} went away.");
@@ -351,14 +351,14 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 			}
 			try
 			{
-				var uid = CoreAudio.GetString(tap, 1953851748u /* 'tuid' */, 1735159650u /* 'glob' */)
+				var uid = CoreAudio.GetString(tap, CoreAudio.TapUid, CoreAudio.ScopeGlobal)
 					?? throw new InvalidOperationException("The system-audio tap has no UID.");
 				// Falls back to 2 channels when the format can't be read; Max below keeps it at
 				// least 1.
-				var channels = (int)(CoreAudio.GetStreamFormat(tap, 1952869748u /* 'tfmt' */)?.ChannelsPerFrame ?? 2u);
+				var channels = (int)(CoreAudio.GetStreamFormat(tap, CoreAudio.TapFormat)?.ChannelsPerFrame ?? 2u);
 				// the default output joins as the aggregate's master, when there is one
-				var defaultOutput = CoreAudio.GetUInt32(1u /* system object */, 1682929012u /* 'dOut' */, 1735159650u /* 'glob' */);
-				var master = defaultOutput is null or 0 ? null : CoreAudio.GetString(defaultOutput.Value, 1969841184u /* 'uid ' */, 1735159650u /* 'glob' */);
+				var defaultOutput = CoreAudio.GetUInt32(CoreAudio.SystemObject, CoreAudio.HardwareDefaultOutputDevice, CoreAudio.ScopeGlobal);
+				var master = defaultOutput is null or 0 ? null : CoreAudio.GetString(defaultOutput.Value, CoreAudio.DeviceUid, CoreAudio.ScopeGlobal);
 				using var bag = new ObjC.Bag();
 				var keys = new List<(string Key, nint Value)>
 				{
