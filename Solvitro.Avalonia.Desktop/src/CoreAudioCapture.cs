@@ -17,7 +17,7 @@ namespace Solvitro.Avalonia.Desktop.Platform;
 [SupportedOSPlatform("macos")]
 public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 {
-	const int TargetRate = 16000;
+	const int TargetRate = IAudioCapture.SampleRate;
 
 	/// <summary>
 	/// Prefixes uids of the aggregate devices we create, so they never show up as
@@ -247,7 +247,7 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 				// must not unwind through native code
 			}
 			// Always returns success to CoreAudio, even when input handling threw.
-			return 0;
+			return CoreAudio.NoError;
 		}
 
 		/// <summary>
@@ -346,7 +346,7 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 				ObjC.SendBool(description, ObjC.Selector("setPrivate:"), true);
 				var status = CoreAudio.AudioHardwareCreateProcessTap(description, out tap);
 				// Either a failure status or a zero id counts as failure.
-				if (status != 0 || tap == 0)
+				if (status != CoreAudio.NoError || tap == 0)
 					throw new InvalidOperationException($"Couldn't create the system-audio tap: {CoreAudio.FormatStatus(status)}.");
 			}
 			try
@@ -378,7 +378,7 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 					keys.Add(("subdevices", bag.Array(bag.Dictionary(("uid", bag.String(master))))));
 				}
 				var status = CoreAudio.AudioHardwareCreateAggregateDevice(bag.Dictionary(keys.ToArray()), out var aggregate);
-				if (status != 0 || aggregate == 0)
+				if (status != CoreAudio.NoError || aggregate == 0)
 					throw new InvalidOperationException($"Couldn't set up device-audio capture: {CoreAudio.FormatStatus(status)}.");
 				return new Handles(tap, aggregate, Math.Max(1, channels));
 			}
