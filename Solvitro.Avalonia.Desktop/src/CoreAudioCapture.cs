@@ -362,20 +362,20 @@ public sealed partial class CoreAudioCapture : IAudioCapture, IDisposable
 				using var bag = new ObjC.Bag();
 				var keys = new List<(string Key, nint Value)>
 				{
-					("uid", bag.String($"{AggregateUidPrefix}{Guid.NewGuid():N}")),
-					("name", bag.String("Solvitro device audio")),
-					("private", bag.Bool(true)),
-					("stacked", bag.Bool(false)),
-					("tapautostart", bag.Bool(true)),
+					(CoreAudio.AggregateUidKey, bag.String($"{AggregateUidPrefix}{Guid.NewGuid():N}")),
+					(CoreAudio.AggregateNameKey, bag.String("Solvitro device audio")),
+					(CoreAudio.AggregateIsPrivateKey, bag.Bool(true)),
+					(CoreAudio.AggregateIsStackedKey, bag.Bool(false)),
+					(CoreAudio.AggregateTapAutoStartKey, bag.Bool(true)),
 					// drift: the tap is resampled to the aggregate's clock
-					("taps", bag.Array(bag.Dictionary(("uid", bag.String(uid)), ("drift", bag.Bool(true))))),
+					(CoreAudio.AggregateTapListKey, bag.Array(bag.Dictionary((CoreAudio.SubTapUidKey, bag.String(uid)), (CoreAudio.SubTapDriftCompensationKey, bag.Bool(true))))),
 				};
 				// Without a default output the aggregate has only the tap, and no master clock
 				// device.
 				if (master is not null)
 				{
-					keys.Add(("master", bag.String(master)));
-					keys.Add(("subdevices", bag.Array(bag.Dictionary(("uid", bag.String(master))))));
+					keys.Add((CoreAudio.AggregateMainSubDeviceKey, bag.String(master)));
+					keys.Add((CoreAudio.AggregateSubDeviceListKey, bag.Array(bag.Dictionary((CoreAudio.SubDeviceUidKey, bag.String(master))))));
 				}
 				var status = CoreAudio.AudioHardwareCreateAggregateDevice(bag.Dictionary(keys.ToArray()), out var aggregate);
 				if (status != CoreAudio.NoError || aggregate == 0)
