@@ -8,7 +8,7 @@ public sealed record SessionStats(
     int SegmentCount,
     /// <summary>Percentage (0..100) of spoken time attributed to speakers marked <see cref="Persistence.PersistedSpeaker.IsMe"/>; null if none are.</summary>
     double? MeTalkShare,
-    /// <summary>First useful line of the session's AI-generated <see cref="PersistedSession.AiNotes"/> buffer (lead paragraph or first substantive bullet), falling back to the gist, then the transcript start. Never user-typed notes — see #539.</summary>
+    /// <summary>First useful line of the session's AI-generated <see cref="PersistedSession.AiNotes"/> buffer (lead paragraph or first substantive bullet), falling back to the gist, then the transcript start. Never user-typed notes.</summary>
     string Snippet)
 {
     /// <summary>
@@ -19,16 +19,16 @@ public sealed record SessionStats(
 }
 
 /// <summary>
-/// Derives list-card stats from an already-loaded <see cref="PersistedSession"/> (#514).
+/// Derives list-card stats from an already-loaded <see cref="PersistedSession"/>.
 /// </summary>
 public static class SessionSummary
 {
-    /// <summary>Gap beyond which two runs of speech count as separate sittings (#540).</summary>
+    /// <summary>Gap beyond which two runs of speech count as separate sittings.</summary>
     public static readonly TimeSpan SameSittingGap = TimeSpan.FromMinutes(10);
 
     /// <summary>
     /// Recorded time — the span a recording covers, minus the silence between two
-    /// separate sittings (#540). Overlaps are merged, so two speakers talking at once count once.
+    /// separate sittings. Overlaps are merged, so two speakers talking at once count once.
     /// </summary>
     public static TimeSpan RecordedTime(IReadOnlyList<PersistedSegment> segments)
     {
@@ -69,7 +69,7 @@ public static class SessionSummary
     /// <summary>
     /// First prose line of a markdown notes buffer, with markup stripped — the same way one
     /// would read the document aloud. Skips headings, thematic breaks, blockquotes, and blank
-    /// lines; lead paragraphs and bullets both count as prose (#539).
+    /// lines; lead paragraphs and bullets both count as prose.
     /// </summary>
     public static string FirstProseLine(string? markdown)
     {
@@ -146,7 +146,7 @@ public static class SessionSummary
 
     /// <summary>
     /// Cut on the last whole word within <paramref name="maxChars"/> and mark it with an
-    /// ellipsis, so the list never shows "choose the rou" cut mid-word (#514).
+    /// ellipsis, so the list never shows "choose the rou" cut mid-word.
     /// </summary>
     public static string Truncate(string text, int maxChars)
     {
@@ -164,7 +164,7 @@ public static class SessionSummary
         return cut.TrimEnd(' ', ',', ';', ':', '-') + "…";
     }
 
-    /// <summary>Calendar group for a session card — Today, Yesterday, This week, Earlier (#514).</summary>
+    /// <summary>Calendar group for a session card — Today, Yesterday, This week, Earlier.</summary>
     public static string GroupFor(DateTimeOffset updatedAt, DateTimeOffset now)
     {
         // Both instants are converted to the machine's local time zone before their dates are
@@ -183,7 +183,7 @@ public static class SessionSummary
 
     /// <summary>
     /// Sessions and wall-clock captured over the last week — today, yesterday and this week — so
-    /// the Library header can say what the app has been for lately (#514).
+    /// the Library header can say what the app has been for lately.
     /// </summary>
     public static WeekActivity WeekSummary(
         IEnumerable<(DateTimeOffset UpdatedAt, TimeSpan Captured)> sessions,
@@ -206,14 +206,14 @@ public static class SessionSummary
 
     public const int DefaultSnippetChars = 150;
 
-    /// <summary>Calendar group for a session card — Today, Yesterday, This week, Earlier (#514).</summary>
+    /// <summary>Calendar group for a session card — Today, Yesterday, This week, Earlier.</summary>
     public const string GroupToday = "Today";
     public const string GroupYesterday = "Yesterday";
     public const string GroupThisWeek = "This week";
     public const string GroupEarlier = "Earlier";
 
     /// <summary>
-    /// Activity over the last week (#514).
+    /// Activity over the last week.
     /// </summary>
     public readonly record struct WeekActivity(int Sessions, TimeSpan Captured)
     {
@@ -226,7 +226,7 @@ public static class SessionSummary
         var speakers = session.Speakers ?? [];
 
         // Clock time the recording covers, merging overlaps and dropping the pauses
-        // between separate sittings (#540).
+        // between separate sittings.
         var duration = RecordedTime(segments);
 
         // Per-speaker seconds, then map speaker → IsMe, then share of speaking seconds.
@@ -275,7 +275,7 @@ public static class SessionSummary
     {
         // First useful line of ai_notes only. ai_notes holds the AI-written
         // capture summary; user-authored notes must never surface as
-        // "the summary" (#539).
+        // "the summary".
         var notes = FirstProseLine(session.AiNotes);
         // Pre-split sessions only have legacy `Notes`; use it then, never alongside user notes.
         if (notes.Length == 0 && session.UserNotes is null && session.AiNotes is null)

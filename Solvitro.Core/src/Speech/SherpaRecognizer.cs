@@ -133,7 +133,7 @@ public sealed class SherpaRecognizer : IStreamingRecognizer
                     }
                     // The utterance window keeps the raw frames even when the denoised copy is
                     // what gets decoded.
-                    utteranceAudio.AddRange(floats);               // un-denoised original, kept for per-speaker verification (FR-008)
+                    utteranceAudio.AddRange(floats);               // un-denoised original, kept for per-speaker verification
                     fedUntil = end;
                     speechEnd = end;
                     HandleResult();
@@ -213,7 +213,7 @@ public sealed class SherpaRecognizer : IStreamingRecognizer
             // resets below.
             if (!string.IsNullOrWhiteSpace(finalText) && utteranceAudio.Count > 0)
             {
-                // FR-019 / FR-020: drop shape-based non-speech phantoms at the
+                // Drop shape-based non-speech phantoms at the
                 // emission layer. Reset() below runs regardless so the
                 // recognizer doesn't hold stale state.
                 if (!_filterNonSpeech || !NonSpeechFilter.IsLikelyNonSpeech(finalText, System.Runtime.InteropServices.CollectionsMarshal.AsSpan(utteranceAudio)))

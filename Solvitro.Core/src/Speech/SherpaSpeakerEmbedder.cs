@@ -3,7 +3,7 @@ using SherpaOnnx;
 namespace Solvitro.Core.Speech;
 
 /// <summary>
-/// Speaker-embedding extractor (FR-045/FR-046) — wraps sherpa-onnx's
+/// Speaker-embedding extractor — wraps sherpa-onnx's
 /// <c>SpeakerEmbeddingExtractor</c>. Fingerprints a finalized utterance's
 /// audio window so it can be attributed to a speaker group.
 /// </summary>

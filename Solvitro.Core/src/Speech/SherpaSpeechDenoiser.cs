@@ -3,7 +3,7 @@ using SherpaOnnx;
 namespace Solvitro.Core.Speech;
 
 /// <summary>
-/// Real-time noise suppression (FR-042) — wraps sherpa-onnx's
+/// Real-time noise suppression — wraps sherpa-onnx's
 /// <see cref="OnlineSpeechDenoiser"/> (GTCRN). Operates on 16 kHz mono float32,
 /// a single <see cref="Process"/> call per capture frame, no chunk-rounding.
 /// One instance per capture thread.

@@ -4,7 +4,7 @@ using SherpaOnnx;
 namespace Solvitro.Core.Speech;
 
 /// <summary>
-/// Offline pass over a finalized utterance's full audio window (FR-048) — wraps sherpa-onnx's
+/// Offline pass over a finalized utterance's full audio window — wraps sherpa-onnx's
 /// <see cref="OfflineRecognizer"/> configured for an English Whisper model.
 /// </summary>
 public sealed class SherpaWhisperRefiner : IUtteranceRefiner

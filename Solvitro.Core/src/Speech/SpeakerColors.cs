@@ -1,8 +1,8 @@
 namespace Solvitro.Core.Speech;
 
 /// <summary>
-/// Assigns each new detected speaker one of the default theme's speaker colors
-/// (FR-003). Rotates through the palette by detection order; wraps via
+/// Assigns each new detected speaker one of the default theme's speaker colors.
+/// Rotates through the palette by detection order; wraps via
 /// modulo once every entry has been used. Colors are returned as plain hex
 /// strings so this layer stays UI-agnostic.
 ///
@@ -59,7 +59,7 @@ public static class SpeakerColors
         hex is not null && LegacyMap.TryGetValue(hex, out var newHex) ? newHex : hex ?? Palette[^1];
 
     /// <summary>
-    /// Resolve a group's display hex for the current theme mode (FR-003). <paramref name="lightHex"/>
+    /// Resolve a group's display hex for the current theme mode. <paramref name="lightHex"/>
     /// is stored in its light form (see <see cref="Normalize"/>); in dark mode this returns the
     /// palette's brighter sibling for the same index. Non-palette (customized) hexes pass
     /// through unchanged in either mode.

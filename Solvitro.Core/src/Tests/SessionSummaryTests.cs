@@ -249,7 +249,7 @@ public class SessionSummaryTests
     public void GroupFor_AFutureStampLandsInToday()
     {
         // A wall clock that stepped backwards, or a session stamped on another
-        // machine, must not orphan the clip (#514).
+        // machine, must not orphan the clip.
         var now = new DateTimeOffset(2026, 7, 26, 9, 0, 0, TimeSpan.Zero);
         var ahead = now.AddDays(1);
         // GroupFor maps any date at or after today to Today, so a future date still gets a group.
