@@ -74,10 +74,10 @@ public sealed class SessionAudioRecorder : IDisposable
             {
                 // The run's end on the wall clock; 48000 queued samples at 16000 per second put it
                 // 3 s after StartedAt.
-                var started = run.StartedAt + TimeSpan.FromSeconds(run.Samples / (double)WavFormat.SampleRate);
+                var runEnd = run.StartedAt + TimeSpan.FromSeconds(run.Samples / (double)WavFormat.SampleRate);
                 // A negative gap, from a frame captured before the run's end, falls into neither
                 // branch and is appended directly.
-                var behind = capturedAt - started;
+                var behind = capturedAt - runEnd;
                 if (behind > SplitAfter)
                 {
                     run.Frames.Writer.TryComplete();

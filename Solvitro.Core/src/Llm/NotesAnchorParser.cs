@@ -61,7 +61,7 @@ public static class NotesAnchorParser
         if (string.IsNullOrWhiteSpace(userNotes)) return anchors;
 
         // One counter numbers bullets and paragraphs together: "- a", "text", "- b" get 1, 2, 3.
-        int lastBullet = 0;
+        int lastNumber = 0;
 
         foreach (var line in userNotes.ReplaceLineEndings("\n").Split('\n'))
         {
@@ -78,14 +78,14 @@ public static class NotesAnchorParser
                     // spaces plus two, four in all.
                     var indent = bullet.Groups[1].Value + new string(' ', bullet.Groups[2].Value.Length + bullet.Groups[3].Value.Length);
                     // A bullet with only a marker gets number 0 and is not expandable.
-                    anchors.Add(new(line, text, indent, NotesAnchorKind.Bullet, text.Length > 0 ? ++lastBullet : 0));
+                    anchors.Add(new(line, text, indent, NotesAnchorKind.Bullet, text.Length > 0 ? ++lastNumber : 0));
                 }
                 else
                 {
                     // The leading whitespace is the line's own indent, recorded so it renders as authored.
                     var indent = line[..^line.TrimStart().Length];
                     // A paragraph's sub-lines sit two spaces deeper than its own indent.
-                    anchors.Add(new(line, line.Trim(), indent + "  ", NotesAnchorKind.Paragraph, ++lastBullet));
+                    anchors.Add(new(line, line.Trim(), indent + "  ", NotesAnchorKind.Paragraph, ++lastNumber));
                 }
             }
         }

@@ -94,13 +94,13 @@ public static class NotesDeltaBuilder
         }
 
         // Phase 1 — whatever grew onto the segment the previous watermark ended on.
-        StringBuilder unit = new();
+        StringBuilder sb = new();
         int chars = 0;
         if (headTail.Length > 0)
         {
             // Tail growth counts toward chars but not toward NewSegments, because it belongs to a
             // segment that was already sent.
-            chars += Append(unit, Label(segments[seenIndex]), headTail);
+            chars += Append(sb, Label(segments[seenIndex]), headTail);
         }
 
         // Phase 2 — newer segments in speech order, every one to completion.
@@ -110,7 +110,7 @@ public static class NotesDeltaBuilder
         for (int i = Math.Max(0, start); i < segments.Count; i++)
         {
             TranscriptSegment segment = segments[i];
-            int added = Append(unit, Label(segment), segment.Text);
+            int added = Append(sb, Label(segment), segment.Text);
             // Blank segments add no line and are not counted, although the watermark still moves
             // past them.
             if (added > 0)
@@ -122,7 +122,7 @@ public static class NotesDeltaBuilder
         }
 
         return new NotesDelta(
-            Text: unit.ToString().TrimEnd(),
+            Text: sb.ToString().TrimEnd(),
             Watermark: next,
             NewSegments: newSegmentCount,
             NewChars: chars,

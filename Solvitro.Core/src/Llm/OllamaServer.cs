@@ -53,10 +53,10 @@ public static class OllamaServer
     /// <summary>Pure `/api/tags` parse → sorted, de-duplicated model names.</summary>
     public static IReadOnlyList<string> ParseTags(string json)
     {
-        using JsonDocument db = JsonDocument.Parse(json);
+        using JsonDocument doc = JsonDocument.Parse(json);
         // A reply without a "models" array yields an empty list instead of throwing. Malformed
         // JSON still throws from Parse.
-        if (!db.RootElement.TryGetProperty("models", out JsonElement models) || models.ValueKind != JsonValueKind.Array)
+        if (!doc.RootElement.TryGetProperty("models", out JsonElement models) || models.ValueKind != JsonValueKind.Array)
             return Array.Empty<string>();
         // Names that differ only in case collapse to one, keeping the first seen. Missing, null or
         // blank names are skipped.

@@ -238,7 +238,7 @@ public static class SessionSummary
         }
 
         double meSeconds = 0;
-        double totalSeconds = 0;
+        double othersSeconds = 0;
         foreach (var seg in segments)
         {
             var segDuration = (seg.EndTime - seg.StartTime).TotalSeconds;
@@ -249,10 +249,10 @@ public static class SessionSummary
             if (seg.SpeakerId is not null && meIds.Contains(seg.SpeakerId))
                 meSeconds += segDuration;
             else
-                totalSeconds += segDuration;
+                othersSeconds += segDuration;
         }
 
-        var speakingSeconds = meSeconds + totalSeconds;
+        var speakingSeconds = meSeconds + othersSeconds;
         // The share exists only when some speaker is marked IsMe and at least MinTalkSeconds of
         // speech exist. Example: 25 s of me out of 100 s gives 25.0.
         double? meShare = (meIds.Count > 0 && speakingSeconds >= MinTalkSeconds)

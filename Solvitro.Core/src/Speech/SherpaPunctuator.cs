@@ -12,14 +12,14 @@ public sealed class SherpaPunctuator : IPunctuator
 
     public SherpaPunctuator(string modelPath, string bpeVocabPath, int numThreads, string provider)
     {
-        var punct = new OnlinePunctuationConfig();
-        punct.Model.CnnBiLstm = modelPath;
-        punct.Model.BpeVocab = bpeVocabPath;
+        var config = new OnlinePunctuationConfig();
+        config.Model.CnnBiLstm = modelPath;
+        config.Model.BpeVocab = bpeVocabPath;
         // A thread count of zero or below becomes 1.
-        punct.Model.NumThreads = numThreads > 0 ? numThreads : 1;
-        punct.Model.Provider = provider;
-        punct.Model.Debug = 0;
-        _punct = new OnlinePunctuation(punct);
+        config.Model.NumThreads = numThreads > 0 ? numThreads : 1;
+        config.Model.Provider = provider;
+        config.Model.Debug = 0;
+        _punct = new OnlinePunctuation(config);
     }
 
     public string Punctuate(string text)

@@ -71,9 +71,9 @@ public static class TranscriptText
         if (head.Length == 0 || tail.Length == 0) return head + tail;
 
         // Only a single trailing '.' counts as a plain period; a run of periods is kept.
-        bool pounce = EndsWithPlainPeriod(head);
+        bool plainPeriod = EndsWithPlainPeriod(head);
         if (head[^1] is '?' or '!' or '…' ||
-            (head[^1] == '.' && !pounce))
+            (head[^1] == '.' && !plainPeriod))
             return head + " " + tail;
 
         string headWord = LastWordCore(head);
@@ -83,7 +83,7 @@ public static class TranscriptText
             String.Equals(headWord, FirstWordCore(tail), StringComparison.OrdinalIgnoreCase))
         {
             string rest = SkipFirstWord(tail);
-            string mendedHead = pounce
+            string mendedHead = plainPeriod
                 ? head[..^1].TrimEnd()
                 : head;
             return rest.Length == 0
@@ -93,7 +93,7 @@ public static class TranscriptText
 
         // A plain period after a dangling function word, or before a word that cannot
         // open a sentence, is a seam artifact: drop it.
-        if (pounce && headWord.Length > 0 && !headWord.Contains('.') &&
+        if (plainPeriod && headWord.Length > 0 && !headWord.Contains('.') &&
             (NonFinalWords.Contains(headWord) || StartsWithNonInitialWord(tail)))
         {
             // Lowercase the tail's first word only when it is closed-class, so proper

@@ -205,7 +205,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
                     try
                     {
                         if (_stopped) return;
-                        var beforeCount = _registry.Speakers.Count;
+                        var speakersBefore = _registry.Speakers.Count;
                         var best = _registry.BestMatch(embedding);
 
                         // A too-short utterance whose voice is unclear (below the similarity threshold)
@@ -231,12 +231,12 @@ public sealed class TranscriptionOrchestrator : IDisposable
 
                         // A speaker count that grew means Assign created a new profile for this
                         // utterance.
-                        bool isNew = _registry.Speakers.Count > beforeCount;
-                        var countBefore = _store.Segments.Count;
+                        bool isNew = _registry.Speakers.Count > speakersBefore;
+                        var segmentsBefore = _store.Segments.Count;
                         var segment = _store.AppendOrMerge(speaker, committed, embedding, _settings.MergeGapSeconds);
                         // The segment count unchanged after AppendOrMerge means the utterance
                         // merged into the last segment rather than adding one.
-                        result = new CommitResult(true, _store.Segments.Count == countBefore, segment, segment.Text);
+                        result = new CommitResult(true, _store.Segments.Count == segmentsBefore, segment, segment.Text);
 
                         SegmentCommitted?.Invoke(this, segment);
 
