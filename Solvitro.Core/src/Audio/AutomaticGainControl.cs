@@ -30,7 +30,7 @@ public sealed class AutomaticGainControl
 
     private readonly float _attack;   // blend toward the new peak/gain per buffer
     private float _emaPeak;           // smoothed peak of the signal
-    private float _gain = 1.0f;       // current applied gain
+    private float _gain = MinGain;    // current applied gain
 
     /// <summary>
     /// The same factor smooths both the peak and the gain, so it should lie in (0, 1]. At 0 nothing

@@ -1,4 +1,5 @@
 using Solvitro.Core.Llm;
+using Solvitro.Core.Speech;
 
 namespace Solvitro.Core.Models;
 
@@ -17,8 +18,7 @@ public sealed class AppSettings
 {
     /// <summary>
     /// These two values are the only refiner names the settings define. RefinerEngine below
-    /// defaults to the same text as RefinerWhisper, so if this constant changes, that default must
-    /// change with it.
+    /// defaults to RefinerWhisper.
     /// </summary>
     public const string RefinerWhisper = "whisper";
     public const string RefinerParakeet = "parakeet";
@@ -81,7 +81,7 @@ public sealed class AppSettings
     public string OllamaModel { get; set; } = "llama3.2";
 
     /// <summary>Ollama endpoint.</summary>
-    public string OllamaBaseUrl { get; set; } = "http://localhost:11434";
+    public string OllamaBaseUrl { get; set; } = OllamaServer.DefaultBaseUrl;
 
     /// <summary>LM Studio model id (whatever is loaded/selected in LM Studio; sent verbatim).</summary>
     public string LmStudioModel { get; set; } = string.Empty;
@@ -217,7 +217,7 @@ public sealed class AppSettings
     public string SpeakerModelPath { get; set; } = "speaker/embedding.onnx";
 
     // --- Refinement ASR engine: RefinerWhisper or RefinerParakeet ---
-    public string RefinerEngine { get; set; } = "whisper";
+    public string RefinerEngine { get; set; } = RefinerWhisper;
 
     // --- Whisper refinement model ---
     public string WhisperEncoderPath { get; set; } = "whisper/encoder.onnx";
@@ -255,7 +255,7 @@ public sealed class AppSettings
     /// This is passed to the ONNX runtime as its execution provider name. "cpu" needs no extra
     /// hardware.
     /// </summary>
-    public string Provider { get; set; } = "cpu";
+    public string Provider { get; set; } = ExecutionProviderProbe.Cpu;
     /// <summary>
     /// Seconds of trailing silence that end a segment. A lower value gives shorter segments, and
     /// with them more frequent refinement and assist runs.
@@ -265,7 +265,7 @@ public sealed class AppSettings
     /// <summary>
     /// MaxActivePaths is the beam width for this method.
     /// </summary>
-    public string DecodingMethod { get; set; } = "modified_beam_search";
+    public string DecodingMethod { get; set; } = TranscriptionPresets.BeamSearch;
     public int MaxActivePaths { get; set; } = 4;
 
     /// <summary>

@@ -33,7 +33,7 @@ public static class TranscriptionPresets
 
         // Best also demands the refiner engine, because Apply sets it; a different refiner with
         // the same flags reads as Custom.
-        if (beam && s.UseFullPrecision && s.UseWhisperRefinement && s.RefinerEngine == "parakeet")
+        if (beam && s.UseFullPrecision && s.UseWhisperRefinement && s.RefinerEngine == AppSettings.RefinerParakeet)
         {
             return TranscriptionPreset.Best;
         }
@@ -70,7 +70,7 @@ public static class TranscriptionPresets
                 // refiner with a language hint, whose word segmentation sherpa
                 // emits in CJK too instead of whole characters that pinyin
                 // highlighting can't match one-to-one.
-                s.RefinerEngine = "parakeet";
+                s.RefinerEngine = AppSettings.RefinerParakeet;
                 break;
         }
     }

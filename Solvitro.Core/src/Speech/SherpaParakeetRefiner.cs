@@ -1,3 +1,4 @@
+using Solvitro.Core.Models;
 using SherpaOnnx;
 
 namespace Solvitro.Core.Speech;
@@ -35,7 +36,7 @@ public sealed class SherpaParakeetRefiner : IUtteranceRefiner
         config.ModelConfig.NumThreads = numThreads;
         config.ModelConfig.Provider = provider;
         config.ModelConfig.Debug = 0;
-        config.DecodingMethod = "greedy_search";
+        config.DecodingMethod = TranscriptionPresets.GreedySearch;
 
         _recognizer = new OfflineRecognizer(config);
     }

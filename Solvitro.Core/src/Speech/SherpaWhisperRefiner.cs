@@ -24,7 +24,7 @@ public sealed class SherpaWhisperRefiner : IUtteranceRefiner
         config.ModelConfig.NumThreads = numThreads;
         config.ModelConfig.Provider = provider;
         config.ModelConfig.Debug = 0;
-        config.DecodingMethod = "greedy_search";
+        config.DecodingMethod = TranscriptionPresets.GreedySearch;
         _recognizer = new OfflineRecognizer(config);
     }
 

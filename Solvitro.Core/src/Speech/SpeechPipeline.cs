@@ -62,7 +62,7 @@ public static class SpeechPipelineBuilder
             if (settings.UseWhisperRefinement)
             {
                 // Any value other than "parakeet", including null, selects Whisper.
-                if (settings.RefinerEngine == "parakeet")
+                if (settings.RefinerEngine == AppSettings.RefinerParakeet)
                 {
                     // Parakeet presence is judged by ModelInstaller, while Whisper and punctuation
                     // check their files directly below.
@@ -110,7 +110,7 @@ public static class SpeechPipelineBuilder
             var orch = new TranscriptionOrchestrator(recognizer, embedder, registry, store, settings, uiPost, refiner, punctuator, diarization);
             // The label follows the setting whether or not a refiner attached; RefinerAttached
             // says whether it loaded.
-            string refinerLabel = settings.RefinerEngine == "parakeet" ? "Parakeet" : "Whisper";
+            string refinerLabel = settings.RefinerEngine == AppSettings.RefinerParakeet ? "Parakeet" : "Whisper";
             return new SpeechPipeline(orch, embedder.Dim, refiner != null, refinerLabel, denoiser != null,
                 punctuator != null, refinerNote + denoiseNote + punctuateNote);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Solvitro.Core.Audio;
 using Solvitro.Core.Models;
 
 namespace Solvitro.Core.Speech;
@@ -103,7 +104,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
     }
 
     /// <summary>Feeds captured audio (host provides 16kHz mono PCM).</summary>
-    public void PushAudio(float[] samples, int count) => PushAudio(samples, count, DateTimeOffset.Now - TimeSpan.FromSeconds(count / 16000.0));
+    public void PushAudio(float[] samples, int count) => PushAudio(samples, count, DateTimeOffset.Now - TimeSpan.FromSeconds(count / (double)IAudioCapture.SampleRate));
 
     public void PushAudio(float[] samples, int count, DateTimeOffset capturedAt) => _recognizer.AcceptSamples(samples, count, capturedAt);
 
@@ -245,7 +246,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
                             DurationSeconds: utterance.DurationSeconds,
                             BestSimilarity: best.score,
                             CreatedNew: isNew,
-                            SpeakerName: speaker.IsMe ? "Me" : speaker.Name,
+                            SpeakerName: speaker.IsMe ? SpeakerLabel.Me : speaker.Name,
                             SpeakerCount: _registry.Speakers.Count));
                     }
                     finally
@@ -322,7 +323,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
 
         // The gap is clamped to 0–0.5 s, so overlapping starts add no silence and a long pause
         // adds at most half a second (a 2.3 s pause becomes 0.5 s, 8000 samples at 16 kHz).
-        double gap = Math.Clamp((utterance.StartTime - _jointEnd).TotalSeconds, 0, 0.5);
+        double gap = Math.Clamp((utterance.StartTime - _jointEnd).TotalSeconds, 0, JointRefineSeamSilenceSeconds);
         _jointEnd = utterance.EndTime;
         if (!_jointRefinable) return;
 
