@@ -104,10 +104,9 @@ public sealed class SessionAudioRecorder : IDisposable
     /// never blocked. Must be called under _gate, same as its caller Append.</summary>
     private Run StartRun(DateTimeOffset startedAt)
     {
-        var directory = _directory;
         // The counter only moves forward, so a run never reuses an index taken earlier in this
         // recorder.
-        var path = Path.Combine(directory, $"{_nextIndex++}.wav");
+        var path = Path.Combine(_directory, $"{_nextIndex++}.wav");
         // SingleWriter holds because every write happens under _gate.
         var frames = Channel.CreateUnbounded<float[]>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = true });
         // The writer disposes its WavWriter when the channel completes and drains, which writes

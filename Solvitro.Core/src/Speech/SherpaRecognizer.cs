@@ -190,8 +190,7 @@ public sealed class SherpaRecognizer : IStreamingRecognizer
             while (_recognizer.IsReady(_stream))
                 _recognizer.Decode(_stream);
 
-            var result = _recognizer.GetResult(_stream);
-            var text = result.Text;
+            var text = _recognizer.GetResult(_stream).Text;
             if (text != lastPartial)
             {
                 lastPartial = text;
