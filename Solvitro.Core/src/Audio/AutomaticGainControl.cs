@@ -28,7 +28,7 @@ public sealed class AutomaticGainControl
     // noise isn't amplified (and there's no divide-by-near-zero blow-up).
     private const float NoiseFloor = 0.01f;
 
-    private readonly float _attack;   // blend toward the new peak/gain per buffer
+    private readonly float _smoothing; // blend toward the new peak/gain per buffer
     private float _emaPeak;           // smoothed peak of the signal
     private float _gain = MinGain;    // current applied gain
 
@@ -36,7 +36,7 @@ public sealed class AutomaticGainControl
     /// The same factor smooths both the peak and the gain, so it should lie in (0, 1]. At 0 nothing
     /// ever moves. At the default 0.05, gain covers about 5% of the remaining distance per buffer.
     /// </summary>
-    public AutomaticGainControl(float smoothing = 0.05f) => _attack = smoothing;
+    public AutomaticGainControl(float smoothing = 0.05f) => _smoothing = smoothing;
 
     /// <summary>Scale the first <paramref name="count"/> samples of <paramref name="samples"/> by the tracked gain, in place.</summary>
     public void Process(float[] samples, int count)
@@ -51,7 +51,7 @@ public sealed class AutomaticGainControl
         }
 
         // Exponential smoothing of the peak, seeded with the first buffer's peak.
-        _emaPeak = _emaPeak <= 0f ? peak : _emaPeak + _attack * (peak - _emaPeak);
+        _emaPeak = _emaPeak <= 0f ? peak : _emaPeak + _smoothing * (peak - _emaPeak);
 
         // Only amplify when there's real signal; otherwise relax back toward unity gain.
         float targetGain = _emaPeak > NoiseFloor
@@ -59,7 +59,7 @@ public sealed class AutomaticGainControl
             : MinGain;
 
         // Move gain toward target and apply it sample-by-sample, clamping to legal range.
-        _gain += _attack * (targetGain - _gain);
+        _gain += _smoothing * (targetGain - _gain);
         // NoiseFloor is reused here as a gain tolerance. Any gain within 0.01 of unity leaves the
         // samples untouched. The updated _gain is still kept for the next buffer.
         if (MathF.Abs(_gain - MinGain) < NoiseFloor) return; // unity gain — skip the multiply loop

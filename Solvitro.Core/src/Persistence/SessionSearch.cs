@@ -19,43 +19,43 @@ public static class SessionSearch
         query = query?.Trim() ?? string.Empty;
         if (query.Length == 0) return null;
         int matches = 0;
-        string bestSnippet = string.Empty;
-        DateTimeOffset? bestSnippetStart = null;
+        string snippet = string.Empty;
+        DateTimeOffset? snippetStart = null;
         foreach (PersistedSegment segment in session.Segments ?? [])
         {
             int count = CountOccurrences(segment.Text, query, out int first);
             // The snippet comes from the first section that matches, searched in this order:
             // transcript, notes, gist, answers. Only a transcript hit carries a start time.
-            if (count > 0 && bestSnippet.Length == 0)
+            if (count > 0 && snippet.Length == 0)
             {
                 // The match offset is found in the raw text but used in the text from FixShouting,
                 // so this assumes FixShouting keeps the length unchanged.
-                bestSnippet = BuildSnippet(TranscriptDisplay.FixShouting(segment.Text), first, query.Length);
-                bestSnippetStart = segment.StartTime;
+                snippet = BuildSnippet(TranscriptDisplay.FixShouting(segment.Text), first, query.Length);
+                snippetStart = segment.StartTime;
             }
             matches += count;
         }
         if (!string.IsNullOrEmpty(session.Notes))
         {
             int count = CountOccurrences(session.Notes, query, out int first);
-            if (count > 0 && bestSnippet.Length == 0) bestSnippet = BuildSnippet(session.Notes, first, query.Length);
+            if (count > 0 && snippet.Length == 0) snippet = BuildSnippet(session.Notes, first, query.Length);
             matches += count;
         }
         if (!string.IsNullOrEmpty(session.Gist))
         {
             int count = CountOccurrences(session.Gist, query, out int first);
-            if (count > 0 && bestSnippet.Length == 0) bestSnippet = BuildSnippet(session.Gist, first, query.Length);
+            if (count > 0 && snippet.Length == 0) snippet = BuildSnippet(session.Gist, first, query.Length);
             matches += count;
         }
         foreach (PersistedAnswer answer in session.Answers ?? [])
         {
             int count = CountOccurrences(answer.Answer, query, out int first);
-            if (count > 0 && bestSnippet.Length == 0) bestSnippet = BuildSnippet(answer.Answer, first, query.Length);
+            if (count > 0 && snippet.Length == 0) snippet = BuildSnippet(answer.Answer, first, query.Length);
             matches += count;
         }
         // The name adds to the count but never supplies the snippet.
         matches += CountOccurrences(session.Name, query, out int _);
-        return matches > 0 ? new(session.Id, session.Name, session.UpdatedAt, matches, bestSnippet, bestSnippetStart) : null;
+        return matches > 0 ? new(session.Id, session.Name, session.UpdatedAt, matches, snippet, snippetStart) : null;
     }
 
     private static int CountOccurrences(string text, string query, out int firstIndex)

@@ -48,9 +48,9 @@ public static class SettingsStore
                 var bak = SettingsPath + ".bak";
                 if (File.Exists(bak))
                 {
-                    var back = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(bak), Options);
-                    if (back != null)
-                        return back;
+                    var backup = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(bak), Options);
+                    if (backup != null)
+                        return backup;
                 }
             }
             catch
