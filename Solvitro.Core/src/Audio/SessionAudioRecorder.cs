@@ -74,10 +74,10 @@ public sealed class SessionAudioRecorder : IDisposable
             {
                 // The run's end on the wall clock; 48000 queued samples at 16000 per second put it
                 // 3 s after StartedAt.
-                var started = run.StartedAt + TimeSpan.FromSeconds(run.Samples / (double)WavFormat.SampleRate);
+                var runEnd = run.StartedAt + TimeSpan.FromSeconds(run.Samples / (double)WavFormat.SampleRate);
                 // A negative gap, from a frame captured before the run's end, falls into neither
                 // branch and is appended directly.
-                var behind = capturedAt - started;
+                var behind = capturedAt - runEnd;
                 if (behind > SplitAfter)
                 {
                     run.Frames.Writer.TryComplete();
@@ -104,10 +104,9 @@ public sealed class SessionAudioRecorder : IDisposable
     /// never blocked. Must be called under _gate, same as its caller Append.</summary>
     private Run StartRun(DateTimeOffset startedAt)
     {
-        var directory = _directory;
         // The counter only moves forward, so a run never reuses an index taken earlier in this
         // recorder.
-        var path = Path.Combine(directory, $"{_nextIndex++}.wav");
+        var path = Path.Combine(_directory, $"{_nextIndex++}.wav");
         // SingleWriter holds because every write happens under _gate.
         var frames = Channel.CreateUnbounded<float[]>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = true });
         // The writer disposes its WavWriter when the channel completes and drains, which writes

@@ -133,7 +133,7 @@ public sealed class SherpaRecognizer : IStreamingRecognizer
                     }
                     // The utterance window keeps the raw frames even when the denoised copy is
                     // what gets decoded.
-                    utteranceAudio.AddRange(floats);               // un-denoised original, kept for per-speaker verification (FR-008)
+                    utteranceAudio.AddRange(floats);               // un-denoised original, kept for per-speaker verification
                     fedUntil = end;
                     speechEnd = end;
                     HandleResult();
@@ -190,8 +190,7 @@ public sealed class SherpaRecognizer : IStreamingRecognizer
             while (_recognizer.IsReady(_stream))
                 _recognizer.Decode(_stream);
 
-            var result = _recognizer.GetResult(_stream);
-            var text = result.Text;
+            var text = _recognizer.GetResult(_stream).Text;
             if (text != lastPartial)
             {
                 lastPartial = text;
@@ -213,7 +212,7 @@ public sealed class SherpaRecognizer : IStreamingRecognizer
             // resets below.
             if (!string.IsNullOrWhiteSpace(finalText) && utteranceAudio.Count > 0)
             {
-                // FR-019 / FR-020: drop shape-based non-speech phantoms at the
+                // Drop shape-based non-speech phantoms at the
                 // emission layer. Reset() below runs regardless so the
                 // recognizer doesn't hold stale state.
                 if (!_filterNonSpeech || !NonSpeechFilter.IsLikelyNonSpeech(finalText, System.Runtime.InteropServices.CollectionsMarshal.AsSpan(utteranceAudio)))

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Solvitro.Core.Audio;
 using Solvitro.Core.Models;
 
 namespace Solvitro.Core.Speech;
@@ -103,7 +104,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
     }
 
     /// <summary>Feeds captured audio (host provides 16kHz mono PCM).</summary>
-    public void PushAudio(float[] samples, int count) => PushAudio(samples, count, DateTimeOffset.Now - TimeSpan.FromSeconds(count / 16000.0));
+    public void PushAudio(float[] samples, int count) => PushAudio(samples, count, DateTimeOffset.Now - TimeSpan.FromSeconds(count / (double)IAudioCapture.SampleRate));
 
     public void PushAudio(float[] samples, int count, DateTimeOffset capturedAt) => _recognizer.AcceptSamples(samples, count, capturedAt);
 
@@ -205,7 +206,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
                     try
                     {
                         if (_stopped) return;
-                        var beforeCount = _registry.Speakers.Count;
+                        var speakersBefore = _registry.Speakers.Count;
                         var best = _registry.BestMatch(embedding);
 
                         // A too-short utterance whose voice is unclear (below the similarity threshold)
@@ -231,12 +232,12 @@ public sealed class TranscriptionOrchestrator : IDisposable
 
                         // A speaker count that grew means Assign created a new profile for this
                         // utterance.
-                        bool isNew = _registry.Speakers.Count > beforeCount;
-                        var countBefore = _store.Segments.Count;
+                        bool isNew = _registry.Speakers.Count > speakersBefore;
+                        var segmentsBefore = _store.Segments.Count;
                         var segment = _store.AppendOrMerge(speaker, committed, embedding, _settings.MergeGapSeconds);
                         // The segment count unchanged after AppendOrMerge means the utterance
                         // merged into the last segment rather than adding one.
-                        result = new CommitResult(true, _store.Segments.Count == countBefore, segment, segment.Text);
+                        result = new CommitResult(true, _store.Segments.Count == segmentsBefore, segment, segment.Text);
 
                         SegmentCommitted?.Invoke(this, segment);
 
@@ -245,7 +246,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
                             DurationSeconds: utterance.DurationSeconds,
                             BestSimilarity: best.score,
                             CreatedNew: isNew,
-                            SpeakerName: speaker.IsMe ? "Me" : speaker.Name,
+                            SpeakerName: speaker.IsMe ? SpeakerLabel.Me : speaker.Name,
                             SpeakerCount: _registry.Speakers.Count));
                     }
                     finally
@@ -322,7 +323,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
 
         // The gap is clamped to 0–0.5 s, so overlapping starts add no silence and a long pause
         // adds at most half a second (a 2.3 s pause becomes 0.5 s, 8000 samples at 16 kHz).
-        double gap = Math.Clamp((utterance.StartTime - _jointEnd).TotalSeconds, 0, 0.5);
+        double gap = Math.Clamp((utterance.StartTime - _jointEnd).TotalSeconds, 0, JointRefineSeamSilenceSeconds);
         _jointEnd = utterance.EndTime;
         if (!_jointRefinable) return;
 
