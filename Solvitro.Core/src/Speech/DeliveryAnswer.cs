@@ -4,7 +4,7 @@ namespace Solvitro.Core.Speech;
 
 /// <summary>
 /// One finished delivery clip the host kept: what came back from the microphone,
-/// reduced to the four fields its consumers read. Deliberately not a
+/// reduced to the fields its consumers read. Deliberately not a
 /// <see cref="DeliveryTurn"/>, so the whole turn record does not travel with it.
 /// </summary>
 /// <param name="FirstSegmentId">The first segment the clip consumed.</param>
