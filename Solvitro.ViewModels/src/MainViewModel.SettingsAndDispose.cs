@@ -52,7 +52,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
                 await DownloadPunctuationModelAsync();
 
             // Turning on accuracy mode (a refiner engine was selected) with no model on disk downloads it now.
-            if (_settings.UseWhisperRefinement && _settings.RefinerEngine == "parakeet"
+            if (_settings.UseWhisperRefinement && _settings.RefinerEngine == AppSettings.RefinerParakeet
                 && !ModelInstaller.ParakeetModelPresent(ModelsRoot, _settings))
             {
                 try
@@ -71,7 +71,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable, IGuid
                 }
             }
 
-            if (_settings.UseWhisperRefinement && _settings.RefinerEngine == "whisper"
+            if (_settings.UseWhisperRefinement && _settings.RefinerEngine == AppSettings.RefinerWhisper
                 && !ModelInstaller.WhisperModelPresent(ModelsRoot, _settings))
             {
                 try
