@@ -60,10 +60,10 @@ public static class Glyphs
     /// <summary>The glyph shown for each mode.</summary>
     public static string For(AppMode mode) => mode switch
     {
-        AppMode.Interview => "\uEDD1",
-        AppMode.MeetingNotes => "\uECCE",
-        AppMode.Lecture => "\uEED1",
-        AppMode.Dictation => "\uEC40",
-        _ => "\uECCE",
+        AppMode.Interview => PersonChat,
+        AppMode.MeetingNotes => Notepad,
+        AppMode.Lecture => Presenter,
+        AppMode.Dictation => Mic,
+        _ => Notepad,
     };
 }

@@ -13,6 +13,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Solvitro.Avalonia.Converters;
+using Solvitro.Avalonia.Theming;
 
 namespace Solvitro.Avalonia.Views;
 
@@ -92,7 +93,7 @@ public partial class HeaderBar : UserControl
             Classes = { "ghost" },
             Height = 32,
             VerticalAlignment = VerticalAlignment.Center,
-            Content = Icon("\uEA32", "Type.Body"),
+            Content = Icon(Glyphs.Home, "Type.Body"),
         };
         homeButton.Bind(Button.CommandProperty, new Binding("GoHomeCommand"));
         ToolTip.SetTip(homeButton, "Home (Ctrl+H) — the overview: start something new or reopen a recent session.");
@@ -140,7 +141,7 @@ public partial class HeaderBar : UserControl
         settingsButton.Bind(Visual.IsVisibleProperty, new Binding("!IsCompact"));
         ToolTip.SetTip(settingsButton, "Settings — theme, assistant, prompts, interview prep, and transcription.");
         settingsButton.Content = Horizontal(6,
-            Icon("\uF00F", "Type.BodySmall"),
+            Icon(Glyphs.Settings, "Type.BodySmall"),
             new TextBlock { Classes = { "hdrLabel" }, Text = "Settings", VerticalAlignment = VerticalAlignment.Center });
         right.Children.Add(settingsButton);
 
@@ -185,13 +186,13 @@ public partial class HeaderBar : UserControl
         microphoneSource.Bind(ToggleButton.IsCheckedProperty, new Binding("UseMicSource"));
         microphoneSource.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         ToolTip.SetTip(microphoneSource, "Transcribe your microphone.");
-        microphoneSource.Content = Horizontal(7, Icon("\uEC40", "Type.BodySmall"), Label("Microphone"));
+        microphoneSource.Content = Horizontal(7, Icon(Glyphs.Mic, "Type.BodySmall"), Label("Microphone"));
 
         var deviceSource = new RadioButton { Classes = { "seg" }, GroupName = "AudioSource" };
         deviceSource.Bind(ToggleButton.IsCheckedProperty, new Binding("UseDeviceSource"));
         deviceSource.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         ToolTip.SetTip(deviceSource, "Transcribe the audio playing on this PC (e.g. the remote side of a call). Does NOT capture your own microphone.");
-        deviceSource.Content = Horizontal(7, Icon("\uF109", "Type.BodySmall"), Label("Device audio"));
+        deviceSource.Content = Horizontal(7, Icon(Glyphs.Speaker, "Type.BodySmall"), Label("Device audio"));
 
         panel.Children.Add(Horizontal(4, microphoneSource, deviceSource));
 
@@ -225,7 +226,7 @@ public partial class HeaderBar : UserControl
         {
             Classes = { "ghost" },
             Margin = new Thickness(4, 0, 0, 0),
-            Content = Icon("\uE171", "Type.BodySmall"),
+            Content = Icon(Glyphs.Refresh, "Type.BodySmall"),
         };
         Grid.SetColumn(refreshButton, 1);
         ToolTip.SetTip(refreshButton, "Refresh devices");
@@ -383,7 +384,7 @@ public partial class HeaderBar : UserControl
             Maximum = 1,
         };
         miniMeter.Bind(RangeBase.ValueProperty, new Binding("Level") { Mode = BindingMode.OneWay });
-        var chevron = Icon("\uE488", "Type.Micro");
+        var chevron = Icon(Glyphs.ChevronDown, "Type.Micro");
         chevron.Margin = new Thickness(8, 1, 0, 0);
         BindResource(chevron, TextBlock.ForegroundProperty, "App.TextMuted");
         audioButton.Content = Horizontal(0, sourceIcon, sourceLabel, miniMeter, chevron);
@@ -471,7 +472,7 @@ public partial class HeaderBar : UserControl
 
         var downloadLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         downloadLabel.Bind(TextBlock.TextProperty, new Binding("ProgressText") { Converter = DownloadLabelConverter.Instance });
-        downloadButton.Content = Horizontal(6, Icon("\uE0DD", "Type.BodySmall"), downloadLabel);
+        downloadButton.Content = Horizontal(6, Icon(Glyphs.Download, "Type.BodySmall"), downloadLabel);
 
         return downloadButton;
     }
@@ -528,7 +529,7 @@ public partial class HeaderBar : UserControl
         };
         modeLabel.Bind(TextBlock.TextProperty, new Binding("Profile.DisplayName"));
         BindResource(modeLabel, TextBlock.FontSizeProperty, "Type.Label");
-        var chevron = Icon("\uE488", "Type.Micro");
+        var chevron = Icon(Glyphs.ChevronDown, "Type.Micro");
         chevron.Margin = new Thickness(8, 1, 0, 0);
         BindResource(chevron, TextBlock.ForegroundProperty, "App.TextMuted");
         modeButton.Content = Horizontal(0, modeIcon, modeLabel, chevron);
@@ -563,13 +564,13 @@ public partial class HeaderBar : UserControl
         var topmost = new CheckBox();
         topmost.Bind(ToggleButton.IsCheckedProperty, new Binding("IsPinned"));
         ToolTip.SetTip(topmost, "Keep this window above your meeting so you can glance at it.");
-        topmost.Content = Horizontal(7, Icon("\uEE75", "Type.BodySmall"), Label("Keep window on top"));
+        topmost.Content = Horizontal(7, Icon(Glyphs.Pin, "Type.BodySmall"), Label("Keep window on top"));
         panel.Children.Add(topmost);
 
         var privateSharing = new CheckBox();
         privateSharing.Bind(ToggleButton.IsCheckedProperty, new Binding("IsStealth"));
         ToolTip.SetTip(privateSharing, "Leave this window out of screen shares, recordings and screenshots (Zoom, Teams, OBS). You still see it; others don't.");
-        privateSharing.Content = Horizontal(7, Icon("\uE889", "Type.BodySmall"), Label("Private while sharing"));
+        privateSharing.Content = Horizontal(7, Icon(Glyphs.HideFromShare, "Type.BodySmall"), Label("Private while sharing"));
         panel.Children.Add(privateSharing);
 
         panel.Children.Add(new Separator { Margin = new Thickness(0, 4, 0, 4) });
@@ -605,7 +606,7 @@ public partial class HeaderBar : UserControl
 
         var privacyLabel = new TextBlock { Classes = { "hdrLabel" }, VerticalAlignment = VerticalAlignment.Center };
         privacyLabel.Bind(TextBlock.TextProperty, new Binding("IsStealth") { Converter = PrivacyLabelConverter.Instance });
-        privacyButton.Content = Horizontal(6, Icon("\uE889", "Type.BodySmall"), privacyLabel);
+        privacyButton.Content = Horizontal(6, Icon(Glyphs.HideFromShare, "Type.BodySmall"), privacyLabel);
 
         return privacyButton;
     }

@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Solvitro.Avalonia.Converters;
 using Solvitro.Avalonia.Markdown;
+using Solvitro.Avalonia.Theming;
 
 namespace Solvitro.Avalonia.Views;
 
@@ -112,7 +113,7 @@ public partial class NotesPanel : UserControl
                 Orientation = Orientation.Horizontal,
                 Spacing = 8,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Children = { Glyph("\uF188", "Type.BodySmall"), TextLabel("Stop") },
+                Children = { Glyph(Glyphs.Stop, "Type.BodySmall"), TextLabel("Stop") },
             },
         };
         stopUpdate.Bind(Button.CommandProperty, new Binding("Notes.CancelCommand"));
@@ -125,7 +126,7 @@ public partial class NotesPanel : UserControl
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 7,
-                Children = { Glyph("\uECB4", "Type.BodySmall"), TextLabel("Keep notes up to date while I capture") },
+                Children = { Glyph(Glyphs.NoteEdit, "Type.BodySmall"), TextLabel("Keep notes up to date while I capture") },
             },
         };
         autoUpdate.Bind(ToggleButton.IsCheckedProperty, new Binding("Notes.AutoNotes"));
@@ -141,7 +142,7 @@ public partial class NotesPanel : UserControl
                 Orientation = Orientation.Horizontal,
                 Spacing = 8,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Children = { Glyph("\uEFD7", "Type.BodySmall"), TextLabel("Explain that term  (Ctrl+Enter)") },
+                Children = { Glyph(Glyphs.Search, "Type.BodySmall"), TextLabel("Explain that term  (Ctrl+Enter)") },
             },
         };
         explain.Bind(Visual.IsVisibleProperty, new Binding("ShowsExplainTerm"));
@@ -189,13 +190,13 @@ public partial class NotesPanel : UserControl
         Grid.SetColumn(documentStatus, 0);
         documentStatus.Bind(TextBlock.TextProperty, new Binding("Notes.LastUpdatedText"));
 
-        var copy = Ghost(7, "Copy the notes — pastes with its formatting into email or a doc", GlyphLabel("\uE5D7", "Copy"));
+        var copy = Ghost(7, "Copy the notes — pastes with its formatting into email or a doc", GlyphLabel(Glyphs.Copy, "Copy"));
         copy.Bind(Button.CommandProperty, new Binding("Notes.CopyNotesCommand"));
 
-        var export = Ghost(7, "Export the notes and the transcript as Markdown or plain text (or the transcript as subtitles)", GlyphLabel("\uE0DD", "Export"));
+        var export = Ghost(7, "Export the notes and the transcript as Markdown or plain text (or the transcript as subtitles)", GlyphLabel(Glyphs.Download, "Export"));
         export.Bind(Button.CommandProperty, new Binding("ExportTranscriptCommand"));
 
-        var regenerate = Ghost(7, "Write the notes again from the whole transcript (your own notes are kept)", GlyphLabel("\uE171", "Regenerate"));
+        var regenerate = Ghost(7, "Write the notes again from the whole transcript (your own notes are kept)", GlyphLabel(Glyphs.Refresh, "Regenerate"));
         regenerate.Bind(Button.CommandProperty, new Binding("Notes.RebuildNotesCommand"));
 
         var documentTools = new StackPanel
@@ -220,9 +221,9 @@ public partial class NotesPanel : UserControl
         {
             Items =
             {
-                MenuEntry("Copy notes", "Notes.CopyNotesCommand", "\uE5D7"),
+                MenuEntry("Copy notes", "Notes.CopyNotesCommand", Glyphs.Copy),
                 new Separator(),
-                MenuEntry("Rebuild from full transcript", "Notes.RebuildNotesCommand", "\uE171"),
+                MenuEntry("Rebuild from full transcript", "Notes.RebuildNotesCommand", Glyphs.Refresh),
             },
         };
 
@@ -268,7 +269,7 @@ public partial class NotesPanel : UserControl
         SetResource(documentCard, Border.CornerRadiusProperty, "Radius.Sm");
 
         // The latest answer to a question about the session.
-        var answerGlyph = Glyph("\uEA2E", "Type.Label");
+        var answerGlyph = Glyph(Glyphs.History, "Type.Label");
         BindResource(answerGlyph, TextBlock.ForegroundProperty, "App.TextMuted");
 
         var answerLabel = new TextBlock { Classes = { "caption" }, FontWeight = FontWeight.SemiBold };
@@ -307,14 +308,14 @@ public partial class NotesPanel : UserControl
         {
             Orientation = Orientation.Horizontal,
             Spacing = 5,
-            Children = { Glyph("\uE6D3", "Type.Caption"), TextLabel("Close") },
+            Children = { Glyph(Glyphs.Close, "Type.Caption"), TextLabel("Close") },
         });
         SetResource(closeAnswer, TemplatedControl.FontSizeProperty, "Type.Label");
         closeAnswer.Bind(Button.CommandProperty, new Binding("Llm.CloseAnswerCommand"));
         closeAnswer.Bind(Visual.IsVisibleProperty, new Binding("Llm.ShowsCloseAnswer"));
         AutomationProperties.SetName(closeAnswer, "Close answer");
 
-        var olderAnswer = Ghost(6, "Older answer", Glyph("\uE48C", "Type.BodySmall"));
+        var olderAnswer = Ghost(6, "Older answer", Glyph(Glyphs.ChevronLeft, "Type.BodySmall"));
         olderAnswer.Bind(Button.CommandProperty, new Binding("Llm.PageOlderCommand"));
 
         var answerPosition = new TextBlock
@@ -326,7 +327,7 @@ public partial class NotesPanel : UserControl
         };
         answerPosition.Bind(TextBlock.TextProperty, new Binding("Llm.AnswerPagerLabel"));
 
-        var newerAnswer = Ghost(6, "Newer answer", Glyph("\uE48E", "Type.BodySmall"));
+        var newerAnswer = Ghost(6, "Newer answer", Glyph(Glyphs.ChevronRight, "Type.BodySmall"));
         newerAnswer.Bind(Button.CommandProperty, new Binding("Llm.PageNewerCommand"));
 
         var answerHistory = new StackPanel
@@ -356,8 +357,8 @@ public partial class NotesPanel : UserControl
         {
             Items =
             {
-                MenuEntry("Copy answer", "Llm.CopyResponseCommand", "\uE5D7"),
-                MenuEntry("Show prompt", "Llm.ShowPromptCommand", "\uEF2D"),
+                MenuEntry("Copy answer", "Llm.CopyResponseCommand", Glyphs.Copy),
+                MenuEntry("Show prompt", "Llm.ShowPromptCommand", Glyphs.Receipt),
             },
         };
 
@@ -417,7 +418,7 @@ public partial class NotesPanel : UserControl
             Classes = { "primary" },
             MinWidth = 46,
             Margin = new Thickness(6, 0, 0, 0),
-            Content = Glyph("\uEFF7"),
+            Content = Glyph(Glyphs.Send),
         };
         Grid.SetColumn(ask, 1);
         ask.Bind(Button.CommandProperty, new Binding("Llm.SendDirectCommand"));
@@ -429,7 +430,7 @@ public partial class NotesPanel : UserControl
             Classes = { "primary", "recording" },
             MinWidth = 46,
             Margin = new Thickness(6, 0, 0, 0),
-            Content = Glyph("\uF188"),
+            Content = Glyph(Glyphs.Stop),
         };
         Grid.SetColumn(stopAsk, 1);
         stopAsk.Bind(Button.CommandProperty, new Binding("Llm.CancelCommand"));

@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Solvitro.Avalonia.Theming;
 using Solvitro.Core.Models;
 using Solvitro.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -151,7 +152,7 @@ public partial class TranscriptPanel : UserControl
         {
             Header = "This is me",
             IsEnabled = !speaker.IsMe,
-            Icon = Glyph("\uF15D"),
+            Icon = Glyph(Glyphs.Star),
             Command = vm.Speakers.MarkMeCommand,
             CommandParameter = speaker,
         });
@@ -162,7 +163,7 @@ public partial class TranscriptPanel : UserControl
             items.Add(new Separator());
             foreach (var target in targets)
             {
-                var into = new MenuItem { Header = $"Merge into “{target.Name}”", Icon = Glyph("\uED75") };
+                var into = new MenuItem { Header = $"Merge into “{target.Name}”", Icon = Glyph(Glyphs.People) };
                 into.Click += (_, _) => vm.Speakers.MergeInto(speaker, target);
                 items.Add(into);
             }
