@@ -20,7 +20,7 @@ public readonly record struct MarkdownLinkSpan(int Start, int End, string Url);
 public static class MarkdownLinks
 {
     // The hand cursor, once: a link block would otherwise allocate one per bubble.
-    private static global::Avalonia.Input.Cursor? _handCursor;
+    private static Cursor? _handCursor;
 
     /// <summary>
     /// Registered on SelectableTextBlock only. An unset value reads as null, which UrlAt treats as
@@ -50,7 +50,7 @@ public static class MarkdownLinks
             // Null hands the cursor back to the block's own or inherited one. The hand cursor is
             // created once and shared.
             var cursor = UrlAt(block, e.GetPosition(block)) is not null
-                ? _handCursor ??= new global::Avalonia.Input.Cursor(StandardCursorType.Hand)
+                ? _handCursor ??= new Cursor(StandardCursorType.Hand)
                 : null;
             // Assigning only on a change keeps pointer moves within one state from re-setting the
             // property. Off a link the hand is cleared rather than replaced by a local null, which

@@ -28,10 +28,10 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Both key-down handlers tunnel, so they run before the focused control sees the key. This
         // one is registered first and so runs first for a given key.
-        AddHandler(KeyDownEvent, OnKeyDown, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        AddHandler(KeyDownEvent, OnPreviewKeyDown, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        AddHandler(KeyUpEvent, OnPreviewKeyUp, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        AddHandler(PointerWheelChangedEvent, OnPreviewWheel, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, OnPreviewKeyUp, RoutingStrategies.Tunnel);
+        AddHandler(PointerWheelChangedEvent, OnPreviewWheel, RoutingStrategies.Tunnel);
 
         AddHandler(MarkdownView.CitationRequestedEvent, OnCitationRequested);
 
@@ -492,7 +492,7 @@ public partial class MainWindow : Window
         };
         _panicTray.Clicked += (_, _) => RestoreFromPanic();
 
-        if (global::Avalonia.Application.Current is { } app)
+        if (Application.Current is { } app)
             TrayIcon.SetIcons(app, [_panicTray]);
 
         // The hotkey callback may arrive off the UI thread, so the toggle is posted to the
