@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -65,7 +66,7 @@ public partial class HeaderBar : UserControl
         isChecked.Bindings.Add(FromHostViewModel("CurrentMode"));
         // OneWay means clicking never writes back; the checked state changes only when CurrentMode
         // changes after SelectModeCommand runs.
-        option.Bind(ToggleButtonIsChecked, isChecked);
+        option.Bind(ToggleButton.IsCheckedProperty, isChecked);
 
         // The negative top margin pulls the content up to line the first row with the radio
         // circle.
@@ -106,9 +107,6 @@ public partial class HeaderBar : UserControl
 
         return option;
     }
-
-    private static AvaloniaProperty ToggleButtonIsChecked =>
-        global::Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty;
 
     private static Binding FromHostViewModel(string path)
     {
