@@ -120,7 +120,7 @@ public static class MarkdownLinks
         {
             // Raised from the block so the event can bubble up to the conversation view. An anchor
             // that is not Interactive drops the citation.
-            if (anchor as Interactive is { } routed)
+            if (anchor is Interactive routed)
                 routed.RaiseEvent(new CitationRequestedEventArgs(messageId));
             return;
         }
