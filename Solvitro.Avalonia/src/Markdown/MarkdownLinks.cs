@@ -98,17 +98,17 @@ public static class MarkdownLinks
         var layout = block.TextLayout;
         var hit = layout.HitTestPoint(in p);
         // The index of the character under the pointer, checked against the link spans below.
-        int foot = hit.CharacterHit.FirstCharacterIndex;
+        int characterIndex = hit.CharacterHit.FirstCharacterIndex;
 
         // Past the end of the text, HitTestPoint names the nearest char: a pointer beside or
         // below the text would otherwise read as a link there.
-        if (!layout.HitTestTextPosition(foot).Contains(p)) return null;
+        if (!layout.HitTestTextPosition(characterIndex).Contains(p)) return null;
 
         for (int i = 0; i < links.Count; i++)
         {
             var link = links[i];
             // The first matching span wins if spans overlap.
-            if (foot >= link.Start && foot < link.End) return link.Url;
+            if (characterIndex >= link.Start && characterIndex < link.End) return link.Url;
         }
         return null;
     }
