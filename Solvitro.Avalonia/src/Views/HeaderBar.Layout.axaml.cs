@@ -164,7 +164,7 @@ public partial class HeaderBar : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         scope.Register("AudioFlyoutButton", audioButton);
-        // TwoWay keeps IsAudioPanelOpen in step with clicks on the toggle, and lets the view model
+        // TwoWay keeps IsAudioMenuOpen in step with clicks on the toggle, and lets the view model
         // check or uncheck the button.
         audioButton.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAudioMenuOpen") { Mode = BindingMode.TwoWay });
         audioButton.Bind(Visual.IsVisibleProperty, new Binding("ShowsAudioButton"));
@@ -180,7 +180,7 @@ public partial class HeaderBar : UserControl
         panel.Children.Add(Caption("Audio source", new Thickness(0, 0, 0, 5)));
 
         // Both radio buttons share GroupName "AudioSource", so checking one unchecks the other.
-        // Both are disabled unless CanChangeAudio is true, which blocks switching the source
+        // Both are disabled unless IsIdle is true, which blocks switching the source
         // mid-capture.
         var microphoneSource = new RadioButton { Classes = { "seg" }, GroupName = "AudioSource" };
         microphoneSource.Bind(ToggleButton.IsCheckedProperty, new Binding("UseMicSource"));
@@ -212,8 +212,8 @@ public partial class HeaderBar : UserControl
             ItemTemplate = CreateDeviceItemTemplate(),
         };
         Grid.SetColumn(deviceList, 0);
-        // The combo box lists InputDevices. The refresh button re-reads them and is disabled while
-        // CanChangeAudio is false.
+        // The combo box lists Devices. The refresh button re-reads them and is disabled while
+        // IsIdle is false.
         deviceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Devices"));
         deviceList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDevice"));
         deviceList.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
@@ -265,8 +265,8 @@ public partial class HeaderBar : UserControl
 
         var monitorHint = Caption(null, new Thickness(0, 5, 0, 0));
         monitorHint.Bind(Visual.IsVisibleProperty, new Binding("IsMonitoring"));
-        // The hint text depends on the current AudioSource. Whether it shows at all is controlled
-        // by ShowMonitorHint.
+        // The hint text depends on UseDeviceAudio. Whether it shows at all is controlled
+        // by IsMonitoring.
         monitorHint.Bind(TextBlock.TextProperty, new Binding("UseDeviceAudio") { Converter = MonitorHintConverter.Instance });
         panel.Children.Add(monitorHint);
 
@@ -284,7 +284,7 @@ public partial class HeaderBar : UserControl
         };
         Grid.SetColumn(gainSlider, 0);
         gainSlider.Bind(RangeBase.ValueProperty, new Binding("InputGain"));
-        // The slider is disabled while AutoGain is on, so the manual value cannot fight the
+        // The slider is disabled while NormalizeGain is on, so the manual value cannot fight the
         // automatic leveling.
         gainSlider.Bind(InputElement.IsEnabledProperty, new Binding("!NormalizeGain"));
         gainRow.Children.Add(gainSlider);
@@ -353,7 +353,7 @@ public partial class HeaderBar : UserControl
 
         var voiceStatus = Caption(null, new Thickness(0, 5, 0, 0));
         voiceStatus.Bind(TextBlock.TextProperty, new Binding("EnrollmentStatus"));
-        // The status line is hidden when VoiceStatus is null or empty, so it leaves no blank gap.
+        // The status line is hidden when EnrollmentStatus is null or empty, so it leaves no blank gap.
         voiceStatus.Bind(Visual.IsVisibleProperty, new Binding("EnrollmentStatus") { Converter = StringConverters.IsNotNullOrEmpty });
         panel.Children.Add(voiceStatus);
 
@@ -393,8 +393,8 @@ public partial class HeaderBar : UserControl
     }
 
     /// <summary>
-    /// The Start button is hidden until the models exist. Its glyph follows IsCapturing, and its
-    /// text comes from StartLabel. MinWidth 96 keeps it from resizing when the label changes.
+    /// The Start button is hidden until the models exist. Its glyph follows IsRunning, and its
+    /// text comes from CaptureButtonText. MinWidth 96 keeps it from resizing when the label changes.
     /// </summary>
     private Control BuildStartButton(NameScope scope)
     {
@@ -465,7 +465,7 @@ public partial class HeaderBar : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         downloadButton.Bind(Button.CommandProperty, new Binding("DownloadModelsCommand"));
-        // Visibility comes from ShowDownloadButton. The label is made from DownloadProgress by a
+        // Visibility comes from ModelsMissing. The label is made from ProgressText by a
         // converter.
         downloadButton.Bind(Visual.IsVisibleProperty, new Binding("ModelsMissing"));
         ToolTip.SetTip(downloadButton, "Downloads the speech-recognition, speaker and punctuation models (~380 MB, one time) next to the app.");
@@ -519,7 +519,7 @@ public partial class HeaderBar : UserControl
 
         var modeIcon = Icon(null, "Type.BodySmall");
         modeIcon.Margin = new Thickness(0, 0, 7, 0);
-        // The glyph is bound to CurrentMode and the text to ActiveMode.DisplayName.
+        // The glyph is bound to CurrentMode and the text to Profile.DisplayName.
         modeIcon.Bind(TextBlock.TextProperty, new Binding("CurrentMode") { Converter = ModeGlyphConverter.Instance });
         var modeLabel = new TextBlock
         {
@@ -548,7 +548,7 @@ public partial class HeaderBar : UserControl
         };
         scope.Register("PrivacyFlyoutButton", privacyButton);
         ToolTip.SetTip(privacyButton, "Window — keep on top, private while sharing, panic hide.");
-        // The foreground depends on both IsTopmost and IsPrivate, so the button's colour reflects
+        // The foreground depends on both IsPinned and IsStealth, so the button's colour reflects
         // whether either option is on. It is OneWay because a converted brush cannot be written
         // back.
         privacyButton.Bind(TemplatedControl.ForegroundProperty, new MultiBinding

@@ -68,7 +68,7 @@ public partial class HomeView : UserControl
         };
         card.Classes.Add("home-card");
         // The binding walks up to the enclosing HomeView and uses its DataContext, because the
-        // card's own DataContext is the mode entry, which has no NavigateCommand.
+        // card's own DataContext is the mode entry, which has no StartFreshSessionCommand.
         card.Bind(Button.CommandProperty, new Binding("DataContext.StartFreshSessionCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HomeView) }

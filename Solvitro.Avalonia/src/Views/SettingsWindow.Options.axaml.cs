@@ -88,8 +88,8 @@ public sealed class TemplateEditItem : System.ComponentModel.INotifyPropertyChan
     };
 
     /// <summary>
-    /// Only the name is trimmed; prompt text keeps its whitespace. The result is always marked
-    /// non-universal, even when the row came from a built-in.
+    /// Only the name is trimmed; prompt text keeps its whitespace. The result never takes the
+    /// user's profile along, even when the row came from a built-in.
     /// </summary>
     public Solvitro.Core.Llm.PromptTemplate ToTemplate() =>
         new(Name.Trim(), SystemPrompt, UserTemplate, DefaultContext, includeProfile: false) { Cites = Cites };

@@ -10,7 +10,7 @@ public partial class TourStrip : UserControl
     public TourStrip()
     {
         // Loads the compiled TourStrip.axaml layout; the bindings there expect a
-        // MainWindowViewModel.
+        // MainViewModel.
         InitializeComponent();
     }
 }
