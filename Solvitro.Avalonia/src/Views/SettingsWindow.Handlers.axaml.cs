@@ -10,7 +10,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using System.Linq;
 using Avalonia.Media;
-using Tmpl = Solvitro.Core.Llm.PromptTemplate;
 
 namespace Solvitro.Avalonia.Views;
 

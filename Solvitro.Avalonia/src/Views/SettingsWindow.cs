@@ -6,9 +6,6 @@ using Solvitro.Core;
 using Solvitro.Core.Llm;
 using Solvitro.Core.Models;
 using Avalonia.Controls;
-using MdBlock = Markdig.Syntax.Block;
-using MdInline = Markdig.Syntax.Inlines.Inline;
-using MdLeaf = Markdig.Syntax.LeafBlock;
 
 namespace Solvitro.Avalonia.Views;
 
