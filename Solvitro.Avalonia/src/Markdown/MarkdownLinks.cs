@@ -20,7 +20,7 @@ public readonly record struct MarkdownLinkSpan(int Start, int End, string Url);
 public static class MarkdownLinks
 {
     // The hand cursor, once: a link block would otherwise allocate one per bubble.
-    private static global::Avalonia.Input.Cursor? _handCursor;
+    private static Cursor? _handCursor;
 
     /// <summary>
     /// Registered on SelectableTextBlock only. An unset value reads as null, which UrlAt treats as
@@ -50,7 +50,7 @@ public static class MarkdownLinks
             // Null hands the cursor back to the block's own or inherited one. The hand cursor is
             // created once and shared.
             var cursor = UrlAt(block, e.GetPosition(block)) is not null
-                ? _handCursor ??= new global::Avalonia.Input.Cursor(StandardCursorType.Hand)
+                ? _handCursor ??= new Cursor(StandardCursorType.Hand)
                 : null;
             // Assigning only on a change keeps pointer moves within one state from re-setting the
             // property. Off a link the hand is cleared rather than replaced by a local null, which
@@ -98,17 +98,17 @@ public static class MarkdownLinks
         var layout = block.TextLayout;
         var hit = layout.HitTestPoint(in p);
         // The index of the character under the pointer, checked against the link spans below.
-        int foot = hit.CharacterHit.FirstCharacterIndex;
+        int characterIndex = hit.CharacterHit.FirstCharacterIndex;
 
         // Past the end of the text, HitTestPoint names the nearest char: a pointer beside or
         // below the text would otherwise read as a link there.
-        if (!layout.HitTestTextPosition(foot).Contains(p)) return null;
+        if (!layout.HitTestTextPosition(characterIndex).Contains(p)) return null;
 
         for (int i = 0; i < links.Count; i++)
         {
             var link = links[i];
             // The first matching span wins if spans overlap.
-            if (foot >= link.Start && foot < link.End) return link.Url;
+            if (characterIndex >= link.Start && characterIndex < link.End) return link.Url;
         }
         return null;
     }
@@ -120,7 +120,7 @@ public static class MarkdownLinks
         {
             // Raised from the block so the event can bubble up to the conversation view. An anchor
             // that is not Interactive drops the citation.
-            if (anchor as Interactive is { } routed)
+            if (anchor is Interactive routed)
                 routed.RaiseEvent(new CitationRequestedEventArgs(messageId));
             return;
         }

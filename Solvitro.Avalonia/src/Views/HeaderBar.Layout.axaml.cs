@@ -13,6 +13,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Solvitro.Avalonia.Converters;
+using Solvitro.Avalonia.Theming;
 
 namespace Solvitro.Avalonia.Views;
 
@@ -92,7 +93,7 @@ public partial class HeaderBar : UserControl
             Classes = { "ghost" },
             Height = 32,
             VerticalAlignment = VerticalAlignment.Center,
-            Content = Icon("\uEA32", "Type.Body"),
+            Content = Icon(Glyphs.Home, "Type.Body"),
         };
         homeButton.Bind(Button.CommandProperty, new Binding("GoHomeCommand"));
         ToolTip.SetTip(homeButton, "Home (Ctrl+H) — the overview: start something new or reopen a recent session.");
@@ -140,7 +141,7 @@ public partial class HeaderBar : UserControl
         settingsButton.Bind(Visual.IsVisibleProperty, new Binding("!IsCompact"));
         ToolTip.SetTip(settingsButton, "Settings — theme, assistant, prompts, interview prep, and transcription.");
         settingsButton.Content = Horizontal(6,
-            Icon("\uF00F", "Type.BodySmall"),
+            Icon(Glyphs.Settings, "Type.BodySmall"),
             new TextBlock { Classes = { "hdrLabel" }, Text = "Settings", VerticalAlignment = VerticalAlignment.Center });
         right.Children.Add(settingsButton);
 
@@ -163,7 +164,7 @@ public partial class HeaderBar : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         scope.Register("AudioFlyoutButton", audioButton);
-        // TwoWay keeps IsAudioPanelOpen in step with clicks on the toggle, and lets the view model
+        // TwoWay keeps IsAudioMenuOpen in step with clicks on the toggle, and lets the view model
         // check or uncheck the button.
         audioButton.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAudioMenuOpen") { Mode = BindingMode.TwoWay });
         audioButton.Bind(Visual.IsVisibleProperty, new Binding("ShowsAudioButton"));
@@ -179,19 +180,19 @@ public partial class HeaderBar : UserControl
         panel.Children.Add(Caption("Audio source", new Thickness(0, 0, 0, 5)));
 
         // Both radio buttons share GroupName "AudioSource", so checking one unchecks the other.
-        // Both are disabled unless CanChangeAudio is true, which blocks switching the source
+        // Both are disabled unless IsIdle is true, which blocks switching the source
         // mid-capture.
         var microphoneSource = new RadioButton { Classes = { "seg" }, GroupName = "AudioSource" };
         microphoneSource.Bind(ToggleButton.IsCheckedProperty, new Binding("UseMicSource"));
         microphoneSource.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         ToolTip.SetTip(microphoneSource, "Transcribe your microphone.");
-        microphoneSource.Content = Horizontal(7, Icon("\uEC40", "Type.BodySmall"), Label("Microphone"));
+        microphoneSource.Content = Horizontal(7, Icon(Glyphs.Mic, "Type.BodySmall"), Label("Microphone"));
 
         var deviceSource = new RadioButton { Classes = { "seg" }, GroupName = "AudioSource" };
         deviceSource.Bind(ToggleButton.IsCheckedProperty, new Binding("UseDeviceSource"));
         deviceSource.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         ToolTip.SetTip(deviceSource, "Transcribe the audio playing on this PC (e.g. the remote side of a call). Does NOT capture your own microphone.");
-        deviceSource.Content = Horizontal(7, Icon("\uF109", "Type.BodySmall"), Label("Device audio"));
+        deviceSource.Content = Horizontal(7, Icon(Glyphs.Speaker, "Type.BodySmall"), Label("Device audio"));
 
         panel.Children.Add(Horizontal(4, microphoneSource, deviceSource));
 
@@ -211,8 +212,8 @@ public partial class HeaderBar : UserControl
             ItemTemplate = CreateDeviceItemTemplate(),
         };
         Grid.SetColumn(deviceList, 0);
-        // The combo box lists InputDevices. The refresh button re-reads them and is disabled while
-        // CanChangeAudio is false.
+        // The combo box lists Devices. The refresh button re-reads them and is disabled while
+        // IsIdle is false.
         deviceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Devices"));
         deviceList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDevice"));
         deviceList.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
@@ -225,7 +226,7 @@ public partial class HeaderBar : UserControl
         {
             Classes = { "ghost" },
             Margin = new Thickness(4, 0, 0, 0),
-            Content = Icon("\uE171", "Type.BodySmall"),
+            Content = Icon(Glyphs.Refresh, "Type.BodySmall"),
         };
         Grid.SetColumn(refreshButton, 1);
         ToolTip.SetTip(refreshButton, "Refresh devices");
@@ -264,8 +265,8 @@ public partial class HeaderBar : UserControl
 
         var monitorHint = Caption(null, new Thickness(0, 5, 0, 0));
         monitorHint.Bind(Visual.IsVisibleProperty, new Binding("IsMonitoring"));
-        // The hint text depends on the current AudioSource. Whether it shows at all is controlled
-        // by ShowMonitorHint.
+        // The hint text depends on UseDeviceAudio. Whether it shows at all is controlled
+        // by IsMonitoring.
         monitorHint.Bind(TextBlock.TextProperty, new Binding("UseDeviceAudio") { Converter = MonitorHintConverter.Instance });
         panel.Children.Add(monitorHint);
 
@@ -283,7 +284,7 @@ public partial class HeaderBar : UserControl
         };
         Grid.SetColumn(gainSlider, 0);
         gainSlider.Bind(RangeBase.ValueProperty, new Binding("InputGain"));
-        // The slider is disabled while AutoGain is on, so the manual value cannot fight the
+        // The slider is disabled while NormalizeGain is on, so the manual value cannot fight the
         // automatic leveling.
         gainSlider.Bind(InputElement.IsEnabledProperty, new Binding("!NormalizeGain"));
         gainRow.Children.Add(gainSlider);
@@ -352,7 +353,7 @@ public partial class HeaderBar : UserControl
 
         var voiceStatus = Caption(null, new Thickness(0, 5, 0, 0));
         voiceStatus.Bind(TextBlock.TextProperty, new Binding("EnrollmentStatus"));
-        // The status line is hidden when VoiceStatus is null or empty, so it leaves no blank gap.
+        // The status line is hidden when EnrollmentStatus is null or empty, so it leaves no blank gap.
         voiceStatus.Bind(Visual.IsVisibleProperty, new Binding("EnrollmentStatus") { Converter = StringConverters.IsNotNullOrEmpty });
         panel.Children.Add(voiceStatus);
 
@@ -383,7 +384,7 @@ public partial class HeaderBar : UserControl
             Maximum = 1,
         };
         miniMeter.Bind(RangeBase.ValueProperty, new Binding("Level") { Mode = BindingMode.OneWay });
-        var chevron = Icon("\uE488", "Type.Micro");
+        var chevron = Icon(Glyphs.ChevronDown, "Type.Micro");
         chevron.Margin = new Thickness(8, 1, 0, 0);
         BindResource(chevron, TextBlock.ForegroundProperty, "App.TextMuted");
         audioButton.Content = Horizontal(0, sourceIcon, sourceLabel, miniMeter, chevron);
@@ -392,8 +393,8 @@ public partial class HeaderBar : UserControl
     }
 
     /// <summary>
-    /// The Start button is hidden until the models exist. Its glyph follows IsCapturing, and its
-    /// text comes from StartLabel. MinWidth 96 keeps it from resizing when the label changes.
+    /// The Start button is hidden until the models exist. Its glyph follows IsRunning, and its
+    /// text comes from CaptureButtonText. MinWidth 96 keeps it from resizing when the label changes.
     /// </summary>
     private Control BuildStartButton(NameScope scope)
     {
@@ -464,14 +465,14 @@ public partial class HeaderBar : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         downloadButton.Bind(Button.CommandProperty, new Binding("DownloadModelsCommand"));
-        // Visibility comes from ShowDownloadButton. The label is made from DownloadProgress by a
+        // Visibility comes from ModelsMissing. The label is made from ProgressText by a
         // converter.
         downloadButton.Bind(Visual.IsVisibleProperty, new Binding("ModelsMissing"));
         ToolTip.SetTip(downloadButton, "Downloads the speech-recognition, speaker and punctuation models (~380 MB, one time) next to the app.");
 
         var downloadLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         downloadLabel.Bind(TextBlock.TextProperty, new Binding("ProgressText") { Converter = DownloadLabelConverter.Instance });
-        downloadButton.Content = Horizontal(6, Icon("\uE0DD", "Type.BodySmall"), downloadLabel);
+        downloadButton.Content = Horizontal(6, Icon(Glyphs.Download, "Type.BodySmall"), downloadLabel);
 
         return downloadButton;
     }
@@ -518,7 +519,7 @@ public partial class HeaderBar : UserControl
 
         var modeIcon = Icon(null, "Type.BodySmall");
         modeIcon.Margin = new Thickness(0, 0, 7, 0);
-        // The glyph is bound to CurrentMode and the text to ActiveMode.DisplayName.
+        // The glyph is bound to CurrentMode and the text to Profile.DisplayName.
         modeIcon.Bind(TextBlock.TextProperty, new Binding("CurrentMode") { Converter = ModeGlyphConverter.Instance });
         var modeLabel = new TextBlock
         {
@@ -528,7 +529,7 @@ public partial class HeaderBar : UserControl
         };
         modeLabel.Bind(TextBlock.TextProperty, new Binding("Profile.DisplayName"));
         BindResource(modeLabel, TextBlock.FontSizeProperty, "Type.Label");
-        var chevron = Icon("\uE488", "Type.Micro");
+        var chevron = Icon(Glyphs.ChevronDown, "Type.Micro");
         chevron.Margin = new Thickness(8, 1, 0, 0);
         BindResource(chevron, TextBlock.ForegroundProperty, "App.TextMuted");
         modeButton.Content = Horizontal(0, modeIcon, modeLabel, chevron);
@@ -547,7 +548,7 @@ public partial class HeaderBar : UserControl
         };
         scope.Register("PrivacyFlyoutButton", privacyButton);
         ToolTip.SetTip(privacyButton, "Window — keep on top, private while sharing, panic hide.");
-        // The foreground depends on both IsTopmost and IsPrivate, so the button's colour reflects
+        // The foreground depends on both IsPinned and IsStealth, so the button's colour reflects
         // whether either option is on. It is OneWay because a converted brush cannot be written
         // back.
         privacyButton.Bind(TemplatedControl.ForegroundProperty, new MultiBinding
@@ -563,13 +564,13 @@ public partial class HeaderBar : UserControl
         var topmost = new CheckBox();
         topmost.Bind(ToggleButton.IsCheckedProperty, new Binding("IsPinned"));
         ToolTip.SetTip(topmost, "Keep this window above your meeting so you can glance at it.");
-        topmost.Content = Horizontal(7, Icon("\uEE75", "Type.BodySmall"), Label("Keep window on top"));
+        topmost.Content = Horizontal(7, Icon(Glyphs.Pin, "Type.BodySmall"), Label("Keep window on top"));
         panel.Children.Add(topmost);
 
         var privateSharing = new CheckBox();
         privateSharing.Bind(ToggleButton.IsCheckedProperty, new Binding("IsStealth"));
         ToolTip.SetTip(privateSharing, "Leave this window out of screen shares, recordings and screenshots (Zoom, Teams, OBS). You still see it; others don't.");
-        privateSharing.Content = Horizontal(7, Icon("\uE889", "Type.BodySmall"), Label("Private while sharing"));
+        privateSharing.Content = Horizontal(7, Icon(Glyphs.HideFromShare, "Type.BodySmall"), Label("Private while sharing"));
         panel.Children.Add(privateSharing);
 
         panel.Children.Add(new Separator { Margin = new Thickness(0, 4, 0, 4) });
@@ -605,7 +606,7 @@ public partial class HeaderBar : UserControl
 
         var privacyLabel = new TextBlock { Classes = { "hdrLabel" }, VerticalAlignment = VerticalAlignment.Center };
         privacyLabel.Bind(TextBlock.TextProperty, new Binding("IsStealth") { Converter = PrivacyLabelConverter.Instance });
-        privacyButton.Content = Horizontal(6, Icon("\uE889", "Type.BodySmall"), privacyLabel);
+        privacyButton.Content = Horizontal(6, Icon(Glyphs.HideFromShare, "Type.BodySmall"), privacyLabel);
 
         return privacyButton;
     }
