@@ -57,12 +57,12 @@ public partial class SettingsWindow : Window
         new(ContextMode.WholeTranscript, "Whole transcript"),
     ];
 
-    public IReadOnlyList<string> DecodingMethods { get; } = ["modified_beam_search", "greedy_search"];
+    public IReadOnlyList<string> DecodingMethods { get; } = [TranscriptionPresets.BeamSearch, TranscriptionPresets.GreedySearch];
 
     public IReadOnlyList<RefinerEngineOption> RefinerEngines { get; } =
     [
-        new("whisper", "Whisper tiny — fastest, lower accuracy"),
-        new("parakeet", "Parakeet 0.6B — best accuracy (~640 MB download)"),
+        new(AppSettings.RefinerWhisper, "Whisper tiny — fastest, lower accuracy"),
+        new(AppSettings.RefinerParakeet, "Parakeet 0.6B — best accuracy (~640 MB download)"),
     ];
 
     /// <summary>
