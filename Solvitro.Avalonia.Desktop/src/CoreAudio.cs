@@ -316,7 +316,7 @@ internal static partial class CoreAudio
         var address = new PropertyAddress(selector, scope);
         // size goes in as the buffer capacity; on return CoreAudio may have changed it.
         uint value = 0, size = sizeof(uint);
-        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&value)) != 0)
+        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&value)) != NoError)
         {
             return null;
         }
@@ -328,7 +328,7 @@ internal static partial class CoreAudio
         var address = new PropertyAddress(selector, scope);
         double value = 0;
         uint size = sizeof(double);
-        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&value)) != 0)
+        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&value)) != NoError)
         {
             return null;
         }
@@ -344,7 +344,7 @@ internal static partial class CoreAudio
         nint value = nint.Zero;
         uint size = (uint)nint.Size;
         // The out-value is a pointer-sized CFStringRef, not the characters.
-        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&value)) != 0)
+        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&value)) != NoError)
         {
             return null;
         }
@@ -384,7 +384,7 @@ internal static partial class CoreAudio
         var address = new PropertyAddress(selector, ScopeGlobal);
         StreamBasicDescription asbd = default;
         uint size = (uint)sizeof(StreamBasicDescription);
-        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&asbd)) != 0)
+        if (AudioObjectGetPropertyData(objectId, ref address, 0, nint.Zero, ref size, (nint)(&asbd)) != NoError)
         {
             return null;
         }
@@ -395,7 +395,7 @@ internal static partial class CoreAudio
     {
         var address = new PropertyAddress(HardwareDevices);
         // A failed size query or an empty list both give an empty array.
-        if (AudioObjectGetPropertyDataSize(SystemObject, ref address, 0, nint.Zero, out var size) != 0 || size == 0)
+        if (AudioObjectGetPropertyDataSize(SystemObject, ref address, 0, nint.Zero, out var size) != NoError || size == 0)
         {
             return Array.Empty<uint>();
         }
@@ -404,7 +404,7 @@ internal static partial class CoreAudio
         var handle = GCHandle.Alloc(ids, GCHandleType.Pinned);
         try
         {
-            if (AudioObjectGetPropertyData(SystemObject, ref address, 0, nint.Zero, ref size, handle.AddrOfPinnedObject()) != 0)
+            if (AudioObjectGetPropertyData(SystemObject, ref address, 0, nint.Zero, ref size, handle.AddrOfPinnedObject()) != NoError)
             {
                 return Array.Empty<uint>();
             }
@@ -423,7 +423,7 @@ internal static partial class CoreAudio
     public static int ChannelCount(uint deviceId, uint scope)
     {
         var address = new PropertyAddress(DeviceStreamConfiguration, scope);
-        if (AudioObjectGetPropertyDataSize(deviceId, ref address, 0, nint.Zero, out var size) != 0 || size == 0)
+        if (AudioObjectGetPropertyDataSize(deviceId, ref address, 0, nint.Zero, out var size) != NoError || size == 0)
         {
             return 0;
         }
@@ -431,7 +431,7 @@ internal static partial class CoreAudio
         var blob = Marshal.AllocHGlobal((int)size);
         try
         {
-            if (AudioObjectGetPropertyData(deviceId, ref address, 0, nint.Zero, ref size, blob) != 0)
+            if (AudioObjectGetPropertyData(deviceId, ref address, 0, nint.Zero, ref size, blob) != NoError)
             {
                 return 0;
             }
@@ -451,7 +451,7 @@ internal static partial class CoreAudio
         var address = new PropertyAddress(HardwareTranslateUidToDevice);
         uint device = 0, size = sizeof(uint);
         // The qualifier is the address of the CFStringRef, so its size is one pointer.
-        if (AudioObjectGetPropertyData(SystemObject, ref address, (uint)nint.Size, (nint)(&cfUid), ref size, (nint)(&device)) != 0
+        if (AudioObjectGetPropertyData(SystemObject, ref address, (uint)nint.Size, (nint)(&cfUid), ref size, (nint)(&device)) != NoError
             || device == 0)
         {
             return null;
