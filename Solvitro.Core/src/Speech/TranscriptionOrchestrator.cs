@@ -28,7 +28,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
     // segment, the refiner re-runs over the merged audio as one window, so words split across
     // the utterance boundary are heard together. The commit closure reports its outcome
     // through a CommitResult, and only the worker touches the window state.
-    private readonly Channel<FinalizedUtterance> _finalized = System.Threading.Channels.Channel.CreateBounded<FinalizedUtterance>(
+    private readonly Channel<FinalizedUtterance> _finalized = Channel.CreateBounded<FinalizedUtterance>(
         new BoundedChannelOptions(32) { SingleReader = true, FullMode = BoundedChannelFullMode.DropOldest });
     private readonly record struct CommitResult(
         bool Committed, bool Merged, TranscriptSegment? Segment, string Text);
@@ -43,7 +43,7 @@ public sealed class TranscriptionOrchestrator : IDisposable
     private DateTimeOffset _jointEnd;
     private TranscriptSegment? _jointSegment;
     private bool _jointRefinable;
-    private readonly System.Collections.Generic.List<float[]> _jointWindow = new();
+    private readonly List<float[]> _jointWindow = new();
     private string _jointPrefix = string.Empty;
     private string _jointLastText = string.Empty;
 
