@@ -3,9 +3,9 @@ using Solvitro.Core.Models;
 
 namespace Solvitro.Core.Persistence;
 
-/// <summary>Session file I/O decoupled from which session is currently live.</summary>
 public sealed record SessionHeader(string Id, string Name, DateTimeOffset CreatedAt, DateTimeOffset UpdatedAt, AppMode? Mode = null, SessionStats? Stats = null);
 
+/// <summary>Session file I/O decoupled from which session is currently live.</summary>
 public static class SessionLibrary
 {
     public static string SessionsDir
